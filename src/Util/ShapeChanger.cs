@@ -1,0 +1,7 @@
+namespace MellaLor.Util {
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class ShapeChanger {
+    }
+}
