@@ -231,7 +231,7 @@ namespace MellaLor.Logging
         /// Resolves the assembly attributes on every call, so the Product and Company attributes
         /// must be present.
         /// </summary>
-        internal static FlogDetail GetFlogDetail(string message, Exception ex)
+        internal static FlogDetail GetFlogDetail(string message, Exception ex = null)
         {
             Assembly theAssembly = Assembly.GetExecutingAssembly();
             string locationOfLibrary = theAssembly.GetModules()[0].FullyQualifiedName;
