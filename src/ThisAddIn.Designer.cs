@@ -7,6 +7,8 @@ namespace MellaLor
     [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : AddInBase
     {
+        internal Microsoft.Office.Interop.Visio.Application Application;
+
         [System.Diagnostics.DebuggerNonUserCode()]
         [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
         public ThisAddIn(Factory factory, IServiceProvider serviceProvider) :
@@ -138,5 +140,18 @@ namespace MellaLor
         {
             return this.DataHost.NeedsFill(this, MemberName);
         }
+    }
+
+    [System.Diagnostics.DebuggerNonUserCode()]
+    [System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "17.0.0.0")]
+    internal sealed partial class Globals
+    {
+        private Globals()
+        {
+        }
+
+        internal static ThisAddIn ThisAddIn { get; set; }
+
+        internal static Factory Factory { get; set; }
     }
 }

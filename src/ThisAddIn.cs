@@ -64,6 +64,49 @@ namespace MellaLor
             }
         }
 
+        private Dictionary<int, DocumentVm> documents = new Dictionary<int, DocumentVm>();
+        private EventSink eventHandler;
+        private Microsoft.Office.Interop.Visio.Application theApplication;
+        private EventList eventsApplication;
+        private List<short> lstEventCodes;
+        private List<short> lstBasicEventCodes;
+        private object missing;
+        private Ribbon _AddInRibbon;
+
+        // Assembly information, filled by SetAppInfo
+        public string Namespace { get; private set; }
+        public string Title { get; private set; }
+        public string Product { get; private set; }
+        public string Copyright { get; private set; }
+        public string Company { get; private set; }
+        public string Description { get; private set; }
+        public string Trademark { get; private set; }
+        public string FileVersion { get; private set; }
+        public string Version { get; private set; }
+        public DateTime ReleaseDate { get; private set; }
+
+        // Visio installation, filled by SetVisioInfo
+        public string VisioDwgVer { get; private set; }
+        public string VisioClassId { get; private set; }
+        public string VisioPlatform { get; private set; }
+        public string VisioExePath { get; private set; }
+        public string VisioVersion { get; private set; }
+        public string VisioFullVersion { get; private set; }
+        public string VisioKeyName { get; private set; }
+        public bool OfficeIs2Cr { get; private set; }
+        public string VisioLicenseCache { get; private set; }
+        public string VisioStencilPath { get; private set; }
+        public string VisioStencilDisplayMode { get; private set; }
+        public string VisioTemplatePath { get; private set; }
+        public string VisioPersonalTemplates { get; private set; }
+        public string VisioMyShapesPath { get; private set; }
+        public string OfficeCrCulture { get; private set; }
+
+        /// <summary>
+        /// The panel's text box that has the focus, kept on the application view model.
+        /// </summary>
+        internal System.Windows.Controls.TextBox CurrrentTextBox => AppVm?.CurrrentTextBox;
+
         internal Dictionary<int, DocumentVm> Documents { get { return documents; } }
         public ApplicationVm AppVm { get; set; }
 
@@ -137,6 +180,12 @@ namespace MellaLor
         }
 
 
+
+        private void ThisAddIn_Shutdown(object sender, EventArgs e)
+        {
+            DisconnectEvents();
+            Flogger.CloseAndFlush();
+        }
 
         public void FillEventsList()
         {

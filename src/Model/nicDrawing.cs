@@ -1842,7 +1842,7 @@ namespace MellaLor.Model
                     // Only foreground pages get the border, dropped at the page origin. Masters
                     // throws when the document has no master of that name, and the catch below
                     // handles it.
-                    if (pSubjectObj is Microsoft.Office.Interop.Visio.Page page && page.Type == Microsoft.Office.Interop.Visio.VisPageTypes.visTypeForeground)
+                    if (pSubjectObj is Microsoft.Office.Interop.Visio.Page page && page.Type == (short)Microsoft.Office.Interop.Visio.VisPageTypes.visTypeForeground)
                     {
                         // Add border shape to page
                         page.Drop(visioDocument.Masters["Peltelin Border"], 0, 0);

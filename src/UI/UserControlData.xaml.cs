@@ -1,4 +1,3 @@
-using MellaLor.Interface;
 using MellaLor.Model;
 using MellaLor.Services;
 using MellaLor.ViewModel;

@@ -1,4 +1,3 @@
-using MellaLor.Interface;
 using MellaLor.Model;
 using Microsoft.Office.Interop.Visio;
 using System.Diagnostics;

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using MellaLor.Interface;
 using MellaLor.Model;
 using MellaLor.ViewModel;
 using CommunityToolkit.Mvvm.Input;

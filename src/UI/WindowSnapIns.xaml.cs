@@ -1,4 +1,3 @@
-using MellaLor.Interface;
 using MellaLor.Model;
 using MellaLor.ViewModel;
 using System.Linq;

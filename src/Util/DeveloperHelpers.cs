@@ -158,9 +158,9 @@ namespace MellaLor.Util
                 // is used.
                 masters = [.. (include1D
                         ? (include2D
-                            ? doc.Masters.Cast<Microsoft.Office.Interop.Visio.Master>().Where(m => { return (m.Type.Equals(VisMasterTypes.visTypeMaster) && m.Shapes.Count.Equals(1)); })
-                            : doc.Masters.Cast<Microsoft.Office.Interop.Visio.Master>().Where(m => { return (m.Type.Equals(VisMasterTypes.visTypeMaster) && m.Shapes.Count.Equals(1)) ? m.Shapes[1].OneD != 0 : false; })
-                        ) : doc.Masters.Cast<Microsoft.Office.Interop.Visio.Master>().Where(m => { return (m.Type.Equals(VisMasterTypes.visTypeMaster) && m.Shapes.Count.Equals(1)) ? m.Shapes[1].OneD == 0 : false; })
+                            ? doc.Masters.Cast<Microsoft.Office.Interop.Visio.Master>().Where(m => { return (m.Type == (short)VisMasterTypes.visTypeMaster && m.Shapes.Count.Equals(1)); })
+                            : doc.Masters.Cast<Microsoft.Office.Interop.Visio.Master>().Where(m => { return (m.Type == (short)VisMasterTypes.visTypeMaster && m.Shapes.Count.Equals(1)) ? m.Shapes[1].OneD != 0 : false; })
+                        ) : doc.Masters.Cast<Microsoft.Office.Interop.Visio.Master>().Where(m => { return (m.Type == (short)VisMasterTypes.visTypeMaster && m.Shapes.Count.Equals(1)) ? m.Shapes[1].OneD == 0 : false; })
                     )
                     .Select(m => new nicMaster()
                     {

@@ -1961,7 +1961,7 @@ namespace MellaLor.Util
 
             VisioThreadInvoker.Invoke(() =>
             {
-                isValid = document.Type.Equals(VisDocumentTypes.visTypeDrawing) &&
+                isValid = document.Type == (short)VisDocumentTypes.visTypeDrawing &&
                           document.DocumentSheet.get_CellExistsU("User.AVT", 0) != 0 &&
                           document.Masters.Cast<MsVisio.Master>().Any(master => master.Name.Equals("Peltelin Border"));
             });

@@ -1,0 +1,23 @@
+// Stand-in for Office core's ribbon interfaces (Microsoft.Office.Core): the host asks the add-in's
+// IRibbonExtensibility for its ribbon XML and calls back with IRibbonUI and IRibbonControl.
+// Not a rebuild of the Office type library.
+namespace Microsoft.Office.Core
+{
+    public interface IRibbonExtensibility
+    {
+        string GetCustomUI(string RibbonID);
+    }
+
+    public interface IRibbonUI
+    {
+        void Invalidate();
+        void InvalidateControl(string ControlID);
+    }
+
+    public interface IRibbonControl
+    {
+        string Id { get; }
+        object Context { get; }
+        string Tag { get; }
+    }
+}
