@@ -56,17 +56,15 @@ namespace MellaLor.Util
             {
                 foreach (nicStencil stencil in nicStencils)
                 {
+                    // GetMasters also appends the masters to stencil.Masters.
                     List<nicMaster> masters = GetMasters(doc.Application.Documents[stencil.StencilName], stencil, include1D, include2D, createImages, imageFolder, force, includeProducts);
-                    // GetMasters also appends to stencil.Masters, so each master ends up in that
-                    // list twice.
-                    stencil.Masters.AddRange(masters);
                     nicMasters.AddRange(masters);
                 }
             }
 
             // Create Json file
             string jsonPath = Path.Combine(imageFolder,@"..\Visio");
-            JsonHelpers.SaveStencils(jsonPath, nicStencils);
+            JsonHelpers.SaveStencils(Path.Combine(jsonPath, "nicStencils.json"), nicStencils);
 
             // Opens the output folder in the shell once the file is written.
             Process.Start(jsonPath);
