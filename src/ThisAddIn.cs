@@ -1,4 +1,5 @@
 using MellaLor.Logging;
+using MellaLor.Model;
 using MellaLor.UI;
 using MellaLor.Util;
 using MellaLor.ViewModel;
@@ -65,6 +66,7 @@ namespace MellaLor
         }
 
         private Dictionary<int, DocumentVm> documents = new Dictionary<int, DocumentVm>();
+        private readonly Dictionary<int, nicDrawing> drawings = new Dictionary<int, nicDrawing>();
         private EventSink eventHandler;
         private Microsoft.Office.Interop.Visio.Application theApplication;
         private EventList eventsApplication;
@@ -229,7 +231,7 @@ namespace MellaLor
             lstBasicEventCodes.Add(1);
             lstBasicEventCodes.Add(7);
             lstBasicEventCodes.Add(8);
-            lstBasicEventCodes.Add(20482);
+            lstBasicEventCodes.Add(16386);
         }
         public void ConnectBasicEvents()
         {
@@ -672,6 +674,7 @@ namespace MellaLor
                 if (!AppVm.DocumentVms.Any(d => d.ID.Equals(subjectDocument.ID)))
                 {
                     AppVm.AddDocument(subjectDocument);
+                    drawings[subjectDocument.ID] = new nicDrawing(subjectDocument);
                 }
             }
             catch (Exception rex)
@@ -698,6 +701,12 @@ namespace MellaLor
                         DocumentVm documentVm = AppVm.DocumentVms.FirstOrDefault(d => d.ID.Equals(subjectDocument.ID));
                         AppVm.RemoveDocument(subjectDocument);
                     }
+
+                if (drawings.TryGetValue(subjectDocument.ID, out nicDrawing drawing))
+                {
+                    drawing.Dispose();
+                    drawings.Remove(subjectDocument.ID);
+                }
 
                 //  DisconnectEvents if there are no documents
                 if (AppVm.DocumentVms.Count.Equals(0))

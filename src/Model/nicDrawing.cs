@@ -1864,11 +1864,14 @@ namespace MellaLor.Model
 
         private void AddAdviseEvents()
         {
+            // The two events VisEventProc handles, advised on this drawing only.
+            this.masterAddedEvent = this.visioDocument.EventList.AddAdvise(unchecked((short)((int)VisEventCodes.visEvtAdd + (int)VisEventCodes.visEvtMaster)), this, "", "");
+            this.pageAddedEvent = this.visioDocument.EventList.AddAdvise(unchecked((short)((int)VisEventCodes.visEvtAdd + (int)VisEventCodes.visEvtPage)), this, "", "");
         }
 
         private void OpenAnchorBar()
         {
-
+            Globals.ThisAddIn.AppVm.GetDocumentVm(this.visioDocument.ID)?.MaximizeAnchorWindow(ViewHelpers.eAnchorWindowType.Application);
         }
 
         private void HandleMasterAddedEvent(Microsoft.Office.Interop.Visio.Master master)

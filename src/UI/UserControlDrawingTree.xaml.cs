@@ -1,3 +1,4 @@
+using MellaLor.Model;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -438,6 +439,34 @@ namespace MellaLor.UI
         private void buttonZoom_Click(object sender, RoutedEventArgs e)
         {
             ZoomItem();
+        }
+
+        /// <summary>
+        /// The selected shape is glued to a chassis (its ParentShape): the chassis's product and
+        /// its User.ProductsThatAdd give the snap-ins offered, and the chosen one is placed on the
+        /// free points after the selected shape.
+        /// </summary>
+        private void MenuItem_AddSnapIns_Click(object sender, RoutedEventArgs e)
+        {
+            if (selectShapeVm == null || selectShapeVm.ParentShape == null) { return; }
+            var pageVm = selectShapeVm.PageVm;
+            var chassis = selectShapeVm.ParentShape;
+            var chassisProduct = pageVm.DocumentVm.ApplicationVm.GetProductFromPartNumber(nicDrawing.GetPartNumber(chassis));
+            if (!pageVm.TrySetSnapIns(chassisProduct, pageVm.GetProductsThatAdd(chassis))) { return; }
+            if (new WindowSnapIns(pageVm).ShowDialog() != true) { return; }
+            nicDrawing.AddSnapIns(chassisProduct, chassis, selectShapeVm.Shape, pageVm.SelectedSnapIn, nicDrawing.GetConnections(chassis, selectShapeVm.Shape), pageVm.SelectedQuantity);
+        }
+
+        private void MenuItem_MoveSnapIn_Click(object sender, RoutedEventArgs e)
+        {
+            if (selectShapeVm == null || selectShapeVm.ParentShape == null) { return; }
+            nicDrawing.MoveShape(selectShapeVm.ParentShape, selectShapeVm.Shape, nicDrawing.GetConnections(selectShapeVm.ParentShape, selectShapeVm.Shape));
+        }
+
+        private void MenuItem_RepeatItem_Click(object sender, RoutedEventArgs e)
+        {
+            if (selectShapeVm == null || selectShapeVm.ParentShape == null) { return; }
+            nicDrawing.AddMore(selectShapeVm.ParentShape, selectShapeVm.Shape, selectShapeVm.Product, 1, nicDrawing.GetConnections(selectShapeVm.ParentShape, selectShapeVm.Shape));
         }
 
         private void MenuItem_ShowThisAndWithin_Click(object sender, RoutedEventArgs e)

@@ -81,6 +81,28 @@ namespace MellaLor.UI
             }
         }
 
+        /// <summary>
+        /// While the match box has the focus, the host's key messages edit its text instead of the
+        /// drawing (ApplicationVm.MessageForAddon).
+        /// </summary>
+        private void textBlockMatch_GotFocus(object sender, RoutedEventArgs e)
+        {
+            PageVm pageVm = this.DataContext as PageVm;
+            if (pageVm != null)
+            {
+                pageVm.DocumentVm.ApplicationVm.CurrrentTextBox = textBlockMatch;
+            }
+        }
+
+        private void textBlockMatch_LostFocus(object sender, RoutedEventArgs e)
+        {
+            PageVm pageVm = this.DataContext as PageVm;
+            if (pageVm != null)
+            {
+                pageVm.DocumentVm.ApplicationVm.CurrrentTextBox = null;
+            }
+        }
+
         private void dataGridResults_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             if (this.DataContext != null)
