@@ -567,7 +567,7 @@ namespace MellaLor
                    Event.Event.Equals((short)1) ||
                    Event.Event.Equals((short)7) ||
                    Event.Event.Equals((short)8) ||
-                   Event.Event.Equals(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc))
+                   Event.Event.Equals((short)(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc)))
                 {
                     continue;
                 }
@@ -607,7 +607,7 @@ namespace MellaLor
                 {
                     // The event is looked up again by its ID. If any delete throws, the rest are
                     // left in place and only a log entry is written.
-                    Globals.ThisAddIn.Application.EventList[id].Delete();
+                    Globals.ThisAddIn.Application.EventList.ItemFromID[id].Delete();
                 }
             }
             catch (Exception dcx)
@@ -633,7 +633,7 @@ namespace MellaLor
                                        Event.Event.Equals((short)1) ||
                                        Event.Event.Equals((short)7) ||
                                        Event.Event.Equals((short)8) ||
-                                       Event.Event.Equals(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc))
+                                       Event.Event.Equals((short)(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc)))
                     {
                         continue;
                     }

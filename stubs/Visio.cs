@@ -98,7 +98,8 @@ namespace Microsoft.Office.Interop.Visio
             return evt;
         }
 
-        public Event ItemFromID(int id) => Items.FirstOrDefault(e => e.ID == id);
+        public Indexer<int, Event> ItemFromID => new Indexer<int, Event>(get_ItemFromID);
+        public Event get_ItemFromID(int id) => Items.FirstOrDefault(e => e.ID == id) ?? throw new System.Runtime.InteropServices.COMException("Invalid event identifier.");
 
         /// <summary>Calls every enabled sink advised for the code; the last answer is returned.</summary>
         internal object Raise(short code, object subject, object moreInfo = null)
@@ -191,24 +192,24 @@ namespace Microsoft.Office.Interop.Visio
             return document;
         }
 
-        /// <summary>Opens a stencil: it is docked in the active drawing window unless opened hidden.</summary>
+        /// <summary>
+        /// Opens a document: a drawing already built in the stand-in becomes the active window's
+        /// document and DocumentOpened is raised; any other name opens a stencil, docked in the
+        /// active drawing window unless opened hidden.
+        /// </summary>
         public Document OpenEx(string fileName, short flags)
         {
+            var drawing = Items.FirstOrDefault(d => d.FullName == fileName && d.Type == (short)VisDocumentTypes.visTypeDrawing);
+            if (drawing != null)
+            {
+                _application.ActiveWindow = _application.Windows.Items.First(w => w.Document == drawing);
+                _application.Raise(drawing, (short)VisEventCodes.visEvtCodeDocOpen, drawing);
+                return drawing;
+            }
             var document = Items.FirstOrDefault(d => d.FullName == fileName) ?? Create(fileName, VisDocumentTypes.visTypeStencil);
             if ((flags & (short)VisOpenSaveArgs.visOpenDocked) != 0 && _application.ActiveWindow != null && !_application.ActiveWindow.Stencils.Contains(fileName))
                 _application.ActiveWindow.Stencils.Add(fileName);
             return document;
-        }
-
-        /// <summary>Opens a saved drawing: its window becomes active and DocumentOpened is raised.</summary>
-        public Document Open(Document drawing)
-        {
-            if (!Items.Contains(drawing)) Items.Add(drawing);
-            var window = _application.Windows.Items.FirstOrDefault(w => w.Document == drawing) ?? new Window(_application, drawing) { Owner = _application.Windows };
-            if (!_application.Windows.Items.Contains(window)) _application.Windows.Items.Add(window);
-            _application.ActiveWindow = window;
-            _application.Raise(drawing, (short)VisEventCodes.visEvtCodeDocOpen, drawing);
-            return drawing;
         }
 
         private Document Create(string fileName, VisDocumentTypes type)
