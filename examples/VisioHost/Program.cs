@@ -75,7 +75,9 @@ namespace VisioHost
             var drawing = visio.Documents.Add("Network.vsdx");
             AddUserCell(drawing.DocumentSheet, "AVT", "\"Peltelin\"");
             AddUserCell(drawing.DocumentSheet, "visPropRptSummary", "\"<VisioReport><Name>Peltelin BoM Summary</Name></VisioReport>\"");
-            drawing.Masters.Add().Name = "Peltelin Border";
+            var border = drawing.Masters.Add();
+            border.Name = border.NameU = "Peltelin Border";
+            border.DrawRectangle(0, 0, 11, 8.5);
 
             var chassis = AddMaster(visio.Documents.OpenEx("AVT Chassis.vssx", (short)VisOpenSaveArgs.visOpenDocked), "Modular Patch Panel", 6, "Patch Panels", "MPP.12;MPP.24");
             AddUserCell(chassis.Shapes[1], "ProductsThatAdd", "\"SIC;SIA\"");
