@@ -65,7 +65,6 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Every range the add-in formatted or selected, with its formatting.</summary>
         public List<Range> Ranges { get; } = new List<Range>();
         public RangeAccessor Range => new RangeAccessor(this);
-        public object Value(int row, int column) => Values.TryGetValue((row, column), out var value) ? value : null;
         internal Range Register(Range range) { Ranges.Add(range); return range; }
     }
 
@@ -97,10 +96,9 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Range
     {
-        private readonly Worksheet _sheet;
         internal Range(Worksheet sheet, int row, int column, int lastRow, int lastColumn)
         {
-            _sheet = sheet; Row = row; Column = column; LastRow = lastRow; LastColumn = lastColumn;
+            Row = row; Column = column; LastRow = lastRow; LastColumn = lastColumn;
         }
         public int Row { get; }
         public int Column { get; }
@@ -111,7 +109,6 @@ namespace Microsoft.Office.Interop.Excel
         public object HorizontalAlignment { get; set; }
         public bool Selected { get; private set; }
         public bool AutoFitted { get; private set; }
-        public object Value2 { get => _sheet.Value(Row, Column); set => _sheet.Values[(Row, Column)] = value; }
         public object Select() => Selected = true;
         public object AutoFit() => AutoFitted = true;
     }

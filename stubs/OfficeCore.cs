@@ -8,16 +8,7 @@ namespace Microsoft.Office.Core
         string GetCustomUI(string RibbonID);
     }
 
-    public interface IRibbonUI
-    {
-        void Invalidate();
-        void InvalidateControl(string ControlID);
-    }
+    public interface IRibbonUI { }
 
-    public interface IRibbonControl
-    {
-        string Id { get; }
-        object Context { get; }
-        string Tag { get; }
-    }
+    public interface IRibbonControl { }
 }

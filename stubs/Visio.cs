@@ -50,10 +50,8 @@ namespace Microsoft.Office.Interop.Visio
     /// <summary>A window message the host forwards to an add-on (event 708).</summary>
     public class MSGWrap
     {
-        public int hwnd { get; set; }
         public int message { get; set; }
         public int wParam { get; set; }
-        public int lParam { get; set; }
     }
 
     /// <summary>A 1-based, enumerable list: the host's collections.</summary>
@@ -63,6 +61,11 @@ namespace Microsoft.Office.Interop.Visio
         public short Count => (short)Items.Count;
         public T this[int index] => Items[index - 1];
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
+
+        /// <summary>An item by name (or universal name) when the key is a string, else by 1-based index.</summary>
+        internal T ByNameOrIndex(object key, Func<T, string> name, Func<T, string> nameU) => key is string text
+            ? Items.FirstOrDefault(item => nameU(item) == text || name(item) == text) ?? throw new System.Runtime.InteropServices.COMException("Object name not found.")
+            : Items[Convert.ToInt32(key) - 1];
     }
 
     // ------------------------------------------------------------------ events
@@ -79,8 +82,6 @@ namespace Microsoft.Office.Interop.Visio
         internal IVisEventProc Sink;
         public int ID { get; internal set; }
         public short Enabled { get; set; } = -1;
-        public string Action { get; internal set; }
-        public string Target { get; internal set; }
         public void Delete() => List.Items.Remove(this);
     }
 
@@ -93,7 +94,7 @@ namespace Microsoft.Office.Interop.Visio
 
         public Event AddAdvise(short eventCode, object sinkIUnkOrIDisp, string iidSink, string targetArgs)
         {
-            var evt = new Event { Event = eventCode, List = this, Sink = (IVisEventProc)sinkIUnkOrIDisp, ID = ++_nextId, Action = iidSink, Target = targetArgs };
+            var evt = new Event { Event = eventCode, List = this, Sink = (IVisEventProc)sinkIUnkOrIDisp, ID = ++_nextId };
             Items.Add(evt);
             return evt;
         }
@@ -152,9 +153,6 @@ namespace Microsoft.Office.Interop.Visio
             if (document != null) answer = document.EventList.Raise(code, subject, moreInfo);
             return EventList.Raise(code, subject, moreInfo) ?? answer;
         }
-
-        /// <summary>The host forwards a key message to the add-ons (event 708); their answer says if it was handled.</summary>
-        public bool SendKeyMessage(MSGWrap message) => Convert.ToBoolean(Raise(ActiveDocument, 708, message) ?? false);
     }
 
     public class InvisibleApp : Application { }
@@ -256,7 +254,6 @@ namespace Microsoft.Office.Interop.Visio
         public string Subject { get; set; } = "";
         public string Category { get; set; } = "";
         public string Description { get; set; } = "";
-        public short Stat => 0;
         public EventList EventList { get; }
         public Pages Pages { get; }
         public Masters Masters { get; }
@@ -342,13 +339,8 @@ namespace Microsoft.Office.Interop.Visio
             return Shapes.Add(line);
         }
 
-        /// <summary>Drops the master and records which data row the shape is linked to.</summary>
-        public Shape DropLinked(object objectToDrop, double x, double y, int dataRecordsetID, int dataRowID, bool applyDataGraphicAfterLink)
-        {
-            var shape = Drop(objectToDrop, x, y);
-            shape.LinkedRow = (dataRecordsetID, dataRowID);
-            return shape;
-        }
+        /// <summary>Drops the master; the link to the data row is not modelled.</summary>
+        public Shape DropLinked(object objectToDrop, double x, double y, int dataRecordsetID, int dataRowID, bool applyDataGraphicAfterLink) => Drop(objectToDrop, x, y);
 
         /// <summary>IDs of the page's container shapes; the stand-in has none.</summary>
         public Array GetContainers(VisContainerNested nestedOptions) => new int[0];
@@ -368,10 +360,7 @@ namespace Microsoft.Office.Interop.Visio
         private readonly Document _document;
         internal Masters(Document document) { _document = document; }
         public Master this[string name] => ItemU[name];
-        public Indexer<object, Master> ItemU => new Indexer<object, Master>(key => key is string name
-            ? Items.FirstOrDefault(m => m.NameU == name || m.Name == name) ?? throw new System.Runtime.InteropServices.COMException("Object name not found.")
-            : Items[Convert.ToInt32(key) - 1]);
-        public Master get_ItemU(object key) => ItemU[key];
+        public Indexer<object, Master> ItemU => new Indexer<object, Master>(key => ByNameOrIndex(key, m => m.Name, m => m.NameU));
 
         /// <summary>Copies a master (from a stencil) into this document's masters.</summary>
         public Master Drop(object objectToDrop, double x, double y)
@@ -433,10 +422,7 @@ namespace Microsoft.Office.Interop.Visio
         internal Shapes(Page page, Master master) { _page = page; _master = master; }
 
         public Shape this[string name] => ItemU[name];
-        public Indexer<object, Shape> ItemU => new Indexer<object, Shape>(key => key is string name
-            ? Items.FirstOrDefault(s => s.NameU == name || s.Name == name) ?? throw new System.Runtime.InteropServices.COMException("Object name not found.")
-            : Items[Convert.ToInt32(key) - 1]);
-        public Shape get_ItemU(object key) => ItemU[key];
+        public Indexer<object, Shape> ItemU => new Indexer<object, Shape>(key => ByNameOrIndex(key, s => s.Name, s => s.NameU));
         public Indexer<int, Shape> ItemFromID => new Indexer<int, Shape>(id => Items.FirstOrDefault(s => s.ID == id) ?? throw new System.Runtime.InteropServices.COMException("Invalid sheet identifier."));
         public Shape get_ItemFromID(int id) => ItemFromID[id];
 
@@ -545,7 +531,6 @@ namespace Microsoft.Office.Interop.Visio
         public Connects FromConnects => new Connects(FromConnectList);
         public short LayerCount => 0;
         public Shape CalloutTarget { get; set; }
-        public (int Recordset, int Row) LinkedRow { get; internal set; }
 
         /// <summary>Imports a picture file as a new shape on the same page.</summary>
         public Shape Import(string fileName) => ContainingPage.DrawRectangle(0, 0, 1, 1);
@@ -563,7 +548,6 @@ namespace Microsoft.Office.Interop.Visio
         public Cell this[string name] => get_CellsU(name);
         public Indexer<string, Cell> Cells => new Indexer<string, Cell>(get_CellsU);
         public Indexer<string, Cell> CellsU => new Indexer<string, Cell>(get_CellsU);
-        public Cell get_Cells(string name) => get_CellsU(name);
 
         public Cell get_CellsU(string name)
         {
@@ -609,7 +593,6 @@ namespace Microsoft.Office.Interop.Visio
         public Indexer<short, short, short, short> RowExists => new Indexer<short, short, short, short>(get_RowExists);
         public short get_RowExists(short section, short row, short flags) => (short)(row >= 0 && row < get_RowCount(section) ? -1 : 0);
 
-        public Indexer<short, short, short> SectionExists => new Indexer<short, short, short>(get_SectionExists);
         public short get_SectionExists(short section, short flags) => (short)(section == 1 || Sections.ContainsKey(section) ? -1 : 0);
 
         public short AddSection(short section)
@@ -784,7 +767,6 @@ namespace Microsoft.Office.Interop.Visio
         public short Column { get; }
         public Application Application => Shape.Application;
         public string Name => _name ?? Shape.CellName(Section, Row, Column);
-        public string LocalName => Name;
         public string RowName { get => Shape.RowName(Section, Row) ?? ""; set => Shape.SetRowName(Section, Row, value); }
         public string RowNameU { get => RowName; set => RowName = value; }
 
@@ -792,12 +774,10 @@ namespace Microsoft.Office.Interop.Visio
         public string FormulaU { get => _formula; set => _formula = (value ?? "").StartsWith("=") ? value.Substring(1) : value ?? ""; }
         public string Formula { get => FormulaU; set => FormulaU = value; }
         public string FormulaForceU { get => FormulaU; set => FormulaU = value; }
-        public string FormulaForce { get => FormulaU; set => FormulaU = value; }
 
         public double ResultIU { get => get_Result(null); set => FormulaU = value.ToString(CultureInfo.InvariantCulture); }
         public double Result { get => get_Result(null); set => ResultIU = value; }
-        public double get_Result(object unitsNameOrCode) => Evaluate() is double d ? d : double.TryParse(Evaluate() as string, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0d;
-        public int ResultInt => (int)Math.Round(ResultIU);
+        private double get_Result(object unitsNameOrCode) => Evaluate() is double d ? d : double.TryParse(Evaluate() as string, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0d;
 
         public Indexer<object, string> ResultStr => new Indexer<object, string>(get_ResultStr);
         public Indexer<object, string> ResultStrU => new Indexer<object, string>(get_ResultStr);
@@ -867,7 +847,6 @@ namespace Microsoft.Office.Interop.Visio
         public Cell FromCell { get; }
         public Shape ToSheet { get; }
         public Cell ToCell { get; }
-        public short FromPart => (short)(FromCell.Section == 7 ? 100 + FromCell.Row : 0);
         public short ToPart => (short)(ToCell.Section == 7 ? 100 + ToCell.Row : 3);
     }
 
@@ -976,7 +955,6 @@ namespace Microsoft.Office.Interop.Visio
         public bool Visible { get; set; } = true;
         public int WindowState { get; set; }
         public int WindowHandle32 => 0;
-        public double Zoom { get; set; } = 1d;
         public ValidationIssue SelectedValidationIssue => null;
 
         /// <summary>The page shown; setting it turns the window to that page.</summary>
@@ -985,7 +963,6 @@ namespace Microsoft.Office.Interop.Visio
         /// <summary>The view's rectangle, as SetViewRect last set it.</summary>
         public (double Left, double Top, double Width, double Height) ViewRect { get; private set; }
         public void SetViewRect(double left, double top, double width, double height) => ViewRect = (left, top, width, height);
-        public void ScrollViewTo(double x, double y) { }
 
         public void Select(Shape sheetObject, short selectAction) => Selection.Select(sheetObject, selectAction);
         public void DeselectAll() => Selection.DeselectAll();

@@ -73,8 +73,7 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class StartupObjectAttribute : Attribute
     {
-        public StartupObjectAttribute(int number) { Number = number; }
-        public int Number { get; }
+        public StartupObjectAttribute(int number) { }
     }
 }
 
