@@ -1,12 +1,15 @@
 using Microsoft.Office.Core;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace MellaLor
 {
     /// <summary>
     /// The add-in's ribbon tab (Ribbon.xml); each button calls the matching ThisAddIn.OnAction method.
+    /// Office finds the callbacks by name through COM, so the class is visible to COM.
     /// </summary>
+    [ComVisible(true)]
     public class Ribbon : IRibbonExtensibility
     {
         private readonly ThisAddIn _addIn;

@@ -953,7 +953,11 @@ namespace Microsoft.Office.Interop.Visio
         public Windows Windows { get; }
         public string Caption { get; set; } = "";
         public bool Visible { get; set; } = true;
-        public int WindowState { get; set; }
+        private int _windowState;
+        /// <summary>A new state moves or resizes the window, so it raises WindowChanged.</summary>
+        public int WindowState { get => _windowState; set { _windowState = value; WindowChanged?.Invoke(this); } }
+        public event EWindow_WindowChangedEventHandler WindowChanged;
+        public event EWindow_BeforeWindowClosedEventHandler BeforeWindowClosed;
         public int WindowHandle32 => 0;
         public ValidationIssue SelectedValidationIssue => null;
 
@@ -969,8 +973,15 @@ namespace Microsoft.Office.Interop.Visio
         public void DockedStencils(out Array names) => names = Stencils.ToArray();
         public void Activate() => Application.ActiveWindow = this;
         internal Windows Owner;
-        public void Close() => Owner?.Items.Remove(this);
+        public void Close()
+        {
+            BeforeWindowClosed?.Invoke(this);
+            Owner?.Items.Remove(this);
+        }
     }
+
+    public delegate void EWindow_WindowChangedEventHandler(Window Window);
+    public delegate void EWindow_BeforeWindowClosedEventHandler(Window Window);
 
     public class Windows : VisioList<Window>
     {

@@ -20,6 +20,12 @@ namespace MellaLor.UI
         [DllImport("user32.dll")]
         private static extern IntPtr SetParent(IntPtr hWndChild, IntPtr hWndNewParent);
 
+        [DllImport("user32.dll")]
+        private static extern bool GetClientRect(IntPtr hWnd, out RECT rect);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RECT { public int Left, Top, Right, Bottom; }
+
         public Window VisioWindow { get; private set; }
 
         public Form FormToShow { get; set; }
@@ -52,9 +58,13 @@ namespace MellaLor.UI
         public void ShowWindow(Window parentWindow, string title, string mergeCaption, string mergeId, int state, int left, int top, int width, int height)
         {
             VisioWindow = parentWindow.Windows.Add(title, state, (short)VisWinTypes.visAnchorBarAddon, left, top, width, height, mergeId, mergeCaption, 0);
+            // Visio closes the anchored window itself (its close box) without closing the form.
+            VisioWindow.BeforeWindowClosed += window => Terminate?.Invoke(this);
+            VisioWindow.WindowChanged += VisioWindowChanged;
             if (FormToShow == null) return;
             FormToShow.TopLevel = false;
             if (VisioWindow.WindowHandle32 != 0) SetParent(FormToShow.Handle, (IntPtr)VisioWindow.WindowHandle32);
+            FitFormToWindow();
             FormToShow.FormClosed += (sender, e) => Terminate?.Invoke(this);
             FormToShow.Show();
             WindowChanged?.Invoke(VisioWindow);
@@ -67,9 +77,23 @@ namespace MellaLor.UI
         }
 
         /// <summary>Fills the anchored window with the form.</summary>
-        public void MaximizeWindow()
+        public void MaximizeWindow() => FitFormToWindow();
+
+        private void VisioWindowChanged(Window visioWindow)
         {
-            if (FormToShow != null) FormToShow.Dock = DockStyle.Fill;
+            FitFormToWindow();
+            WindowChanged?.Invoke(visioWindow);
+        }
+
+        /// <summary>
+        /// The form is a child of the anchored window (SetParent), so docking has no effect: it is
+        /// sized to the window's client area instead.
+        /// </summary>
+        private void FitFormToWindow()
+        {
+            if (FormToShow == null || VisioWindow == null || VisioWindow.WindowHandle32 == 0) return;
+            if (GetClientRect((IntPtr)VisioWindow.WindowHandle32, out RECT rect))
+                FormToShow.SetBounds(0, 0, rect.Right - rect.Left, rect.Bottom - rect.Top);
         }
 
         public string GetAppWindowCaption() => VisioWindow?.Caption ?? "";

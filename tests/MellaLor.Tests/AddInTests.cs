@@ -1,4 +1,7 @@
 using System;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using MellaLor.UI;
 using MellaLor.ViewModel;
 using Microsoft.Office.Interop.Visio;
 using Microsoft.Office.Tools;
@@ -26,6 +29,33 @@ namespace MellaLor.Tests
 
             Assert.True(addIn.ReportExists("Peltelin BoM Summary"));
             Assert.False(addIn.ReportExists("Peltelin BoM"));
+        }
+
+        [Fact]
+        public void RibbonCallbacksAreVisibleToOffice()
+        {
+            // Office reads the class's own ComVisible first, then the assembly's.
+            var visible = typeof(Ribbon).GetCustomAttribute<ComVisibleAttribute>() ?? typeof(Ribbon).Assembly.GetCustomAttribute<ComVisibleAttribute>();
+            Assert.True(visible.Value);
+        }
+
+        [Fact]
+        public void PanelEndsWhenVisioClosesItsWindowAndFollowsItsChanges()
+        {
+            var app = VisioDrawing.NewApplication();
+            VisioDrawing.NewTemplateDrawing(app);
+            var panel = new AddonWindowWrapper();
+            object ended = null;
+            Window changed = null;
+            panel.Terminate += sender => ended = sender;
+            panel.WindowChanged += window => changed = window;
+            panel.ShowWindow(app.ActiveWindow, "Panel", "Panel", "Panel", 0, 0, 0, 630, 500);
+
+            panel.WindowState = VisWindowStates.visWSDockedTop;
+            Assert.Same(panel.VisioWindow, changed);
+            panel.VisioWindow.Close();
+            Assert.Same(panel, ended);
+            Assert.Empty(app.ActiveWindow.Windows);
         }
 
         [Fact]
