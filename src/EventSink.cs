@@ -24,7 +24,10 @@ namespace MellaLor
                         Globals.ThisAddIn.UnRegisterVisioDocument(pSubjectObj as Document);
                         break;
                     case (short)VisEventCodes.visEvtCodeWinOnAddonKeyMSG:
-                        return Globals.ThisAddIn.AppVm.MessageForAddon((MSGWrap)pSubjectObj);
+                        var msg = (MSGWrap)pSubjectObj;
+                        // F1 down (WM_KEYDOWN, key 112) opens help; a WM_CHAR of 112 is the letter p.
+                        if (msg.message == 256 && msg.wParam == 112) return Globals.ThisAddIn.VisioApplication_MessageForAddon(msg);
+                        return Globals.ThisAddIn.AppVm.MessageForAddon(msg);
                 }
             }
             catch (Exception ex)

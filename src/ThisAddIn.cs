@@ -256,7 +256,7 @@ namespace MellaLor
         }
 
 
-        private bool VisioApplication_MessageForAddon(MSGWrap msg)
+        internal bool VisioApplication_MessageForAddon(MSGWrap msg)
         {
             // A wParam of 112 is taken as the help key and handled even when no text box is
             // active. A return of true marks the message as handled.
