@@ -16,8 +16,7 @@ namespace Microsoft.Office.Interop.Excel
         public bool Visible { get; set; }
         public bool DisplayAlerts { get; set; } = true;
         public Window ActiveWindow { get; } = new Window();
-        public bool HasQuit { get; private set; }
-        public void Quit() => HasQuit = true;
+        public void Quit() { }
     }
 
     public class Window
@@ -44,8 +43,7 @@ namespace Microsoft.Office.Interop.Excel
     public class Workbook : _Workbook
     {
         public Sheets Sheets { get; } = new Sheets();
-        public bool Closed { get; private set; }
-        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null) => Closed = true;
+        public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null) { }
     }
 
     public class Sheets
@@ -107,10 +105,8 @@ namespace Microsoft.Office.Interop.Excel
         public Font Font { get; } = new Font();
         public Interior Interior { get; } = new Interior();
         public object HorizontalAlignment { get; set; }
-        public bool Selected { get; private set; }
-        public bool AutoFitted { get; private set; }
-        public object Select() => Selected = true;
-        public object AutoFit() => AutoFitted = true;
+        public object Select() => true;
+        public object AutoFit() => true;
     }
 
     public class Font
@@ -129,7 +125,7 @@ namespace Microsoft.Office.Interop.Excel
         public List<ListObject> Items { get; } = new List<ListObject>();
         public ListObject Add(XlListObjectSourceType SourceType, object Source, object LinkSource, XlYesNoGuess XlListObjectHasHeaders, object Destination)
         {
-            var list = new ListObject { Range = (Range)Source, HasHeaders = XlListObjectHasHeaders == XlYesNoGuess.xlYes };
+            var list = new ListObject { Range = (Range)Source };
             Items.Add(list);
             return list;
         }
@@ -140,6 +136,5 @@ namespace Microsoft.Office.Interop.Excel
         public string Name { get; set; }
         public object TableStyle { get; set; }
         public Range Range { get; set; }
-        public bool HasHeaders { get; set; }
     }
 }
