@@ -457,6 +457,7 @@ namespace MellaLor.Model
                 else
                 {
                     int count = Convert.ToInt32(strQty);
+                    if (count < 1) return;
 
                     nextCnxn = DropProductOnNextAvailablePort(shpChassis, shpItem, product, thisCnxn, ref cnxns);
                     for (int i = 2; i <= count; i++)
@@ -731,12 +732,11 @@ namespace MellaLor.Model
         }
 
         /// <summary>
-        /// Accepts anything the current culture parses as a number, including decimal and thousands
-        /// separators.
+        /// Accepts a whole number, with an optional sign, that Convert.ToInt32 then reads.
         /// </summary>
         public static bool IsNumeric(string value)
         {
-            return double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out _);
+            return int.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out _);
         }
 
         /// <summary>
@@ -1982,7 +1982,7 @@ namespace MellaLor.Model
             }
             else
             {
-                int iBegin = Convert.ToInt32(shape.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXForm1D, (short)VisCellIndices.vis1DBeginX].ResultIU);
+                int iBegin = Convert.ToInt32(shape.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXForm1D, (short)VisCellIndices.vis1DBeginY].ResultIU);
                 int iEnd = Convert.ToInt32(shape.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXForm1D, (short)VisCellIndices.vis1DEndY].ResultIU);
 
                 return (iBegin * 10000 == iEnd * 10000);

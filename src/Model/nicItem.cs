@@ -72,9 +72,7 @@ namespace MellaLor.Model
                 }
                 else
                 {
-                    // CellExists is used here rather than CellExistsU, so the cell name is looked
-                    // up in local form.
-                    if (_shape.CellExists["Prop.UPosition", 0] != 0)
+                    if (_shape.CellExistsU["Prop.UPosition", 0] != 0)
                     {
                         _shape.CellsU["Prop.UPosition"].FormulaU = "\"" + _uPosition + "\"";
                     }
@@ -217,9 +215,9 @@ namespace MellaLor.Model
                         }
                         if (_shape.CellExistsU["Prop.UPosition", 0] != 0)
                         {
-                            // int.Parse throws on an empty or non-numeric UPosition. The catch
-                            // below then skips CheckConnection, so the parent is not set.
-                            _position = int.Parse(_shape.CellsU["Prop.UPosition"].get_ResultStr(""));
+                            // An empty or non-numeric UPosition, as written for a disconnected
+                            // shape, gives position 0.
+                            int.TryParse(_shape.CellsU["Prop.UPosition"].get_ResultStr(""), out _position);
                         }
                         else
                         {

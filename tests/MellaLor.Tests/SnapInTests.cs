@@ -68,6 +68,20 @@ namespace MellaLor.Tests
             Assert.Equal("02", nicDrawing.GetUPosition(vne.CellsSRC[7, 3, 0]));
             Assert.Equal("02", nicDrawing.GetUPosition(vne.CellsSRC[7, 4, 0]));
             Assert.Equal("", nicDrawing.GetUPosition(_page.DrawRectangle(0, 0, 1, 1).CellsU["PinX"]));
+            Assert.True(nicDrawing.IsHorizontal(_page.DrawLine(0, 1, 5, 1)));
+            Assert.False(nicDrawing.IsHorizontal(_page.DrawLine(1, 0, 1, 5)));
+        }
+
+        [Fact]
+        public void AnItemWithAnEmptyUPositionFindsTheChassisItIsGluedTo()
+        {
+            VisioDrawing.SetProp(_snapIn, "UPosition", "\"\"");
+
+            var item = new nicItem(_snapIn);
+
+            Assert.Same(_chassis, item.ParentShape);
+            Assert.Equal("03", item.UPosition);
+            Assert.Equal("03", _snapIn.CellsU["Prop.UPosition"].get_ResultStr(""));
         }
 
         [Fact]
