@@ -355,9 +355,9 @@ namespace MellaLor
             if (visioWindow.Type != (short)VisWinTypes.visDrawing) return;
             if (visioWindow.SubType != (short)VisWinTypes.visPageWin) return;
 
-            // The window index 2263 is used as it stands to reach the validation pane. The method
-            // returns early when the pane is hidden or no issue is selected.
-            Microsoft.Office.Interop.Visio.Window validationPane = visioWindow.Windows[2263];
+            // 2263 is the validation pane's window ID. The method returns early when the pane is
+            // hidden or no issue is selected.
+            Microsoft.Office.Interop.Visio.Window validationPane = visioWindow.Windows.ItemFromID[2263];
             if (!validationPane.Visible) return;
             Microsoft.Office.Interop.Visio.ValidationIssue selectedIssue = validationPane.SelectedValidationIssue;
             if (selectedIssue == null) return;
@@ -838,9 +838,10 @@ namespace MellaLor
                 if (dvm != null)
                 {
                     Addon reportAddon = GetReportAddon();
-                    // GetReportAddon can return null. In that case Run throws a
-                    // NullReferenceException, which the COMException catch below does not handle.
-                    if (ReportExists(reportName))
+                    if (reportAddon == null)
+                        System.Windows.Forms.MessageBox.Show("The Visio reports add-on is not installed", "MellaLor",
+                            System.Windows.Forms.MessageBoxButtons.OK);
+                    else if (ReportExists(reportName))
                         reportAddon.Run("/rptDefName=\"" + reportName + "\"");
                     else
                     {

@@ -947,6 +947,7 @@ namespace Microsoft.Office.Interop.Visio
 
         public Application Application { get; }
         public Document Document { get; }
+        public int ID { get; internal set; }
         public short Type { get; internal set; } = (short)VisWinTypes.visDrawing;
         public short SubType => (short)VisWinTypes.visPageWin;
         public Selection Selection { get; set; }
@@ -985,13 +986,17 @@ namespace Microsoft.Office.Interop.Visio
 
     public class Windows : VisioList<Window>
     {
+        private static int _nextId;
+
         /// <summary>Adds a child window (an anchored add-on window) and returns it.</summary>
         public Window Add(object caption, object flags, object type, object left, object top, object width, object height, object mergeID, object mergeClass, object mergePosition)
         {
-            var window = new Window(null, null) { Caption = Convert.ToString(caption), Type = Convert.ToInt16(type ?? 0), WindowState = Convert.ToInt32(flags ?? 0), Owner = this };
+            var window = new Window(null, null) { ID = ++_nextId, Caption = Convert.ToString(caption), Type = Convert.ToInt16(type ?? 0), WindowState = Convert.ToInt32(flags ?? 0), Owner = this };
             Items.Add(window);
             return window;
         }
+
+        public Indexer<int, Window> ItemFromID => new Indexer<int, Window>(id => Items.FirstOrDefault(w => w.ID == id) ?? throw new System.Runtime.InteropServices.COMException("Invalid window identifier."));
     }
 
     public class ValidationIssue { }
