@@ -195,8 +195,8 @@ namespace MellaLor.Util
 
         public class UserEmail
         {
-            public string Email;
-            public string UserId;
+            public string Email { get; set; }
+            public string UserId { get; set; }
         }
         /// <summary>
         /// get a genereted email and userid
@@ -205,13 +205,13 @@ namespace MellaLor.Util
         public static UserEmail GetUserEmailID()
         {
             string email = "";
-            if (email == null)
+            if (string.IsNullOrEmpty(email))
             {
                 email = Environment.UserName + "@" + Environment.MachineName;
             }
             string emails = Properties.Settings.Default.UserEmailID;
             List<UserEmail> savedEmails = new List<UserEmail>();
-            if (!string.IsNullOrEmpty(emails))
+            if (!string.IsNullOrEmpty(emails) && emails.StartsWith("["))
             {
                 // The setting holds a JSON list of email and ID pairs. Malformed JSON throws out
                 // of this method.
@@ -219,7 +219,8 @@ namespace MellaLor.Util
             }
             else //This is the default in place when a single email used to be used.
             {
-                // Migration path for settings written when only one email and ID were stored.
+                // Migration path for settings written when only one email and ID were stored:
+                // UserEmailID then holds that one ID rather than a JSON list.
                 string oldEmail = Properties.Settings.Default.UserEmail;
                 string oldId = Properties.Settings.Default.UserEmailID;
                 if (!string.IsNullOrEmpty(oldEmail) && !string.IsNullOrEmpty(oldId))
@@ -326,7 +327,7 @@ namespace MellaLor.Util
                 resDir = Path.GetFullPath(Path.Combine(appDir, @"..\\..\\Resources"));
                 if (subFolder.Length > 0)
                 {
-                    resDir = Path.GetFullPath(Path.Combine(resDir, sf ?? ""));
+                    resDir = Path.GetFullPath(Path.Combine(resDir, sf.Length > 0 ? sf : subFolder));
                 }
                 if (Directory.Exists(resDir))
                 {
@@ -644,6 +645,7 @@ namespace MellaLor.Util
                         task.Wait();
                         if (task.IsCompleted)
                         {
+                            task.Result.Dispose();
                             internetConnectionAvailable = true;
                             InternetConnectionLastChecked = DateTime.Now;
                         }
@@ -717,11 +719,11 @@ namespace MellaLor.Util
                     if (callback != null) callback("OK");
                 }
             }
-            catch (System.Net.WebException wEx)
+            catch (HttpRequestException hEx) when (hEx.InnerException is System.Net.WebException wEx)
             {
-                // Only name-resolution failures are cached for later. Other web errors are
-                // swallowed, and other exceptions only reach the callback, so those messages are
-                // not kept.
+                // HttpClient wraps the web error. Only name-resolution failures are cached for
+                // later. Other web errors are swallowed, and other exceptions only reach the
+                // callback, so those messages are not kept.
                 if (wEx.Status == WebExceptionStatus.NameResolutionFailure)
                 {
                     CacheLogMessage(json);
@@ -913,7 +915,8 @@ namespace MellaLor.Util
         {
             try
             {
-                using (var reg = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION", true))
+                string key = @"SOFTWARE\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION";
+                using (var reg = uninstall ? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key, true) : Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key))
                 {
                     if (!uninstall)
                     {

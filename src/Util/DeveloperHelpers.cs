@@ -224,6 +224,7 @@ namespace MellaLor.Util
         public static List<nicProduct> GetProductsFromMaster(Microsoft.Office.Interop.Visio.Master mst, bool createImages, string folder)
         {
             List<nicProduct> products = [];
+            int? zInd = null;
             // get the icon as png and screen shot the master shape
             try
             {
@@ -235,7 +236,7 @@ namespace MellaLor.Util
                 string[] prodDescriptions = shp.CellsU["Prop.ProductDescription.Format"].get_ResultStrU("").Split(';');
                 // The PartNumber formula changes below are grouped in one undo scope on the
                 // stencil.
-                int zInd = mst.Document.BeginUndoScope("Master Image");
+                zInd = mst.Document.BeginUndoScope("Master Image");
                 for (int i = 0; i < parNumbers.Count(); i++)
                 {
                     nicProduct product = new()
@@ -243,7 +244,7 @@ namespace MellaLor.Util
                         Index=i,
                         PartNumber = parNumbers.GetValue(i).ToString(),
                         ProductNumber = createImages ? shp.CellsU["Prop.ProductNumber"].get_ResultStrU("") : string.Format("{0}.{1}", shp.CellsU["Prop.ProductNumber"].get_ResultStrU("").Split('.').GetValue(0).ToString(), i),
-                        Description = prodDescriptions.GetValue(i).ToString(),
+                        Description = i < prodDescriptions.Length ? prodDescriptions[i] : "",
                     };
                     // Image name carries a two-digit index, e.g. master "Cam:A" entry 3 gives
                     // "Cam_A_03.png".
@@ -268,12 +269,15 @@ namespace MellaLor.Util
                     }
                     products.Add(product);
                 }
-                // Skipped if an exception is thrown, leaving the undo scope open.
-                mst.Document.EndUndoScope(zInd, true);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                // The undo scope is closed even when a product fails.
+                if (zInd.HasValue) mst.Document.EndUndoScope(zInd.Value, true);
             }
 
             return products;

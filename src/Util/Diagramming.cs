@@ -147,7 +147,7 @@ namespace MellaLor.Util
             {
                 Array rowIDs;
                 int sx;
-                int columnNumber = 0;
+                int columnNumber = -1;
 
 
 
@@ -156,13 +156,14 @@ namespace MellaLor.Util
                 for (int i = 1; i <= dataSource.DataColumns.Count; i++)
                 {
                     // DataColumns is 1-based while row data arrays are 0-based, hence i - 1. If no
-                    // column matches, column 0 is used.
+                    // column matches, nothing is dropped.
                     if (dataSource.DataColumns[i].Name.Equals(targetColumnName))
                     {
                         columnNumber = i - 1;
                         break;
                     }
                 }
+                if (columnNumber < 0) return;
 
                 // Get all the row IDs and place them into a Variant.
                 rowIDs = dataSource.GetDataRowIDs("");

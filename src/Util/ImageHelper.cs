@@ -28,25 +28,29 @@ namespace MellaLor.Util
 
         /// <summary>
         /// Returns null on any failure, since exceptions are swallowed. The GetTempFileName
-        /// placeholder .tmp file is left behind, because only the renamed .bmp path is deleted.
+        /// placeholder .tmp file and the .bmp are both deleted, whether or not the export works.
         /// </summary>
         public static byte[] GetImageBytes(Microsoft.Office.Interop.Visio.Master master)
         {
 
             byte[] bytes = null;
+            string placeholder = null, tempPath = null;
             try
             {
-                string tempPath = Path.GetTempFileName().Replace(".tmp", ".bmp");
+                placeholder = Path.GetTempFileName();
+                tempPath = placeholder.Replace(".tmp", ".bmp");
                 master.ExportIcon(tempPath, (short)Visio.VisIconFormatTypes.visIconFormatBMP, Type.Missing);
 
                 bytes = GetImage(tempPath);
-
-                File.Delete(tempPath);
 
             }
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                if (placeholder != null) { File.Delete(tempPath); File.Delete(placeholder); }
             }
             return bytes;
         }
@@ -60,11 +64,13 @@ namespace MellaLor.Util
             int undoScope = shape.Application.BeginUndoScope("Hide Text");
 
             byte[] bytes = null;
+            string placeholder = null, tempPath = null;
             try
             {
 
                 // The .png extension tells Export which format to write.
-                string tempPath = Path.GetTempFileName().Replace(".tmp", ".png");
+                placeholder = Path.GetTempFileName();
+                tempPath = placeholder.Replace(".tmp", ".png");
 
                 if (hideText)
                 {
@@ -84,12 +90,14 @@ namespace MellaLor.Util
 
                 bytes = GetImage(tempPath);
 
-                File.Delete(tempPath);
-
             }
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                if (placeholder != null) { File.Delete(tempPath); File.Delete(placeholder); }
             }
             shape.Application.EndUndoScope(undoScope, false);
             return bytes;
@@ -207,9 +215,12 @@ namespace MellaLor.Util
             {
                 try
                 {
+                    // GDI+ needs a bitmap's source stream for its whole life, so the image is
+                    // copied before the stream is closed.
                     using (Stream ms = System.Windows.Application.GetResourceStream(iconUri).Stream)
+                    using (Bitmap loaded = new Bitmap(ms))
                     {
-                        return new Bitmap(ms);
+                        return new Bitmap(loaded);
                     }
                 }
                 catch (Exception ex)

@@ -100,7 +100,7 @@ namespace MellaLor.Util
                             {
                                 img = img.Replace("\\", "/");
                             }
-                            if (isUrl || File.Exists(img))
+                            if (isUrl || File.Exists(img) || !file.Contains("."))
                             {
                                 var exts = IMAGEEXTENSIONS.Split('|');
                                 // A file name with no dot is tried against each extension in
@@ -180,7 +180,7 @@ namespace MellaLor.Util
                             // GUARD keeps Visio from rewriting the local pin when the user moves
                             // or resizes the shape, which would break the anchor.
                             shpImgInGroup["LocPinY"].FormulaForceU = "GUARD(Height*0)";
-                            shpImgInGroup["PinY"].FormulaForceU = jLocMove.ToString();
+                            shpImgInGroup["PinY"].FormulaForceU = jLocMove.ToString(CultureInfo.InvariantCulture);
                             break;
                         case 4:
                         case 5:
@@ -195,7 +195,7 @@ namespace MellaLor.Util
                             shpImgInGroup["LocPinY"].FormulaForceU = "GUARD(Height*0.5)";
                             // NameID is used so the formula refers to the group sheet by name; the
                             // reference only holds while the image stays inside this group.
-                            shpImgInGroup["PinY"].FormulaForceU = string.Format("{0}!Height*0.5 - {1}", shp.NameID, jLocMove);
+                            shpImgInGroup["PinY"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Height*0.5 - {1}", shp.NameID, jLocMove);
                             break;
                         case 7:
                         case 8:
@@ -206,7 +206,7 @@ namespace MellaLor.Util
                             // a gap of 2, so PinY = Height*1 − 2.
                             jLocMove = shp["Height"].ResultIU - (shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU + shpImgInGroup["Height"].ResultIU);
                             shpImgInGroup["LocPinY"].FormulaForceU = "GUARD(Height*1)";
-                            shpImgInGroup["PinY"].FormulaForceU = string.Format("{0}!Height*1 - {1}", shp.NameID, jLocMove);
+                            shpImgInGroup["PinY"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Height*1 - {1}", shp.NameID, jLocMove);
                             break;
                     }
                     switch (iAnchor)
@@ -219,21 +219,21 @@ namespace MellaLor.Util
                             // from the centre, and column 3 a fixed gap to the right edge.
                             iLocMove = shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU;
                             shpImgInGroup["LocPinX"].FormulaForceU = "GUARD(Width*0)";
-                            shpImgInGroup["PinX"].FormulaForceU = iLocMove.ToString();
+                            shpImgInGroup["PinX"].FormulaForceU = iLocMove.ToString(CultureInfo.InvariantCulture);
                             break;
                         case 2:
                         case 5:
                         case 8:
                             iLocMove = shp["Width"].ResultIU * 0.5 - (shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU + shpImgInGroup["Width"].ResultIU * 0.5);
                             shpImgInGroup["LocPinX"].FormulaForceU = "GUARD(Width*0.5)";
-                            shpImgInGroup["PinX"].FormulaForceU = string.Format("{0}!Width*0.5 - {1}", shp.NameID, iLocMove);
+                            shpImgInGroup["PinX"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Width*0.5 - {1}", shp.NameID, iLocMove);
                             break;
                         case 3:
                         case 6:
                         case 9:
                             iLocMove = shp["Width"].ResultIU - (shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU + shpImgInGroup["Width"].ResultIU);
                             shpImgInGroup["LocPinX"].FormulaForceU = "GUARD(Width*1)";
-                            shpImgInGroup["PinX"].FormulaForceU = string.Format("{0}!Width*1 - {1}", shp.NameID, iLocMove);
+                            shpImgInGroup["PinX"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Width*1 - {1}", shp.NameID, iLocMove);
                             break;
                     }
                 }
@@ -261,19 +261,19 @@ namespace MellaLor.Util
                     switch (iSize)
                     {
                         case 1:
-                            shpImgInGroup["Width"].FormulaForceU = $"={iS}";
-                            shpImgInGroup["Height"].FormulaForceU = $"={iAlfa}";
+                            shpImgInGroup["Width"].FormulaForceU = FormattableString.Invariant($"={iS}");
+                            shpImgInGroup["Height"].FormulaForceU = FormattableString.Invariant($"={iAlfa}");
                             break;
                         case 2:   //2. Resize with group
                             // The scale factor is taken from the sizes at the time of the call.
                             // Example: an image 2 wide in a group 8 wide gets Width = 2/8 *
                             // Group!Width, so it stays a quarter of the group width.
                             var iSOrg = shp["Width"].ResultIU;
-                            shpImgInGroup["Width"].FormulaForceU = $"={iS}/{iSOrg} * {shp.NameID}!Width";
+                            shpImgInGroup["Width"].FormulaForceU = FormattableString.Invariant($"={iS}/{iSOrg} * {shp.NameID}!Width");
                             // The height keeps the original height/width ratio. Example: a 2 × 1
                             // image gets Height = Width*0.5. A zero width at this point divides by
                             // zero and gives Infinity or NaN in the formula text.
-                            shpImgInGroup["Height"].FormulaForceU = $"=Width*{(iAlfa / iS)}";
+                            shpImgInGroup["Height"].FormulaForceU = FormattableString.Invariant($"=Width*{(iAlfa / iS)}");
                             break;
                     }
                 }
@@ -379,8 +379,8 @@ namespace MellaLor.Util
                         // width Height*ratio; otherwise it takes the full width and height
                         // Width/ratio. Example: ratio 2 in a 4 × 1 shape gives a 2 × 1 image, and
                         // in a 2 × 4 shape gives a 2 × 1 image too.
-                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = $"=IF((Width/Height)>={imgWHRatio},Height*{imgWHRatio},Width*1)";
-                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = $"=IF((Width/Height)>={imgWHRatio},Height*1,Width/{imgWHRatio})";
+                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = FormattableString.Invariant($"=IF((Width/Height)>={imgWHRatio},Height*{imgWHRatio},Width*1)");
+                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = FormattableString.Invariant($"=IF((Width/Height)>={imgWHRatio},Height*1,Width/{imgWHRatio})");
                         var anchor = DATA_ANCHOROPTION.Split('|');
                         // With no ImageAnchor data row the image is centred (keypad 5). The
                         // existing cell is read through its default result and cast to int.
@@ -471,8 +471,8 @@ namespace MellaLor.Util
                         // These formulas letterbox the picture inside the shape. Example: ratio
                         // 1.5 in a shape 3 wide and 1 high gives an image 1.5 × 1, centred by the
                         // pin formulas below when the anchor is 5.
-                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = $"=IF((Width/Height)>={imgWHRatio},Height*{imgWHRatio},Width*1)";
-                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = $"=IF((Width/Height)>={imgWHRatio},Height*1,Width/{imgWHRatio})";
+                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = FormattableString.Invariant($"=IF((Width/Height)>={imgWHRatio},Height*{imgWHRatio},Width*1)");
+                        shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = FormattableString.Invariant($"=IF((Width/Height)>={imgWHRatio},Height*1,Width/{imgWHRatio})");
                         var anchor = DATA_ANCHOROPTION.Split('|');
                         // With no ImageAnchor data row the image is centred (keypad 5).
                         var iAnchor = (shp.get_CellExistsU($"Prop.{anchor[0]}", 0) == 0 ? 5 : (int)shp[$"Prop.{anchor[0]}"][""]);
@@ -1363,7 +1363,7 @@ namespace MellaLor.Util
                                 pth = Path.Combine(dirPath, "Resources", stencilNameToCopyFrom);
                             }
                         }
-                        if (File.Exists(pth))
+                        if (!exists && File.Exists(pth))
                         {
                             // This stencil is opened hidden, and it is closed again only when the
                             // master was not in it. Stencils opened docked above stay open either
@@ -1482,7 +1482,7 @@ namespace MellaLor.Util
                     {
                         UpdateCell(cell, prompt);
                     }
-                    else if (prompt.Length > 1)
+                    else if (prompt.Length > 0)
                     {
                         SetCellValueToString(cell, prompt);
                     }
@@ -2036,7 +2036,8 @@ namespace MellaLor.Util
                 for (int i = dockedStencilNames.GetLowerBound(0); i <= dockedStencilNames.GetUpperBound(0); i++)
                 {
                     foreach (Document wdoc in doc.Application.Documents)
-                        lstDocs.Add(wdoc);
+                        if (dockedStencilNames.GetValue(i).ToString().Equals(wdoc.FullName))
+                            lstDocs.Add(wdoc);
                 }
             });
             return lstDocs;
@@ -2375,7 +2376,7 @@ namespace MellaLor.Util
         {
             int officeTheme = 0;
             string rk = $@"Software\Microsoft\Office\{officeVersion}\Common";
-            var kyTheme = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rk, false);
+            using var kyTheme = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rk, false);
             if (kyTheme != null && kyTheme.GetValueNames().ToList().Contains("UI Theme"))
             {
                 officeTheme = Convert.ToInt32(kyTheme.GetValue("UI Theme"));
@@ -2440,12 +2441,12 @@ namespace MellaLor.Util
                     {
                         page.Application.ActiveWindow.DeselectAll();
                     }
+                    var nSel = page.CreateSelection(VisSelectionTypes.visSelTypeEmpty, VisSelectMode.visSelModeSkipSuper, Type.Missing);
                     foreach (var masterName in masterNames)
                     {
                         // Masters[masterName] throws for an unknown master; the error is logged
                         // and the remaining masters are skipped.
                         var sel = page.CreateSelection(MsVisio.VisSelectionTypes.visSelTypeByMaster, (MsVisio.VisSelectMode)0, page.Document.Masters[masterName]);
-                        var nSel = page.CreateSelection(VisSelectionTypes.visSelTypeEmpty, VisSelectMode.visSelModeSkipSuper, Type.Missing);
                         foreach (MsVisio.Shape shape in sel)
                         {
                             if (shape.get_CellExistsU(cellName, 0) != 0)

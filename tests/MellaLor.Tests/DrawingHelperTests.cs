@@ -44,6 +44,7 @@ namespace MellaLor.Tests
             foreach (var image in new[] { "Modular Patch Panel.png", "Modular Patch Panel_00.png", "Modular Patch Panel_01.png" })
                 File.WriteAllBytes(Path.Combine(images, "AVT Chassis", image), new byte[] { 1, 2 });
 
+            Assert.Equal(new[] { "AVT Chassis.vssx", "AVT SnapIns.vssx" }, VisioHelpers.GetDockedStencils(drawing).Select(d => d.Name));
             var stencils = DeveloperHelpers.GetDockednicStencils(drawing, "AVT");
             Assert.Equal(new[] { "AVT Chassis.vssx", "AVT SnapIns.vssx" }, stencils.Select(s => s.StencilName));
 

@@ -40,6 +40,25 @@ namespace MellaLor.Tests
         }
 
         [Fact]
+        public void UserIdIsKeptPerUserAndAnOldSingleIdIsCarriedOver()
+        {
+            Properties.Settings.Default.UserEmail = "old@host";
+            Properties.Settings.Default.UserEmailID = "old-id";
+            try
+            {
+                var user = Common.GetUserEmailID();
+
+                Assert.Equal(Environment.UserName + "@" + Environment.MachineName, user.Email);
+                Assert.Equal(user.UserId, Common.GetUserEmailID().UserId);
+                Assert.Contains("\"UserId\":\"old-id\"", Properties.Settings.Default.UserEmailID);
+            }
+            finally
+            {
+                Properties.Settings.Default.Reset();
+            }
+        }
+
+        [Fact]
         public void ErrorsAreWrittenToTheErrorLog()
         {
             string marker = Guid.NewGuid().ToString();
