@@ -173,12 +173,12 @@ namespace MellaLor.ViewModel
         }
 
         /// <summary>
-        /// Returns null when the key is unknown. The cache is null if content loading failed before
-        /// it was created.
+        /// Returns null when the key is unknown, or when content loading failed before the cache
+        /// was created.
         /// </summary>
         public nicProduct GetProductFromPartNumber(string partNumber)
         {
-            if (_productPartNumberCache.TryGetValue(partNumber, out var product))
+            if (_productPartNumberCache != null && _productPartNumberCache.TryGetValue(partNumber, out var product))
             {
                 return product;
             }
@@ -187,7 +187,7 @@ namespace MellaLor.ViewModel
 
         public nicProduct GetProductFromProductNumber(string productNumber)
         {
-            if (_productProductNumberCache.TryGetValue(productNumber, out var product))
+            if (_productProductNumberCache != null && _productProductNumberCache.TryGetValue(productNumber, out var product))
             {
                 return product;
             }
@@ -682,8 +682,7 @@ namespace MellaLor.ViewModel
                 var rootNode = new TreeViewItemVm(g0.Key, null);
                 
                 // GROUP 1 - ALWAYS SUBSET OF GROUP 0
-                var group1 = products.Where(p => !string.IsNullOrEmpty(p.PartNumber) && p.PartNumber.StartsWith(g0.Key))
-                    .GroupBy(p => GetRootPartPrefix(p.PartNumber, level: 1))
+                var group1 = g0.GroupBy(p => GetRootPartPrefix(p.PartNumber, level: 1))
                     .OrderBy(g => g.Key);
 
                 foreach (var g1 in group1)
@@ -691,8 +690,7 @@ namespace MellaLor.ViewModel
                     var g1Node = new TreeViewItemVm(g1.Key, null);
                     
                     // BINARY GROUPING - NO 3RD GROUP REQUIRED
-                    var g1Products = products.Where(p => !string.IsNullOrEmpty(p.PartNumber) && p.PartNumber.StartsWith(g1.Key))
-                        .OrderBy(p => p.PartNumber);
+                    var g1Products = g1.OrderBy(p => p.PartNumber);
                     
                     foreach(var p in g1Products)
                     {
@@ -734,8 +732,7 @@ namespace MellaLor.ViewModel
                 var rootNode = new TreeViewItemVm(g0.Key, null);
                 
                 // GROUP 1 - ALWAYS SUBSET OF GROUP 0
-                var group1 = products.Where(p => !string.IsNullOrEmpty(p.ProductNumber) && p.ProductNumber.StartsWith(g0.Key))
-                    .GroupBy(p => GetRootProductPrefix(p.ProductNumber, level: 1))
+                var group1 = g0.GroupBy(p => GetRootProductPrefix(p.ProductNumber, level: 1))
                     .OrderBy(g => g.Key);
 
                 foreach (var g1 in group1)
@@ -743,8 +740,7 @@ namespace MellaLor.ViewModel
                     var g1Node = new TreeViewItemVm(g1.Key, null);
                     
                     // BINARY GROUPING - NO 3RD GROUP REQUIRED
-                    var g1Products = products.Where(p => !string.IsNullOrEmpty(p.ProductNumber) && p.ProductNumber.StartsWith(g1.Key))
-                        .OrderBy(p => p.ProductNumber);
+                    var g1Products = g1.OrderBy(p => p.ProductNumber);
                     
                     foreach(var p in g1Products)
                     {
@@ -839,9 +835,10 @@ namespace MellaLor.ViewModel
             if (Application is null) return false;  // Not running
             if (Application.IsUndoingOrRedoing) return false;  // App is busy
             if (ActiveDocumentVm is null) return false;    // User not in an active document
-            // A wParam of 86 is the 'V' key code. While the clipboard holds a metafile together
-            // with text, the message is reported as handled. Without text, it passes through.
-            if (System.Windows.Clipboard.ContainsData(System.Windows.DataFormats.EnhancedMetafile) && msg.wParam == 86)
+            // A wParam of 86 is the 'V' key code. While no text box is current and the clipboard
+            // holds a metafile together with text, the message is reported as handled. Without
+            // text, it passes through.
+            if (CurrrentTextBox is null && System.Windows.Clipboard.ContainsData(System.Windows.DataFormats.EnhancedMetafile) && msg.wParam == 86)
             {
 
                 // Don't allow paste to canvas if text contained in clipboard

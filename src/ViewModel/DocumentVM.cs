@@ -90,7 +90,7 @@ namespace MellaLor.ViewModel
 
         ~DocumentVm()
         {
-            Dispose();
+            Dispose(false);
         }
 
         public void Dispose()
@@ -100,8 +100,8 @@ namespace MellaLor.ViewModel
         }
 
         /// <summary>
-        /// Managed state is cleared only when disposing is true, but the COM document reference is
-        /// released on both paths. The _disposed flag makes later calls do nothing.
+        /// Managed state and the COM document reference are released only when disposing is true,
+        /// never on the finalizer thread. The _disposed flag makes later calls do nothing.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -128,7 +128,7 @@ namespace MellaLor.ViewModel
                 ActivePageVm = null; // The underlying Page object should be disposed of elsewhere if needed
             }
 
-            if (_document != null)
+            if (disposing && _document != null)
             {
                 // After release, Document is null and ID returns -1.
                 Marshal.ReleaseComObject(_document);

@@ -58,7 +58,7 @@ namespace MellaLor.ViewModel
         }
         ~PageVm()
         {
-            Dispose();
+            Dispose(false);
         }
         public void Dispose()
         {
@@ -279,7 +279,7 @@ namespace MellaLor.ViewModel
             Shape dropShape = null;
             try
             {
-                var master = nicDrawing.GetMasterFromProduct(DocumentVm.Document, SelectednicProduct);
+                var master = nicDrawing.GetMasterFromProduct(DocumentVm.Document, product);
                 if (master == null) return null;
                 dropShape = Page.Drop(master, shape.CellsU["PinX"].ResultIU, shape.CellsU["PinY"].ResultIU);
                 if (dropShape == null) return null;
@@ -337,6 +337,7 @@ namespace MellaLor.ViewModel
                     .ToList();
 
                 NicProductsViewSource.Source = products;
+                NicProductsViewSource.Filter -= OnFilterProducts;
                 NicProductsViewSource.Filter += OnFilterProducts;
                 NicProductsViewSource.View.Refresh();
             }

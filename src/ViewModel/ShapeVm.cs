@@ -29,7 +29,7 @@ public class ShapeVm : ObservableObject, IDisposable {
 
     #region Class constants
     private const string DefaultUPosition = "00";
-    private const int DefaultPort = 1;
+    private const int DefaultPort = 0;
     private const double DefaultPinX = 1.0D;
     private const double DefaultPinY = 1.0D;
     #endregion

@@ -1,5 +1,6 @@
 using System.Linq;
 using MellaLor.Model;
+using MellaLor.ViewModel;
 using Microsoft.Office.Interop.Visio;
 using Xunit;
 
@@ -70,6 +71,14 @@ namespace MellaLor.Tests
             Assert.Equal("", nicDrawing.GetUPosition(_page.DrawRectangle(0, 0, 1, 1).CellsU["PinX"]));
             Assert.True(nicDrawing.IsHorizontal(_page.DrawLine(0, 1, 5, 1)));
             Assert.False(nicDrawing.IsHorizontal(_page.DrawLine(1, 0, 1, 5)));
+        }
+
+        [Fact]
+        public void DrawingTreeShowsTheSlotAShapeIsGluedTo()
+        {
+            // The constructor reads UPosition from the glue; it needs the WPF page view model.
+            var shapeVm = new ShapeVm { UPosition = nicDrawing.GetUPosition(_snapIn.Connects[1].ToCell) };
+            Assert.Equal("03", shapeVm.Position);
         }
 
         [Fact]
