@@ -2013,7 +2013,7 @@ namespace MellaLor.Util
                 {
                     changed = AddUserCell(shape, cellName ?? "", cellName ?? "", cellPrompt ?? "", "=" + cellFormula);
                 }
-                else if (shape.CellsU[$"User.{cellName}"].FormulaU != "=" + cellFormula)
+                else if (shape.CellsU[$"User.{cellName}"].FormulaU != cellFormula)
                 {
                     shape.CellsU[$"User.{cellName}"].FormulaU = "=" + cellFormula;
                     changed = true;

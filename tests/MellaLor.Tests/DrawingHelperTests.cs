@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MellaLor.Model;
 using MellaLor.Util;
 using Microsoft.Office.Interop.Visio;
@@ -60,6 +62,30 @@ namespace MellaLor.Tests
 
             // The snap-in stencil has no image in the folder, so none of its masters is read.
             Assert.Empty(DeveloperHelpers.GetMasters(app.Documents["AVT SnapIns.vssx"], stencils[1], true, true, false, images, false, true));
+        }
+
+        [Fact]
+        public void ImageNamedWithoutExtensionIsFoundAndSizedInADecimalCommaCulture()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "logo.png"), new byte[] { 1 });
+            var image = VisioDrawing.NewTemplateDrawing(VisioDrawing.NewApplication()).Pages[1].DrawRectangle(0, 0, 1.5, 1);
+            foreach (var (name, value) in new[] { ("ImagePath", folder), ("ImageName", "logo"), ("ImageAnchor", "1"), ("ImageResize", "1"), ("ImageLock", "0") })
+                VisioDrawing.SetProp(image, name, $"\"{value}\"");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                VisioHelpers.LoadImage(image, false);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            // The picture's letterbox formulas are written once the .png is placed.
+            Assert.StartsWith("IF((Width/Height)>=", image.CellsSRC[1, 9, 2].FormulaU);
+            Assert.Equal(1.5, image.CellsU["Width"].ResultIU);
         }
 
         [Fact]
