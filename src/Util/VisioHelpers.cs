@@ -78,7 +78,7 @@ namespace MellaLor.Util
                         // and logged below, so none of the three steps runs.
                         var anchor = Convert.ToInt32(shp[$"Prop.{DATA_ANCHOROPTION.Split('|')[0]}"].get_ResultStr(""));
                         var size = Convert.ToInt32(shp[$"Prop.{DATA_RESIZEOPTION.Split('|')[0]}"].get_ResultStr(""));
-                        var lockimg = Convert.ToInt32(shp[$"Prop.{DATA_LOCKOPTION.Split('|')[0]}"].get_ResultStr(""));
+                        var lockOption = Convert.ToInt32(shp[$"Prop.{DATA_LOCKOPTION.Split('|')[0]}"].get_ResultStr(""));
 
                         // An empty ImagePath falls back to the folder of the drawing itself, so a
                         // bare file name resolves next to the saved document. For an unsaved
@@ -144,7 +144,7 @@ namespace MellaLor.Util
                         // the anchor formulas are based on the size the image had before resizing.
                         VisioHelpers.AnchorTheImage(shp, anchor);
                         VisioHelpers.SizeTheImage(shp, size);
-                        VisioHelpers.LockTheImage(shp, lockimg);
+                        VisioHelpers.LockTheImage(shp, lockOption);
                     };
                 }
                 catch (Exception ex)
@@ -163,9 +163,7 @@ namespace MellaLor.Util
             {
                 try
                 {
-                    var wi = shpImgInGroup["Width"].ResultIU;
-                    var hi = shpImgInGroup["Height"].ResultIU;
-                    double iLocMove, jLocMove;
+                    double xOffset, yOffset;
                     var shp = shpImgInGroup.ContainingShape;
                     switch (iAnchor)
                     {
@@ -176,37 +174,37 @@ namespace MellaLor.Util
                             // set to where that edge already was, so the image does not move on
                             // screen. Example: PinY 3, LocPinY 1 gives a bottom edge at 2, and
                             // PinY becomes the constant 2.
-                            jLocMove = shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU;
+                            yOffset = shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU;
                             // GUARD keeps Visio from rewriting the local pin when the user moves
                             // or resizes the shape, which would break the anchor.
                             shpImgInGroup["LocPinY"].FormulaForceU = "GUARD(Height*0)";
-                            shpImgInGroup["PinY"].FormulaForceU = jLocMove.ToString(CultureInfo.InvariantCulture);
+                            shpImgInGroup["PinY"].FormulaForceU = yOffset.ToString(CultureInfo.InvariantCulture);
                             break;
                         case 4:
                         case 5:
                         case 6:
-                            // For the middle row, jLocMove is the distance from the group's
+                            // For the middle row, yOffset is the distance from the group's
                             // vertical centre to the image's centre. PinY is then written as a
                             // formula on the group height, so the image stays at the same offset
                             // from the centre when the group grows. Example: group height 10 and
-                            // an image from 2 to 6 give jLocMove = 5 − 4 = 1, and PinY =
+                            // an image from 2 to 6 give yOffset = 5 − 4 = 1, and PinY =
                             // Height*0.5 − 1.
-                            jLocMove = shp["Height"].ResultIU * 0.5 - (shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU + shpImgInGroup["Height"].ResultIU * 0.5);
+                            yOffset = shp["Height"].ResultIU * 0.5 - (shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU + shpImgInGroup["Height"].ResultIU * 0.5);
                             shpImgInGroup["LocPinY"].FormulaForceU = "GUARD(Height*0.5)";
                             // NameID is used so the formula refers to the group sheet by name; the
                             // reference only holds while the image stays inside this group.
-                            shpImgInGroup["PinY"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Height*0.5 - {1}", shp.NameID, jLocMove);
+                            shpImgInGroup["PinY"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Height*0.5 - {1}", shp.NameID, yOffset);
                             break;
                         case 7:
                         case 8:
                         case 9:
-                            // For the top row, jLocMove is the gap between the image's top edge
+                            // For the top row, yOffset is the gap between the image's top edge
                             // and the group's top edge, and PinY keeps that gap as the group
                             // height changes. Example: group height 10 and an image top at 8 give
                             // a gap of 2, so PinY = Height*1 − 2.
-                            jLocMove = shp["Height"].ResultIU - (shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU + shpImgInGroup["Height"].ResultIU);
+                            yOffset = shp["Height"].ResultIU - (shpImgInGroup["PinY"].ResultIU - shpImgInGroup["LocPinY"].ResultIU + shpImgInGroup["Height"].ResultIU);
                             shpImgInGroup["LocPinY"].FormulaForceU = "GUARD(Height*1)";
-                            shpImgInGroup["PinY"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Height*1 - {1}", shp.NameID, jLocMove);
+                            shpImgInGroup["PinY"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Height*1 - {1}", shp.NameID, yOffset);
                             break;
                     }
                     switch (iAnchor)
@@ -217,23 +215,23 @@ namespace MellaLor.Util
                             // The horizontal rules mirror the vertical ones, using PinX, LocPinX
                             // and Width. Column 1 keeps a fixed left edge, column 2 a fixed offset
                             // from the centre, and column 3 a fixed gap to the right edge.
-                            iLocMove = shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU;
+                            xOffset = shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU;
                             shpImgInGroup["LocPinX"].FormulaForceU = "GUARD(Width*0)";
-                            shpImgInGroup["PinX"].FormulaForceU = iLocMove.ToString(CultureInfo.InvariantCulture);
+                            shpImgInGroup["PinX"].FormulaForceU = xOffset.ToString(CultureInfo.InvariantCulture);
                             break;
                         case 2:
                         case 5:
                         case 8:
-                            iLocMove = shp["Width"].ResultIU * 0.5 - (shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU + shpImgInGroup["Width"].ResultIU * 0.5);
+                            xOffset = shp["Width"].ResultIU * 0.5 - (shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU + shpImgInGroup["Width"].ResultIU * 0.5);
                             shpImgInGroup["LocPinX"].FormulaForceU = "GUARD(Width*0.5)";
-                            shpImgInGroup["PinX"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Width*0.5 - {1}", shp.NameID, iLocMove);
+                            shpImgInGroup["PinX"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Width*0.5 - {1}", shp.NameID, xOffset);
                             break;
                         case 3:
                         case 6:
                         case 9:
-                            iLocMove = shp["Width"].ResultIU - (shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU + shpImgInGroup["Width"].ResultIU);
+                            xOffset = shp["Width"].ResultIU - (shpImgInGroup["PinX"].ResultIU - shpImgInGroup["LocPinX"].ResultIU + shpImgInGroup["Width"].ResultIU);
                             shpImgInGroup["LocPinX"].FormulaForceU = "GUARD(Width*1)";
-                            shpImgInGroup["PinX"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Width*1 - {1}", shp.NameID, iLocMove);
+                            shpImgInGroup["PinX"].FormulaForceU = string.Format(CultureInfo.InvariantCulture, "{0}!Width*1 - {1}", shp.NameID, xOffset);
                             break;
                     }
                 }
@@ -255,25 +253,25 @@ namespace MellaLor.Util
                 try
                 {
                     var shp = shpImgInGroup.ContainingShape;
-                    var iS = shpImgInGroup["Width"].ResultIU;
-                    var iAlfa = shpImgInGroup["Height"].ResultIU;
+                    var imageWidth = shpImgInGroup["Width"].ResultIU;
+                    var imageHeight = shpImgInGroup["Height"].ResultIU;
                     shpImgInGroup["LockAspect"].FormulaForceU = "0";
                     switch (iSize)
                     {
                         case 1:
-                            shpImgInGroup["Width"].FormulaForceU = FormattableString.Invariant($"={iS}");
-                            shpImgInGroup["Height"].FormulaForceU = FormattableString.Invariant($"={iAlfa}");
+                            shpImgInGroup["Width"].FormulaForceU = FormattableString.Invariant($"={imageWidth}");
+                            shpImgInGroup["Height"].FormulaForceU = FormattableString.Invariant($"={imageHeight}");
                             break;
                         case 2:   //2. Resize with group
                             // The scale factor is taken from the sizes at the time of the call.
                             // Example: an image 2 wide in a group 8 wide gets Width = 2/8 *
                             // Group!Width, so it stays a quarter of the group width.
-                            var iSOrg = shp["Width"].ResultIU;
-                            shpImgInGroup["Width"].FormulaForceU = FormattableString.Invariant($"={iS}/{iSOrg} * {shp.NameID}!Width");
+                            var groupWidth = shp["Width"].ResultIU;
+                            shpImgInGroup["Width"].FormulaForceU = FormattableString.Invariant($"={imageWidth}/{groupWidth} * {shp.NameID}!Width");
                             // The height keeps the original height/width ratio. Example: a 2 × 1
                             // image gets Height = Width*0.5. A zero width at this point divides by
                             // zero and gives Infinity or NaN in the formula text.
-                            shpImgInGroup["Height"].FormulaForceU = FormattableString.Invariant($"=Width*{(iAlfa / iS)}");
+                            shpImgInGroup["Height"].FormulaForceU = FormattableString.Invariant($"=Width*{(imageHeight / imageWidth)}");
                             break;
                     }
                 }
@@ -303,30 +301,30 @@ namespace MellaLor.Util
                     {
                         // Cell indexes 0, 1 and 4 of the lock row are written as raw numbers; the
                         // trailing comments give the cell each one controls.
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 4).FormulaForceU = "=0";       //Aspect cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 0).FormulaForceU = "=0";       //Width cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 1).FormulaForceU = "=0";       //Height cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 4).FormulaForceU = "=0";       //Aspect cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 0).FormulaForceU = "=0";       //Width cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 1).FormulaForceU = "=0";       //Height cell
                     }
                     //1. To lock width
                     if (iLock == 1)
                     {
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 4).FormulaForceU = "=0";    //Aspect cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 0).FormulaForceU = "=1";    //Width cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 1).FormulaForceU = "=0";    //Height cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 4).FormulaForceU = "=0";    //Aspect cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 0).FormulaForceU = "=1";    //Width cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 1).FormulaForceU = "=0";    //Height cell
                     }
                     //2. To lock height
                     if (iLock == 2)
                     {
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 4).FormulaForceU = "=0";    //Aspect cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 0).FormulaForceU = "=0";    //Width cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 1).FormulaForceU = "=1";    //Height cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 4).FormulaForceU = "=0";    //Aspect cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 0).FormulaForceU = "=0";    //Width cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 1).FormulaForceU = "=1";    //Height cell
                     }
                     //3. To lock aspect ratio
                     if (iLock == 3)
                     {
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 4).FormulaForceU = "=1";    //Aspect cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 0).FormulaForceU = "=0";    //Width cell
-                        shpImgInGroup.get_CellsSRC((short)sectIn, rowIn, 1).FormulaForceU = "=0";    //Height cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 4).FormulaForceU = "=1";    //Aspect cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 0).FormulaForceU = "=0";    //Width cell
+                        shpImgInGroup.get_CellsSRC(sectIn, rowIn, 1).FormulaForceU = "=0";    //Height cell
                     }
                 }
                 catch (Exception ex)
@@ -354,17 +352,17 @@ namespace MellaLor.Util
                     if (fileName.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
                     {
                         short rowIn = (short)VisRowIndices.visRowXFormOut;
-                        var shp_1 = shp.ContainingShape.Import(fileName);
+                        var importedShape = shp.ContainingShape.Import(fileName);
 
-                        shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).Formula;
-                        shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).Formula;
+                        importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).Formula;
+                        importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).Formula;
                         // The ratio is read after the copied size formulas are applied, so it
                         // reflects the old shape's box rather than the SVG's own proportions.
-                        imgWHRatio = shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).ResultIU / shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).ResultIU;
+                        imgWHRatio = importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).ResultIU / importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).ResultIU;
                         shp.Delete();
                         // Reassigning shp only changes the local reference inside the lambda; the
                         // caller keeps its own reference to the deleted shape.
-                        shp = shp_1;
+                        shp = importedShape;
                     }
                     else
                     {
@@ -430,7 +428,7 @@ namespace MellaLor.Util
                 }
                 catch (Exception ex)
                 {
-                    Flogger.WriteError(Flogger.GetFlogDetail($"VisioHelpers.ChangeImage", ex));
+                    Flogger.WriteError(Flogger.GetFlogDetail($"VisioHelpers.ChangeImageWithAnchor", ex));
                 }
             });
             return imgWHRatio;
@@ -454,15 +452,15 @@ namespace MellaLor.Util
                     if (fileName.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
                     {
                         short rowIn = (short)VisRowIndices.visRowXFormOut;
-                        var shp_1 = shp.ContainingShape.Import(fileName);
+                        var importedShape = shp.ContainingShape.Import(fileName);
 
-                        shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).Formula;
-                        shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).Formula;
-                        imgWHRatio = shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).ResultIU / shp_1.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).ResultIU;
+                        importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).Formula;
+                        importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).FormulaForceU = shp.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).Formula;
+                        imgWHRatio = importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormWidth).ResultIU / importedShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, rowIn, (short)VisCellIndices.visXFormHeight).ResultIU;
                         shp.Delete();
                         // Reassigning shp only changes the local reference inside the lambda; the
                         // caller keeps its own reference to the deleted shape.
-                        shp = shp_1;
+                        shp = importedShape;
                     }
                     else
                     {
@@ -567,23 +565,23 @@ namespace MellaLor.Util
             {
                 try
                 {
-                    var gluemaster = targetShape.Document.Masters[masterName];
+                    var glueMaster = targetShape.Document.Masters[masterName];
                     // The size of the master's first shape sets the gap. The dropped shape's
                     // centre sits half its own size plus 0.25 inch beyond the target's edge, so
                     // the two never overlap.
-                    var gsw = gluemaster.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
-                    var gsh = gluemaster.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
-                    var ssw = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
-                    var ssh = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
-                    var spx = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinX).ResultIU;
-                    var spy = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinY).ResultIU;
-                    var slpx = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinX).ResultIU;
-                    var slpy = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinY).ResultIU;
+                    var glueWidth = glueMaster.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
+                    var glueHeight = glueMaster.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
+                    var targetWidth = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
+                    var targetHeight = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
+                    var targetPinX = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinX).ResultIU;
+                    var targetPinY = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinY).ResultIU;
+                    var targetLocPinX = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinX).ResultIU;
+                    var targetLocPinY = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinY).ResultIU;
                     // This default is the target's centre, computed from the pin and local pin. It
                     // is kept only for alignments other than Left/Center/Right and
                     // Top/Center/Bottom, such as Stretch.
-                    var x = (spx - slpx) + 0.5 * ssw;
-                    var y = (spy - slpy) + 0.5 * ssh;
+                    var x = (targetPinX - targetLocPinX) + 0.5 * targetWidth;
+                    var y = (targetPinY - targetLocPinY) + 0.5 * targetHeight;
                     var offset = 0.25;
                     switch (horizontalAlignment)
                     {
@@ -591,39 +589,39 @@ namespace MellaLor.Util
                             // Example: target pin X 4, width 2, and master width 1 give x = 4 − 1
                             // − 0.25 − 0.5 = 2.25. The rule assumes the target's local pin is at
                             // its centre.
-                            x = spx - 0.5 * ssw - offset - gsw * 0.5;
+                            x = targetPinX - 0.5 * targetWidth - offset - glueWidth * 0.5;
                             break;
                         case System.Windows.HorizontalAlignment.Center:
-                            x = spx;
+                            x = targetPinX;
                             break;
                         case System.Windows.HorizontalAlignment.Right:
-                            x = spx + 0.5 * ssw + offset + gsw * 0.5;
+                            x = targetPinX + 0.5 * targetWidth + offset + glueWidth * 0.5;
                             break;
                     }
                     switch (verticalAlignment)
                     {
                         case System.Windows.VerticalAlignment.Top:
-                            y = spy + 0.5 * ssh + offset + gsh * 0.5;
+                            y = targetPinY + 0.5 * targetHeight + offset + glueHeight * 0.5;
                             break;
                         case System.Windows.VerticalAlignment.Center:
-                            y = spy;
+                            y = targetPinY;
                             break;
                         case System.Windows.VerticalAlignment.Bottom:
-                            y = spy - 0.5 * ssh - offset - gsh * 0.5;
+                            y = targetPinY - 0.5 * targetHeight - offset - glueHeight * 0.5;
                             break;
                     }
-                    var gs = targetShape.ContainingPage.Drop(gluemaster, x, y);
+                    var glueShape = targetShape.ContainingPage.Drop(glueMaster, x, y);
                     // The glue step only tests whether the source cell exists; no connection is
                     // made, so the returned shape is placed but not glued.
-                    if (gs != null && connectionPoint.Length > 0 && targetShape.get_CellExistsU($"Connections.{connectionPoint}", 0) != 0)
+                    if (glueShape != null && connectionPoint.Length > 0 && targetShape.get_CellExistsU($"Connections.{connectionPoint}", 0) != 0)
                     {
-                        gs.get_CellExistsU(sourceCellName ?? "", 0);
+                        glueShape.get_CellExistsU(sourceCellName ?? "", 0);
                     }
-                    shape = gs;
+                    shape = glueShape;
                 }
                 catch (Exception ex)
                 {
-                    Flogger.WriteError(Flogger.GetFlogDetail($"VisioHelpers.AddCallout", ex));
+                    Flogger.WriteError(Flogger.GetFlogDetail($"VisioHelpers.AddGlueShape", ex));
                 }
             });
             return shape;
@@ -652,16 +650,16 @@ namespace MellaLor.Util
                     }
                     if (!exists)
                     {
-                        var csw = callout.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
-                        var csh = callout.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
-                        var shapeW = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
-                        var shapeH = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
-                        var spx = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinX).ResultIU;
-                        var spy = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinY).ResultIU;
-                        var slpx = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinX).ResultIU;
-                        var slpy = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinY).ResultIU;
-                        var x = (spx - slpx) + 0.5 * shapeW;
-                        var y = (spy - slpy) + 0.5 * shapeH;
+                        var calloutWidth = callout.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
+                        var calloutHeight = callout.Shapes[1].get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
+                        var targetWidth = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth).ResultIU;
+                        var targetHeight = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight).ResultIU;
+                        var targetPinX = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinX).ResultIU;
+                        var targetPinY = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinY).ResultIU;
+                        var targetLocPinX = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinX).ResultIU;
+                        var targetLocPinY = targetShape.get_CellsSRC((short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinY).ResultIU;
+                        var x = (targetPinX - targetLocPinX) + 0.5 * targetWidth;
+                        var y = (targetPinY - targetLocPinY) + 0.5 * targetHeight;
                         var offset = 0.25;
                         switch (horizontalAlignment)
                         {
@@ -669,30 +667,30 @@ namespace MellaLor.Util
                                 // The placement rule matches AddGlueShape: the callout centre sits
                                 // half its size plus 0.25 inch outside the target's edge on the
                                 // chosen side.
-                                x = spx - 0.5 * shapeW - offset - csw * 0.5;
+                                x = targetPinX - 0.5 * targetWidth - offset - calloutWidth * 0.5;
                                 break;
                             case System.Windows.HorizontalAlignment.Center:
-                                x = spx;
+                                x = targetPinX;
                                 break;
                             case System.Windows.HorizontalAlignment.Right:
-                                x = spx + 0.5 * shapeW + offset + csw * 0.5;
+                                x = targetPinX + 0.5 * targetWidth + offset + calloutWidth * 0.5;
                                 break;
                         }
                         switch (verticalAlignment)
                         {
                             case System.Windows.VerticalAlignment.Top:
-                                y = spy + 0.5 * shapeH + offset + csh * 0.5;
+                                y = targetPinY + 0.5 * targetHeight + offset + calloutHeight * 0.5;
                                 break;
                             case System.Windows.VerticalAlignment.Center:
-                                y = spy;
+                                y = targetPinY;
                                 break;
                             case System.Windows.VerticalAlignment.Bottom:
-                                y = spy - 0.5 * shapeH - offset - csh * 0.5;
+                                y = targetPinY - 0.5 * targetHeight - offset - calloutHeight * 0.5;
                                 break;
                         }
-                        var cs = targetShape.ContainingPage.Drop(callout, x, y);
-                        if (cs != null) cs.CalloutTarget = targetShape;
-                        shape = cs;
+                        var calloutShape = targetShape.ContainingPage.Drop(callout, x, y);
+                        if (calloutShape != null) calloutShape.CalloutTarget = targetShape;
+                        shape = calloutShape;
                     }
                 }
                 catch (Exception ex)
@@ -709,7 +707,7 @@ namespace MellaLor.Util
         public static List<int> GetParents(MsVisio.Selection sel, out List<int> lstIds)
         {
             lstIds = new List<int>();
-            var vlstIds = new List<int>();
+            var selectedIds = new List<int>();
             var lstParents = new List<int>();
             VisioThreadInvoker.Invoke(() =>
             {
@@ -718,19 +716,19 @@ namespace MellaLor.Util
                 sel.IterationMode = (short)(VisSelectMode.visSelModeSkipSuper | VisSelectMode.visSelModeOnlySub); //2304
                 foreach (MsVisio.Shape shp in sel)
                 {
-                    vlstIds.Add(shp.ID);
-                    var lstPs = VisioHelpers.GetParentShapeIds(shp).ToList();
-                    lstParents.AddRange(lstPs);
+                    selectedIds.Add(shp.ID);
+                    var parentIds = VisioHelpers.GetParentShapeIds(shp).ToList();
+                    lstParents.AddRange(parentIds);
                 };
                 sel.IterationMode = (short)(VisSelectMode.visSelModeSkipSuper | VisSelectMode.visSelModeSkipSub); //1280
                 foreach (MsVisio.Shape shp in sel)
                 {
-                    vlstIds.Add(shp.ID);
-                    var lstPs = VisioHelpers.GetParentShapeIds(shp).ToList();
-                    lstParents.AddRange(lstPs);
+                    selectedIds.Add(shp.ID);
+                    var parentIds = VisioHelpers.GetParentShapeIds(shp).ToList();
+                    lstParents.AddRange(parentIds);
                 };
             });
-            lstIds = vlstIds.Distinct().ToList();
+            lstIds = selectedIds.Distinct().ToList();
             return lstParents;
         }
 
@@ -754,15 +752,15 @@ namespace MellaLor.Util
                         if (shp.ContainingMasterID != containingID)
                         {
                             lst.Add(containingID); //first shape in hierarchy may not be on a page, so add it
-                            var parentlst = GetParentShapeIds(shp.ContainingMaster.Shapes.get_ItemFromID(containingID)).ToList();
-                            lst.AddRange(parentlst);
+                            var parentIds = GetParentShapeIds(shp.ContainingMaster.Shapes.get_ItemFromID(containingID)).ToList();
+                            lst.AddRange(parentIds);
                         }
                     }
                     else if (containingID > 0)
                     {
                         lst.Add(containingID); //first shape in hierarchy may not be on a page, so add it
-                        var parentlst = GetParentShapeIds(shp.ContainingPage.Shapes.get_ItemFromID(containingID)).ToList();
-                        lst.AddRange(parentlst);
+                        var parentIds = GetParentShapeIds(shp.ContainingPage.Shapes.get_ItemFromID(containingID)).ToList();
+                        lst.AddRange(parentIds);
                     }
                 }
             });
@@ -774,15 +772,14 @@ namespace MellaLor.Util
         /// </summary>
         public static int[] GetSubShapeIds(MsVisio.Shape shp)
         {
-            var result = new int[0];
             var lst = new List<int>();
             VisioThreadInvoker.Invoke(() =>
             {
-                foreach (MsVisio.Shape shp_1 in shp.Shapes)
+                foreach (MsVisio.Shape subShape in shp.Shapes)
                 {
-                    lst.Add(shp_1.ID);
-                    var lstCs = VisioHelpers.GetSubShapeIds(shp_1).ToList();
-                    lst.AddRange(lstCs);
+                    lst.Add(subShape.ID);
+                    var subShapeIds = VisioHelpers.GetSubShapeIds(subShape).ToList();
+                    lst.AddRange(subShapeIds);
                 };
             });
             return lst.ToArray();
@@ -794,7 +791,6 @@ namespace MellaLor.Util
         /// </summary>
         public static void ResizePageToFitContents(MsVisio.Page page)
         {
-            var doc = page.Document;
             if (!page.Application.ActiveWindow.Type.Equals((short)VisDocumentTypes.visTypeDrawing)) return;
             VisioThreadInvoker.Invoke(() =>
             {
@@ -814,25 +810,25 @@ namespace MellaLor.Util
             {
                 if (whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesAll1D) || whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesIncoming1D))
                 {
-                    var intsgihl = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesIncoming1D, category, selection, addToSelection, includeSubShapes);
-                    if (intsgihl.Count() > 0) listToShapes.AddRange(intsgihl);
+                    var incomingGlued = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesIncoming1D, category, selection, addToSelection, includeSubShapes);
+                    if (incomingGlued.Count() > 0) listToShapes.AddRange(incomingGlued);
 
                 }
                 if (whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesAll1D) || whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesOutgoing1D))
                 {
-                    var intsgiol = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesOutgoing1D, category, selection, addToSelection, includeSubShapes);
-                    if (intsgiol.Count() > 0) listToShapes.AddRange(intsgiol);
+                    var outgoingGlued = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesOutgoing1D, category, selection, addToSelection, includeSubShapes);
+                    if (outgoingGlued.Count() > 0) listToShapes.AddRange(outgoingGlued);
                 }
                 if (whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesAll2D) || whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesIncoming2D))
                 {
-                    var intsgihl = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesIncoming2D, category, selection, addToSelection, includeSubShapes);
-                    if (intsgihl.Count() > 0) listToShapes.AddRange(intsgihl);
+                    var incomingGlued = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesIncoming2D, category, selection, addToSelection, includeSubShapes);
+                    if (incomingGlued.Count() > 0) listToShapes.AddRange(incomingGlued);
 
                 }
                 if (whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesAll2D) || whichGluedShapes.Equals(MsVisio.VisGluedShapesFlags.visGluedShapesOutgoing2D))
                 {
-                    var intsgiol = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesOutgoing2D, category, selection, addToSelection, includeSubShapes);
-                    if (intsgiol.Count() > 0) listToShapes.AddRange(intsgiol);
+                    var outgoingGlued = GetDirectionGlued(shp, MsVisio.VisGluedShapesFlags.visGluedShapesOutgoing2D, category, selection, addToSelection, includeSubShapes);
+                    if (outgoingGlued.Count() > 0) listToShapes.AddRange(outgoingGlued);
                 }
             });
             return listToShapes;
@@ -850,10 +846,8 @@ namespace MellaLor.Util
                 Array aryTargetShapes;
                 aryTargetShapes = shp.GluedShapes(whichGluedShapes, category, null);
 
-                List<string> lstids = new List<string>();
                 for (var j = aryTargetShapes.GetLowerBound(0); j <= aryTargetShapes.GetUpperBound(0); j++)
                 {
-                    lstids.Add("Sheet." + (aryTargetShapes.GetValue(j)));
                     listGlued.Add((Convert.ToInt32(aryTargetShapes.GetValue(j)), whichGluedShapes.ToString()));
                     var tShape = shp.ContainingPage.Shapes.get_ItemFromID((int)aryTargetShapes.GetValue(j));
                     (tShape.ID.ToString() + " - " + tShape.Name + " : " + tShape.Characters.Text.ToString() + (tShape.ContainingShape.ID == tShape.ContainingPageID ? "" : " of " + tShape.ContainingShape.ID.ToString() + " - " + tShape.ContainingShape.Name)).Dump(shp.ID.ToString() + " - " + shp.Name + (shp.ContainingShape.ID == shp.ContainingPageID ? "" : " of " + shp.ContainingShape.ID.ToString()) + " is glued as " + Enum.GetName(typeof(MsVisio.VisGluedShapesFlags), whichGluedShapes));
@@ -870,8 +864,8 @@ namespace MellaLor.Util
                 {
                     foreach (MsVisio.Shape shp_0 in shp.Shapes) //Includes the shape's own connections
                     {
-                        var intcs = GetGlued(shp_0, whichGluedShapes, category, selection, addToSelection, includeSubShapes);
-                        if (intcs.Count() > 0) listGlued.AddRange(intcs);
+                        var glued = GetGlued(shp_0, whichGluedShapes, category, selection, addToSelection, includeSubShapes);
+                        if (glued.Count() > 0) listGlued.AddRange(glued);
                     }
                 }
             });
@@ -953,7 +947,7 @@ namespace MellaLor.Util
                     { /*skip if outward only*/ continue; }
 
                     //found
-                    if ((bool)(cn.ToSheet != null))
+                    if (cn.ToSheet != null)
                         listToShapes.Add((cn.FromCell.Name, cn.ToSheet.ID, "ToSheet", cn.ToCell.Name));
                 }
 
@@ -965,19 +959,19 @@ namespace MellaLor.Util
                     { /*skip if inward only*/ continue; }
 
                     //found
-                    if ((bool)(cn.FromSheet != null))
+                    if (cn.FromSheet != null)
                         listToShapes.Add((cn.ToCell.Name, cn.FromSheet.ID, "FromSheet", cn.FromCell.Name));
 
                     //keep following
                     if (cn.FromCell.Name.Equals("BeginX"))
                     {
-                        var intcs = GetShapeConnects(cn.FromSheet, true, selection, add1DToSelection, add2DToSelection, includeSubShapes);
-                        if (intcs.Count() > 0) listToShapes.AddRange(intcs);
+                        var connects = GetShapeConnects(cn.FromSheet, true, selection, add1DToSelection, add2DToSelection, includeSubShapes);
+                        if (connects.Count() > 0) listToShapes.AddRange(connects);
                     }
                     else if (cn.FromCell.Name.Equals("EndX"))
                     {
-                        var intcs = GetShapeConnects(cn.FromSheet, false, selection, add1DToSelection, add2DToSelection, includeSubShapes);
-                        if (intcs.Count() > 0) listToShapes.AddRange(intcs);
+                        var connects = GetShapeConnects(cn.FromSheet, false, selection, add1DToSelection, add2DToSelection, includeSubShapes);
+                        if (connects.Count() > 0) listToShapes.AddRange(connects);
                     }
                 }
 
@@ -985,8 +979,8 @@ namespace MellaLor.Util
                 {
                     foreach (MsVisio.Shape shp_0 in shp.Shapes) //Includes the shape's own connections
                     {
-                        var intcs = GetShapeConnects(shp_0, false, selection, add1DToSelection, add2DToSelection, includeSubShapes);
-                        if (intcs.Count() > 0) listToShapes.AddRange(intcs);
+                        var connects = GetShapeConnects(shp_0, false, selection, add1DToSelection, add2DToSelection, includeSubShapes);
+                        if (connects.Count() > 0) listToShapes.AddRange(connects);
                     }
                 }
             });
@@ -1001,7 +995,7 @@ namespace MellaLor.Util
             isSubShape = false;
             MsVisio.Selection newSel = null;
             MsVisio.Selection sel = null;
-            var vIsSubShape = false;
+            var subShapeSelected = false;
 
             if (app.ActiveWindow == null || !app.ActiveWindow.Type.Equals((short)MsVisio.VisWinTypes.visDrawing) || app.ActivePage == null)
             {
@@ -1016,7 +1010,6 @@ namespace MellaLor.Util
                 // then both.
                 newSel = app.ActivePage.CreateSelection(MsVisio.VisSelectionTypes.visSelTypeEmpty, MsVisio.VisSelectMode.visSelModeSkipSuper, null);
                 sel = app.ActiveWindow.Selection;
-                var intTest = sel.Count;
                 // The modes set here stay on the window's selection after the call, so sel.Count
                 // is taken under the last mode, SkipSuper, when compared below.
                 sel.IterationMode = (short)(VisSelectMode.visSelModeSkipSuper | VisSelectMode.visSelModeSkipSub); //1280 
@@ -1032,7 +1025,7 @@ namespace MellaLor.Util
                 {
                     foreach (MsVisio.Shape s in sel)
                     {
-                        vIsSubShape = true;
+                        subShapeSelected = true;
                         newSel.Select(s, (short)MsVisio.VisSelectArgs.visSelect);
                     }
                 }
@@ -1041,12 +1034,12 @@ namespace MellaLor.Util
                 {
                     foreach (MsVisio.Shape s in sel)
                     {
-                        vIsSubShape = true;
+                        subShapeSelected = true;
                         newSel.Select(s, (short)MsVisio.VisSelectArgs.visSelect);
                     }
                 }
             });
-            isSubShape = vIsSubShape;
+            isSubShape = subShapeSelected;
             // Example: a selection of one group with three selected sub-shapes gives newSel 3
             // under sub-shape mode; that is larger than the count under the final mode only when
             // sub-shapes add to it.
@@ -1132,7 +1125,7 @@ namespace MellaLor.Util
                 }
                 catch (Exception ex)
                 {
-                    Flogger.WriteError(Flogger.GetFlogDetail($"VisioHelper.FillGetResultsArray", ex));
+                    Flogger.WriteError(Flogger.GetFlogDetail($"VisioHelper.GetGridSize", ex));
                 }
             });
             return gridSize;
@@ -1211,13 +1204,11 @@ namespace MellaLor.Util
         {
             VisioThreadInvoker.Invoke(() =>
             {
-                var doc = page.Document;
                 var win = page.Application.ActiveWindow;
                 if (win.Type.Equals((short)VisDocumentTypes.visTypeDrawing))
                 {
-                    var psvU = page.PageSheet.CellsU["UIVisibility"].FormulaU;
-                    var psrU = page.PageSheet.CellsU["UIVisibility"].ResultIU;
-                    if (!psvU.Contains("GUARD(")) win.Page = page;
+                    var uiVisibilityFormula = page.PageSheet.CellsU["UIVisibility"].FormulaU;
+                    if (!uiVisibilityFormula.Contains("GUARD(")) win.Page = page;
                 }
             });
         }
@@ -1229,7 +1220,6 @@ namespace MellaLor.Util
         {
             VisioThreadInvoker.Invoke(() =>
             {
-                var doc = page.Document;
                 // Hides the page by setting UIVisibility to 1, unless the formula is guarded, so a
                 // guarded value is never overwritten.
                 if (page.Application.ActiveWindow.Type.Equals((short)VisDocumentTypes.visTypeDrawing) && !page.PageSheet.CellsU["UIVisibility"].FormulaU.Contains("GUARD(")) page.PageSheet.CellsU["UIVisibility"].FormulaU = "=1";
@@ -1308,7 +1298,7 @@ namespace MellaLor.Util
                     //stencil might not be opened
                     if (!exists & copyIfnot)
                     {
-                        var pth = "";
+                        var stencilPath = "";
                         if (document.Application.MyShapesPath.Length > 0)
                         {
                             // EnumDirectories expands a semicolon-separated path list into the
@@ -1316,10 +1306,10 @@ namespace MellaLor.Util
                             document.Application.EnumDirectories(document.Application.MyShapesPath, out Array myShapesPaths);
                             foreach (var dir in myShapesPaths)
                             {
-                                pth = Path.Combine((string)dir, stencilNameToCopyFrom);
-                                if (File.Exists(pth))
+                                stencilPath = Path.Combine((string)dir, stencilNameToCopyFrom);
+                                if (File.Exists(stencilPath))
                                 {
-                                    var stencil = document.Application.Documents.OpenEx(pth, (short)VisOpenSaveArgs.visOpenDocked);
+                                    var stencil = document.Application.Documents.OpenEx(stencilPath, (short)VisOpenSaveArgs.visOpenDocked);
                                     var result = DropMaster(document, stencil, mstName);
                                     exists = result;
                                     // Both branches break, so the first folder that contains the
@@ -1329,19 +1319,19 @@ namespace MellaLor.Util
                                 }
                             }
                         }
-                        // pth holds the last path tried, so the next folder list is only searched
+                        // stencilPath holds the last path tried, so the next folder list is only searched
                         // when no file was found.
-                        if (!File.Exists(pth))
+                        if (!File.Exists(stencilPath))
                         {
                             if (document.Application.StencilPaths.Length > 0)
                             {
                                 document.Application.EnumDirectories(document.Application.StencilPaths, out Array myShapesPaths);
                                 foreach (var dir in myShapesPaths)
                                 {
-                                    pth = Path.Combine((string)dir, stencilNameToCopyFrom);
-                                    if (File.Exists(pth))
+                                    stencilPath = Path.Combine((string)dir, stencilNameToCopyFrom);
+                                    if (File.Exists(stencilPath))
                                     {
-                                        var stencil = document.Application.Documents.OpenEx(pth, (short)VisOpenSaveArgs.visOpenDocked);
+                                        var stencil = document.Application.Documents.OpenEx(stencilPath, (short)VisOpenSaveArgs.visOpenDocked);
                                         var result = DropMaster(document, stencil, mstName);
                                         exists = result;
                                         if (!result)
@@ -1353,22 +1343,22 @@ namespace MellaLor.Util
                         }
                         // The add-in folder is taken from the assembly's CodeBase URI, which stays
                         // the original install location even when the assembly is shadow-copied.
-                        var uuri = new Uri(Assembly.GetExecutingAssembly().CodeBase);
-                        var dirPath = new FileInfo(uuri.LocalPath).Directory.FullName;
-                        if (!File.Exists(pth))
+                        var codeBaseUri = new Uri(Assembly.GetExecutingAssembly().CodeBase);
+                        var dirPath = new FileInfo(codeBaseUri.LocalPath).Directory.FullName;
+                        if (!File.Exists(stencilPath))
                         {
-                            pth = Path.Combine(dirPath, stencilNameToCopyFrom);
-                            if (!File.Exists(pth))
+                            stencilPath = Path.Combine(dirPath, stencilNameToCopyFrom);
+                            if (!File.Exists(stencilPath))
                             {
-                                pth = Path.Combine(dirPath, "Resources", stencilNameToCopyFrom);
+                                stencilPath = Path.Combine(dirPath, "Resources", stencilNameToCopyFrom);
                             }
                         }
-                        if (!exists && File.Exists(pth))
+                        if (!exists && File.Exists(stencilPath))
                         {
                             // This stencil is opened hidden, and it is closed again only when the
                             // master was not in it. Stencils opened docked above stay open either
                             // way.
-                            var stencil = document.Application.Documents.OpenEx(pth, (short)VisOpenSaveArgs.visOpenHidden);
+                            var stencil = document.Application.Documents.OpenEx(stencilPath, (short)VisOpenSaveArgs.visOpenHidden);
                             var result = DropMaster(document, stencil, mstName);
                             if (!result)
                                 stencil.Close();
@@ -1539,22 +1529,22 @@ namespace MellaLor.Util
         /// </summary>
         public static List<(string, string, string)> GetAllDataFormulas(MsVisio.Shape shape, bool stripPropFromName = true)
         {
-            List<(string, string, string)> DataCells = new List<(string, string, string)>();
+            List<(string, string, string)> dataCells = new List<(string, string, string)>();
             VisioThreadInvoker.Invoke(() =>
             {
                 {
                     for (short i = 0; i < shape.get_RowCount((short)VisSectionIndices.visSectionProp); i++)
                     {
                         Microsoft.Office.Interop.Visio.Cell cell = shape.get_CellsSRC((short)VisSectionIndices.visSectionProp, i, (short)VisCellIndices.visCustPropsValue); //take value
-                        Microsoft.Office.Interop.Visio.Cell cell_val = shape.get_CellsSRC((short)VisSectionIndices.visSectionProp, i, (short)VisCellIndices.visCustPropsFormat); //take format
+                        Microsoft.Office.Interop.Visio.Cell formatCell = shape.get_CellsSRC((short)VisSectionIndices.visSectionProp, i, (short)VisCellIndices.visCustPropsFormat); //take format
                         if (cell != null)
                         {
-                            DataCells.Add((stripPropFromName ? cell.Name.Replace("Prop.", "") : cell.RowName, cell.FormulaU.Trim(new char[] { '"' }), cell_val.FormulaU.Trim(new char[] { '"' })));
+                            dataCells.Add((stripPropFromName ? cell.Name.Replace("Prop.", "") : cell.RowName, cell.FormulaU.Trim(new char[] { '"' }), formatCell.FormulaU.Trim(new char[] { '"' })));
                         }
                     }
                 }
             });
-            return DataCells;
+            return dataCells;
         }
 
         /// <summary>
@@ -1562,22 +1552,22 @@ namespace MellaLor.Util
         /// </summary>
         public static List<(string, string, string)> GetAllControlsFormulas(MsVisio.Shape shape, bool stripControlFromName = true)
         {
-            List<(string, string, string)> ControlCells = new List<(string, string, string)>();
+            List<(string, string, string)> controlCells = new List<(string, string, string)>();
             VisioThreadInvoker.Invoke(() =>
             {
                 {
                     for (short i = 0; i < shape.get_RowCount((short)VisSectionIndices.visSectionControls); i++)
                     {
                         Microsoft.Office.Interop.Visio.Cell cell = shape.get_CellsSRC((short)VisSectionIndices.visSectionControls, i, (short)VisCellIndices.visCtlX); //take X
-                        Microsoft.Office.Interop.Visio.Cell cell_val = shape.get_CellsSRC((short)VisSectionIndices.visSectionControls, i, (short)VisCellIndices.visCtlY); //take Y
+                        Microsoft.Office.Interop.Visio.Cell yCell = shape.get_CellsSRC((short)VisSectionIndices.visSectionControls, i, (short)VisCellIndices.visCtlY); //take Y
                         if (cell != null)
                         {
-                            ControlCells.Add((stripControlFromName ? cell.Name.Replace("Controls.", "") : cell.RowName, cell.FormulaU.Trim(new char[] { '"' }), cell_val.FormulaU.Trim(new char[] { '"' })));
+                            controlCells.Add((stripControlFromName ? cell.Name.Replace("Controls.", "") : cell.RowName, cell.FormulaU.Trim(new char[] { '"' }), yCell.FormulaU.Trim(new char[] { '"' })));
                         }
                     }
                 }
             });
-            return ControlCells;
+            return controlCells;
         }
 
 
@@ -1827,8 +1817,8 @@ namespace MellaLor.Util
         public static void SetLayerVisibility(MsVisio.Page pag, string layerName, bool visible)
         {
             if (pag == null || layerName.Length.Equals(0)) return;
-            short sectionObject = (short)VisSectionIndices.visSectionLayer;
-            var qExists = false;
+            short sectionLayer = (short)VisSectionIndices.visSectionLayer;
+            var found = false;
             VisioThreadInvoker.Invoke(() =>
             {
                 foreach (Layer lay in pag.Layers)
@@ -1837,8 +1827,8 @@ namespace MellaLor.Util
                     {
                         // Layer rows are 0-based in the page sheet, while Layer.Index is 1-based,
                         // hence the − 1. Visibility and printing are always set together.
-                        pag.PageSheet.get_CellsSRC(sectionObject, (short)(lay.Index - 1), (short)MsVisio.VisCellIndices.visLayerVisible).FormulaU = visible ? "=1" : "=0"; //Visible - 4
-                        pag.PageSheet.get_CellsSRC(sectionObject, (short)(lay.Index - 1), (short)MsVisio.VisCellIndices.visLayerPrint).FormulaU = visible ? "=1" : "=0"; //Printable - 5
+                        pag.PageSheet.get_CellsSRC(sectionLayer, (short)(lay.Index - 1), (short)MsVisio.VisCellIndices.visLayerVisible).FormulaU = visible ? "=1" : "=0"; //Visible - 4
+                        pag.PageSheet.get_CellsSRC(sectionLayer, (short)(lay.Index - 1), (short)MsVisio.VisCellIndices.visLayerPrint).FormulaU = visible ? "=1" : "=0"; //Printable - 5
 
                         //use this to force redraw
                         var sel = pag.CreateSelection(VisSelectionTypes.visSelTypeByLayer, (VisSelectMode)0, layerName);
@@ -1849,10 +1839,10 @@ namespace MellaLor.Util
                                 var l = ((Shape)s).CellsU["LinePattern"].FormulaU;
                             }
                         }
-                        qExists = true;
+                        found = true;
                         return;
                     };
-                    if (qExists) return;
+                    if (found) return;
                 }
             });
         }
@@ -2376,10 +2366,10 @@ namespace MellaLor.Util
         {
             int officeTheme = 0;
             string rk = $@"Software\Microsoft\Office\{officeVersion}\Common";
-            using var kyTheme = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rk, false);
-            if (kyTheme != null && kyTheme.GetValueNames().ToList().Contains("UI Theme"))
+            using var themeKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(rk, false);
+            if (themeKey != null && themeKey.GetValueNames().ToList().Contains("UI Theme"))
             {
-                officeTheme = Convert.ToInt32(kyTheme.GetValue("UI Theme"));
+                officeTheme = Convert.ToInt32(themeKey.GetValue("UI Theme"));
             }
             return officeTheme;
         }
@@ -2737,7 +2727,7 @@ namespace MellaLor.Util
                 int iUndo = pag.Document.BeginUndoScope($"Test {shapeName} exists");
                 try
                 {
-                    var intTeast = pag.Shapes[shapeName].ID;
+                    _ = pag.Shapes[shapeName].ID;
                     exists = true;
                 }
                 catch (Exception)
@@ -2810,7 +2800,7 @@ namespace MellaLor.Util
                 int iUndo = shp.Document.BeginUndoScope($"Test {shapeName} exists");
                 try
                 {
-                    var tst = shp.Shapes[shapeName].ID;
+                    _ = shp.Shapes[shapeName].ID;
                     exists = true;
                 }
                 catch (Exception)
