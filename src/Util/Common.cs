@@ -59,10 +59,10 @@ namespace MellaLor.Util
                 XDocument docUserRoaming = XDocument.Load(configuration.FilePath);
                 XElement eUserSettings = docUserRoaming.Element("configuration").Element("userSettings");
 
-                string assemblyfn = Assembly.GetExecutingAssembly().Location;
-                if (File.Exists(assemblyfn))
+                string assemblyPath = Assembly.GetExecutingAssembly().Location;
+                if (File.Exists(assemblyPath))
                 {
-                    Configuration configurationDefault = ConfigurationManager.OpenExeConfiguration(assemblyfn);
+                    Configuration configurationDefault = ConfigurationManager.OpenExeConfiguration(assemblyPath);
                     if (File.Exists(configurationDefault.FilePath))
                     {
                         XDocument docDefault = XDocument.Load(configurationDefault.FilePath);
@@ -76,9 +76,9 @@ namespace MellaLor.Util
                     }
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("Common.CorrectRoamingSettingsFileIfNeeded", Ex));
+                Flogger.WriteError(Flogger.GetFlogDetail("Common.CorrectRoamingSettingsFileIfNeeded", ex));
             }
         }
         #endregion
@@ -174,9 +174,9 @@ namespace MellaLor.Util
                     }
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
-                MessageBox.Show(Ex.Message);
+                MessageBox.Show(ex.Message);
             }
             // An empty string is returned after any unexpected error. Callers that combine paths
             // with it then get paths relative to the current directory.
@@ -272,10 +272,10 @@ namespace MellaLor.Util
             Assembly assembly = Assembly.GetExecutingAssembly();
             Uri codeBaseUrl = new Uri(assembly.CodeBase);
             string appDir = new FileInfo(codeBaseUrl.LocalPath).Directory.FullName;
-            string rDir = @"..\\..\\Resources";
+            string resourcesDir = @"..\\..\\Resources";
 
-            if (Directory.Exists(Path.GetFullPath(Path.Combine(appDir, rDir))))
-                return Path.GetFullPath(Path.Combine(appDir, rDir));
+            if (Directory.Exists(Path.GetFullPath(Path.Combine(appDir, resourcesDir))))
+                return Path.GetFullPath(Path.Combine(appDir, resourcesDir));
 
             return "";
         }
@@ -288,36 +288,36 @@ namespace MellaLor.Util
         /// <returns></returns>
         private static string GetAppResourceFolder(string subFolder)
         {
-            string sf = "";
+            string configuredFolder = "";
             //Special case where a client can specify a folder rather than create a new child folder from resources.
             switch (subFolder)
             {
                 case "Products":
-                    sf = Properties.Settings.Default.ProductsFolder;
+                    configuredFolder = Properties.Settings.Default.ProductsFolder;
                     break;
                 case "Visio":
-                    sf = Properties.Settings.Default.VisioFolder;
+                    configuredFolder = Properties.Settings.Default.VisioFolder;
                     break;
                 case "Resource":
                 case "Resources":
-                    sf = Properties.Settings.Default.ResourcesFolder;
+                    configuredFolder = Properties.Settings.Default.ResourcesFolder;
                     break;
             }
             // A configured folder containing ':' is treated as an absolute path, e.g.
             // "D:\Products", and is used without checking that it exists.
-            if (sf.Length > 0 && sf.Contains(":"))
+            if (configuredFolder.Length > 0 && configuredFolder.Contains(":"))
             {
-                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder:" + Path.GetFullPath(sf), null));
-                return Path.GetFullPath(sf);
+                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder:" + Path.GetFullPath(configuredFolder), null));
+                return Path.GetFullPath(configuredFolder);
             }
-            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder:" + sf, null));
+            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder:" + configuredFolder, null));
             Assembly assembly = Assembly.GetExecutingAssembly();
             Uri codeBaseUrl = new Uri(assembly.CodeBase);
             AssemblyProductAttribute productAttribute = (AssemblyProductAttribute)
                assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0];
             AssemblyCompanyAttribute companyAttribute = (AssemblyCompanyAttribute)assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0];
             string appDir = new FileInfo(codeBaseUrl.LocalPath).Directory.FullName;
-            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder appDir:" + appDir, null));
+            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder appDir:" + appDir, null));
             string resDir = "";
 
             // Developer layout: Resources two levels above the binary folder. It is checked before
@@ -327,46 +327,42 @@ namespace MellaLor.Util
                 resDir = Path.GetFullPath(Path.Combine(appDir, @"..\\..\\Resources"));
                 if (subFolder.Length > 0)
                 {
-                    resDir = Path.GetFullPath(Path.Combine(resDir, sf.Length > 0 ? sf : subFolder));
+                    resDir = Path.GetFullPath(Path.Combine(resDir, configuredFolder.Length > 0 ? configuredFolder : subFolder));
                 }
                 if (Directory.Exists(resDir))
                 {
-                    sf = resDir;
-                    return sf;
+                    return resDir;
                 }
             }
             // Replacing ".." with "." stops a configured relative folder from climbing upward,
             // e.g. "..\Products" becomes ".\Products" under appDir.
-            resDir = Path.GetFullPath(Path.Combine(appDir, sf.Replace("..", ".") ?? ""));
-            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Checking [3]:" + resDir, null));
-            if (sf.Length > 0)
+            resDir = Path.GetFullPath(Path.Combine(appDir, configuredFolder.Replace("..", ".") ?? ""));
+            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Checking [3]:" + resDir, null));
+            if (configuredFolder.Length > 0)
             {
-                if (Directory.Exists(resDir) && Directory.Exists(resDir))
+                if (Directory.Exists(resDir))
                 {
-                    sf = resDir;
-                    return sf;
+                    return resDir;
                 }
             }
             // Same probe relative to the assembly's load location, which can differ from CodeBase
             // when assemblies are shadow-copied.
-            resDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(assembly.Location), sf.Replace("..", ".") ?? ""));
-            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Checking [4]:" + resDir, null));
-            if (sf.Length > 0)
+            resDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(assembly.Location), configuredFolder.Replace("..", ".") ?? ""));
+            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Checking [4]:" + resDir, null));
+            if (configuredFolder.Length > 0)
             {
-                if (Directory.Exists(resDir) && Directory.Exists(resDir))
+                if (Directory.Exists(resDir))
                 {
-                    sf = resDir;
-                    return sf;
+                    return resDir;
                 }
             }
-            resDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(assembly.Location), sf ?? ""));
-            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Checking [5]:" + resDir, null));
-            if (sf.Length > 0)
+            resDir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(assembly.Location), configuredFolder ?? ""));
+            Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Checking [5]:" + resDir, null));
+            if (configuredFolder.Length > 0)
             {
-                if (Directory.Exists(resDir) && Directory.Exists(resDir))
+                if (Directory.Exists(resDir))
                 {
-                    sf = resDir;
-                    return sf;
+                    return resDir;
                 }
             }
             // handle case where Common Data is in [appDir]\Resources
@@ -377,15 +373,14 @@ namespace MellaLor.Util
             }
             if (Directory.Exists(resDir))
             {
-                sf = resDir;
-                return sf;
+                return resDir;
             }
             // handle case where Common Data is in [data folder]\Company\Product\Resources
             {
                 // Per-user roaming data is checked first, then local data, then machine-wide data.
                 // The first existing match wins.
                 resDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), companyAttribute.Company, productAttribute.Product, @"Resources");
-                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Checking resDir in ApplicationData:" + resDir, null));
+                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Checking resDir in ApplicationData:" + resDir, null));
                 if (Directory.Exists(resDir))
                 {
                     if (subFolder.Length > 0)
@@ -394,12 +389,11 @@ namespace MellaLor.Util
                     }
                     if (Directory.Exists(resDir))
                     {
-                        sf = resDir;
-                        return sf;
+                        return resDir;
                     }
                 }
                 resDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), companyAttribute.Company, productAttribute.Product, @"Resources");
-                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Checking resDir in LocalApplicationData:" + resDir, null));
+                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Checking resDir in LocalApplicationData:" + resDir, null));
                 if (Directory.Exists(resDir))
                 {
                     if (subFolder.Length > 0)
@@ -408,12 +402,11 @@ namespace MellaLor.Util
                     }
                     if (Directory.Exists(resDir))
                     {
-                        sf = resDir;
-                        return sf;
+                        return resDir;
                     }
                 }
                 resDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), companyAttribute.Company, productAttribute.Product, @"Resources");
-                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Checking resDir in CommonApplicationData:" + resDir, null));
+                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Checking resDir in CommonApplicationData:" + resDir, null));
                 if (Directory.Exists(resDir))
                 {
                     if (subFolder.Length > 0)
@@ -422,11 +415,10 @@ namespace MellaLor.Util
                     }
                     if (Directory.Exists(resDir))
                     {
-                        sf = resDir;
-                        return sf;
+                        return resDir;
                     }
                 }
-                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetResourceAppFolder Failed to find data", null));
+                Flogger.WriteDiagnostic(Flogger.GetFlogDetail("GetAppResourceFolder Failed to find data", null));
                 // An empty result means no candidate folder existed.
                 return "";
             }
@@ -438,7 +430,7 @@ namespace MellaLor.Util
         /// <returns></returns>
         private static string GetAppFolder(string subFolder)
         {
-            string sf = "";
+            string folder = "";
             Assembly assembly = Assembly.GetExecutingAssembly();
             Uri codeBaseUrl = new Uri(assembly.CodeBase);
             AssemblyProductAttribute productAttribute = (AssemblyProductAttribute)
@@ -451,8 +443,7 @@ namespace MellaLor.Util
                 string resDir = Path.GetFullPath(Path.Combine(appDir, @"Resources\" + subFolder));
                 if (Directory.Exists(resDir))
                 {
-                    sf = resDir;
-                    return sf;
+                    return resDir;
                 }
             }
 
@@ -462,31 +453,30 @@ namespace MellaLor.Util
                 string resDir = Path.Combine(new string[] { commonDir, companyAttribute.Company, productAttribute.Product, @"Resources", subFolder });
                 if (Directory.Exists(resDir))
                 {
-                    sf = resDir;
-                    return sf;
+                    return resDir;
                 }
             }
 
-            if (Directory.Exists(sf))
+            if (Directory.Exists(folder))
             {
-                return sf;
+                return folder;
             }
 
             // handle case where only the eVSMResources folder is available
-            if ((sf.Length.Equals(0)) || !Directory.Exists(sf))
+            if ((folder.Length.Equals(0)) || !Directory.Exists(folder))
             {
                 // Test and WPF hosts take their resources from the sibling design-center project
                 // three levels up.
                 if (appDir.Contains("eVSMWpfApp") || appDir.Contains("DesignDataUnitTests"))
                 {
-                    sf = Path.GetFullPath(Path.Combine(appDir, @"..\\..\\..\\eVSM_DesignCenter\\Resources\\" + subFolder));
+                    folder = Path.GetFullPath(Path.Combine(appDir, @"..\\..\\..\\eVSM_DesignCenter\\Resources\\" + subFolder));
                 }
                 else
                 {
-                    sf = Path.GetFullPath(Path.Combine(appDir, @"Resources\\" + subFolder));
+                    folder = Path.GetFullPath(Path.Combine(appDir, @"Resources\\" + subFolder));
                 }
             }
-            return sf;
+            return folder;
         }
         public static bool SetProductsFolder(string folderName)
         {
@@ -558,7 +548,7 @@ namespace MellaLor.Util
                     {
                         // Serializes appends from concurrent fire-and-forget tasks so entries do
                         // not interleave in the file.
-                        lock (logWriteObject)
+                        lock (logWriteLock)
                         {
                             using (StreamWriter w = File.AppendText(logFile))
                             {
@@ -588,7 +578,7 @@ namespace MellaLor.Util
                 throw;
             }
         }
-        private static object logWriteObject = new Object();
+        private static object logWriteLock = new Object();
         static HttpClient _httpClient = null;
         private static string theLogUrl = "http://applicationlog.example/Default.aspx";
         /// <summary>
@@ -815,9 +805,9 @@ namespace MellaLor.Util
                     // files would fail the same way.
                     break;//No point looping though all the messeges if we are not up and connected.
                 }
-                catch (Exception ex1)
+                catch (Exception ex)
                 {
-                    Console.WriteLine(ex1.Message);
+                    Console.WriteLine(ex.Message);
                 }
             }
         }

@@ -35,8 +35,8 @@ namespace MellaLor.Util
                 return [];
             }
 
-            FileInfo featureDataFile = new FileInfo(nicStencilFile);
-            Flogger.WriteDiagnostic(Flogger.GetFlogDetail($"DeveloperHelpers.GetnicStencils loading : {nicStencilFile} [{ featureDataFile.Length }]", null));
+            FileInfo stencilFileInfo = new FileInfo(nicStencilFile);
+            Flogger.WriteDiagnostic(Flogger.GetFlogDetail($"DeveloperHelpers.GetnicStencils loading : {nicStencilFile} [{ stencilFileInfo.Length }]", null));
 
             return JsonHelpers.LoadStencils(nicStencilFile);
         }
@@ -74,7 +74,7 @@ namespace MellaLor.Util
         public static List<nicStencil> GetDockednicStencils(Microsoft.Office.Interop.Visio.Document doc, string prefix = "")
         {
             List<nicStencil> nicStencils = [];
-            Window docknicStencilWindow = null;
+            Window dockedStencilWindow = null;
             Array dockedStencils;
 
             // get docked stencil window
@@ -84,19 +84,19 @@ namespace MellaLor.Util
                 // stays null and the DockedStencils call below throws.
                 if (win.Type == (short)VisWinTypes.visDrawing && win.Document.Equals(doc.Application.ActiveDocument))
                 {
-                    docknicStencilWindow = win;
+                    dockedStencilWindow = win;
                     break;
                 }
             }
 
             // get docked stencils
-            docknicStencilWindow.DockedStencils(out dockedStencils);
+            dockedStencilWindow.DockedStencils(out dockedStencils);
             // Bounds are read from the array because a COM array need not start at zero.
             for (int i = dockedStencils.GetLowerBound(0); i <= dockedStencils.GetUpperBound(0); i++)
             {
                 foreach (Microsoft.Office.Interop.Visio.Document d in doc.Application.Documents)
                 {
-                    // Matched loaded stencils to score the stencils docked in nicStencil
+                    // Only the open documents that are docked stencils are catalogued.
                     // Note that some stencils may be loaded in the document set (hidden) so we need to avoid false counting
                     if (dockedStencils.GetValue(i).ToString().Equals(d.FullName) && d.Name.StartsWith(prefix))
                     {
@@ -117,18 +117,16 @@ namespace MellaLor.Util
         }
         public static List<nicMaster> GetMasters(Microsoft.Office.Interop.Visio.Document doc, nicStencil stencil, bool include1D, bool include2D, bool createImages, string imageFolder, bool forceMatch, bool includeProducts)
         {
-            string outputFolder = imageFolder;
-            bool date = createImages;
             FileInfo fi = new FileInfo(doc.FullName);
             // Per-stencil subfolder named after the file without its extension, e.g.
             // "AVT_Cameras.vssx" gives "AVT_Cameras".
-            outputFolder = Path.Combine(imageFolder, fi.Name.Replace(fi.Extension, ""));
+            string outputFolder = Path.Combine(imageFolder, fi.Name.Replace(fi.Extension, ""));
 
             // The subfolder is only created when the parent image folder already exists; otherwise
             // image writes are skipped.
             if (createImages && imageFolder.Length > 0 && Directory.Exists(imageFolder))
             {
-                if (date && !Directory.Exists(outputFolder))
+                if (!Directory.Exists(outputFolder))
                     Directory.CreateDirectory(outputFolder);
             }
 
@@ -194,18 +192,18 @@ namespace MellaLor.Util
         /// </summary>
         public static string GetImageFromMaster(Microsoft.Office.Interop.Visio.Master mst, string folder, bool createImages)
         {
-            string returnmsg = "";
+            string imagePath = "";
 
             string name = mst.Name.Replace(":", "_").Replace("/", "_").Replace(@"\", "_")+ ".png";
             try
             {
                 if (folder.Length > 0 && Directory.Exists(folder))
                 {
-                    returnmsg = Path.Combine(folder, name);
+                    imagePath = Path.Combine(folder, name);
 
                     if (createImages)
                     {
-                        ImageHelper.GetSetImageBytes(mst.Shapes[1], true, returnmsg);
+                        ImageHelper.GetSetImageBytes(mst.Shapes[1], true, imagePath);
                     }
                 }
             }
@@ -224,7 +222,7 @@ namespace MellaLor.Util
         public static List<nicProduct> GetProductsFromMaster(Microsoft.Office.Interop.Visio.Master mst, bool createImages, string folder)
         {
             List<nicProduct> products = [];
-            int? zInd = null;
+            int? undoScopeId = null;
             // get the icon as png and screen shot the master shape
             try
             {
@@ -232,17 +230,17 @@ namespace MellaLor.Util
                 // Shapes without a PartNumber property yield no products.
                 if (shp.CellExistsU["Prop.PartNumber", (short)VisExistsFlags.visExistsAnywhere] == 0)
                     return products;
-                string[] parNumbers = shp.CellsU["Prop.PartNumber.Format"].get_ResultStrU("").Split(';');
+                string[] partNumbers = shp.CellsU["Prop.PartNumber.Format"].get_ResultStrU("").Split(';');
                 string[] prodDescriptions = shp.CellsU["Prop.ProductDescription.Format"].get_ResultStrU("").Split(';');
                 // The PartNumber formula changes below are grouped in one undo scope on the
                 // stencil.
-                zInd = mst.Document.BeginUndoScope("Master Image");
-                for (int i = 0; i < parNumbers.Count(); i++)
+                undoScopeId = mst.Document.BeginUndoScope("Master Image");
+                for (int i = 0; i < partNumbers.Count(); i++)
                 {
                     nicProduct product = new()
                     {
                         Index=i,
-                        PartNumber = parNumbers.GetValue(i).ToString(),
+                        PartNumber = partNumbers.GetValue(i).ToString(),
                         ProductNumber = createImages ? shp.CellsU["Prop.ProductNumber"].get_ResultStrU("") : string.Format("{0}.{1}", shp.CellsU["Prop.ProductNumber"].get_ResultStrU("").Split('.').GetValue(0).ToString(), i),
                         Description = i < prodDescriptions.Length ? prodDescriptions[i] : "",
                     };
@@ -277,7 +275,7 @@ namespace MellaLor.Util
             finally
             {
                 // The undo scope is closed even when a product fails.
-                if (zInd.HasValue) mst.Document.EndUndoScope(zInd.Value, true);
+                if (undoScopeId.HasValue) mst.Document.EndUndoScope(undoScopeId.Value, true);
             }
 
             return products;

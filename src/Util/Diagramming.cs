@@ -31,9 +31,9 @@ namespace MellaLor.Util
             if (document != null)
             {
                 Page myPage = document.Application.ActivePage;
-                Array theIDS = myPage.GetContainers(VisContainerNested.visContainerIncludeNested);
-                for (int i = 0; i <= theIDS.GetUpperBound(0); i++)
-                    _ = myPage.Shapes.ItemFromID[(int)theIDS.GetValue(i)];
+                Array containerIds = myPage.GetContainers(VisContainerNested.visContainerIncludeNested);
+                for (int i = 0; i <= containerIds.GetUpperBound(0); i++)
+                    _ = myPage.Shapes.ItemFromID[(int)containerIds.GetValue(i)];
             }
         }
 
@@ -53,9 +53,9 @@ namespace MellaLor.Util
                 document = value;
                 // Unlike the constructor, a null document here throws.
                 Page myPage = document.Application.ActivePage;
-                Array theIDS = myPage.GetContainers(VisContainerNested.visContainerIncludeNested);
-                for (int i = 0; i <= theIDS.GetUpperBound(0); i++)
-                    _ = myPage.Shapes.ItemFromID[(int)theIDS.GetValue(i)];
+                Array containerIds = myPage.GetContainers(VisContainerNested.visContainerIncludeNested);
+                for (int i = 0; i <= containerIds.GetUpperBound(0); i++)
+                    _ = myPage.Shapes.ItemFromID[(int)containerIds.GetValue(i)];
 
             }
         }

@@ -153,19 +153,19 @@ namespace MellaLor.Util
             if (imageData == null || imageData.Length.Equals(0))
                 return null;
 
-            BitmapImage biImg = new BitmapImage();
+            BitmapImage bitmapImage = new BitmapImage();
             using (MemoryStream ms = new MemoryStream(imageData))
             {
                 ms.Position = 0;
-                biImg.BeginInit();
-                biImg.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
-                biImg.CacheOption = BitmapCacheOption.OnLoad;
-                biImg.UriSource = null;
-                biImg.StreamSource = ms;
-                biImg.EndInit();
+                bitmapImage.BeginInit();
+                bitmapImage.CreateOptions = BitmapCreateOptions.PreservePixelFormat;
+                bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                bitmapImage.UriSource = null;
+                bitmapImage.StreamSource = ms;
+                bitmapImage.EndInit();
             }
-            biImg.Freeze();
-            return biImg;
+            bitmapImage.Freeze();
+            return bitmapImage;
         }
 
 
@@ -306,7 +306,7 @@ namespace MellaLor.Util
             }
             catch (Exception ex)
             {
-                Logging.Flogger.WriteError(Logging.Flogger.GetFlogDetail("ImageHelper.GetResourceImage", ex));
+                Logging.Flogger.WriteError(Logging.Flogger.GetFlogDetail("ImageHelper.GetEmbeddedPngAsByteArray", ex));
             }
             return null;
         }

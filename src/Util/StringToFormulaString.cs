@@ -15,7 +15,7 @@ namespace MellaLor.Util
             string resultStringValue = "";
 
             string doubleQuotation = "\"";
-            string EscapeDoubleQuote = "\"\"";
+            string escapedDoubleQuote = "\"\"";
 
             try
             {
@@ -23,7 +23,7 @@ namespace MellaLor.Util
                 resultStringValue = inputValue ?? string.Empty;
                 // Quotes are doubled before wrapping, for example He said "hi" becomes "He said
                 // ""hi""".
-                resultStringValue = resultStringValue.Replace(doubleQuotation, EscapeDoubleQuote);
+                resultStringValue = resultStringValue.Replace(doubleQuotation, escapedDoubleQuote);
                 resultStringValue = doubleQuotation + resultStringValue + doubleQuotation;
             }
             catch (Exception)

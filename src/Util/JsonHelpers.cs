@@ -37,7 +37,7 @@ namespace MellaLor.Util
                 }
 
                 string json = File.ReadAllText(path);
-                return System.Text.Json.JsonSerializer.Deserialize<List<nicStencil>>(json);
+                return JsonSerializer.Deserialize<List<nicStencil>>(json);
             }
             catch (Exception ex)
             {
