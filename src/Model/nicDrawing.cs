@@ -58,7 +58,7 @@ namespace MellaLor.Model
         private Microsoft.Office.Interop.Visio.Event pageChangedEvent;
         private Microsoft.Office.Interop.Visio.Event shapeAddedEvent;
         private Microsoft.Office.Interop.Visio.Event selectionDeletedEvent;
-        private Microsoft.Office.Interop.Visio.Event BeforeShapeTextEditEvent;
+        private Microsoft.Office.Interop.Visio.Event beforeShapeTextEditEvent;
         private Microsoft.Office.Interop.Visio.Event textChangedEvent;
         private Microsoft.Office.Interop.Visio.Event formulaChangedEvent;
         private Microsoft.Office.Interop.Visio.Event docSavedEvent;
@@ -82,13 +82,13 @@ namespace MellaLor.Model
             AddAdviseEvents();
 
             // The yes/no prompt is modal, so construction waits for the user's answer.
-            if (CheckCollect())
+            if (AskToOpenAnchorBar())
             {
                 OpenAnchorBar();
             }
         }
 
-        private bool CheckCollect()
+        private bool AskToOpenAnchorBar()
         {
             var answer = MessageBox.Show("Do you want to open the MellaLor Diagrammer window?", "AVT Diagrammer", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             return answer == DialogResult.Yes;
@@ -129,7 +129,7 @@ namespace MellaLor.Model
                         answer = iPosition.ToString("00");
                     }
                 }
-                else if (IsNicShape(cnxn.Shape) && cnxn.Section == (int)VisSectionIndices.visSectionConnectionPts)
+                else if (IsNicShape(cnxn.Shape) && cnxn.Section == (short)VisSectionIndices.visSectionConnectionPts)
                 {
                     // Row names are read as SlotLeft or SlotRight, then a number and one trailing
                     // letter: SlotLeft5A gives 5. A name shorter than the prefix throws, and the
@@ -201,7 +201,7 @@ namespace MellaLor.Model
             }
             catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("nicDrawing.AddMore", ex));
+                Flogger.WriteError(Flogger.GetFlogDetail("nicDrawing.AddSnapIns", ex));
             }
         }
 
@@ -219,7 +219,7 @@ namespace MellaLor.Model
 
                 string strCaption = "Move Snap-In";
                 Selection selection = null;
-                object strPostions;
+                string strPositions;
                 double dLeft;
                 double dBottom;
                 double dRight;
@@ -244,14 +244,14 @@ namespace MellaLor.Model
                 // The track is the line through the item's point that holds more points of its
                 // type. Eight ports in a line sharing Y against one sharing X selects the line by
                 // Y; a tie picks the column by X.
-                int thisShapeIndex = copyCnxns.Count(c => c.Y.Equals(thisCnxn.Y));
-                int thatShapeIndex = copyCnxns.Count(c => c.X.Equals(thisCnxn.X));
+                int pointsInRow = copyCnxns.Count(c => c.Y.Equals(thisCnxn.Y));
+                int pointsInColumn = copyCnxns.Count(c => c.X.Equals(thisCnxn.X));
 
-                List<(short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P)> cCnxns;
-                if (thisShapeIndex > thatShapeIndex)
-                    cCnxns = copyCnxns.Where(c => c.Y.Equals(thisCnxn.Y)).ToList();
+                List<(short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P)> trackCnxns;
+                if (pointsInRow > pointsInColumn)
+                    trackCnxns = copyCnxns.Where(c => c.Y.Equals(thisCnxn.Y)).ToList();
                 else
-                    cCnxns = copyCnxns.Where(c => c.X.Equals(thisCnxn.X)).ToList();
+                    trackCnxns = copyCnxns.Where(c => c.X.Equals(thisCnxn.X)).ToList();
 
                 // Count the free positions behind this shape
                 int currentCnxn = 0;
@@ -259,9 +259,9 @@ namespace MellaLor.Model
                 // as one position, and the index then jumps thisCnxnSkipped - 1 rows further. So a
                 // card over two rows, followed by six free rows, gives a maximum of 3.
                 int thisCnxnSkipped = 0;
-                for (int i = 0; i < cCnxns.Count; i++)
+                for (int i = 0; i < trackCnxns.Count; i++)
                 {
-                    var c = cCnxns[i];
+                    var c = trackCnxns[i];
                     if (c.isConnected && c.shapeid.Equals(shpItem.ID))
                     {
                         if (c.P.width == 0)
@@ -276,30 +276,30 @@ namespace MellaLor.Model
                     }
                 }
                 // The maximum offered is the forward count from the loop above.
-                strPostions = InputBoxService.Show($"How many positions do you want to move ({selection.Count} items [Max {currentCnxn}]) :\n{shapeList} ?", $"{shpItem.Master.Name} Mover", "1");
+                strPositions = InputBoxService.Show($"How many positions do you want to move ({selection.Count} items [Max {currentCnxn}]) :\n{shapeList} ?", $"{shpItem.Master.Name} Mover", "1");
                 // A cancelled or empty answer leaves the item where it is.
-                if (string.IsNullOrEmpty(strPostions?.ToString())) { return; }
-                else if (!IsNumeric(strPostions.ToString()))
+                if (string.IsNullOrEmpty(strPositions)) { return; }
+                else if (!IsNumeric(strPositions))
                 {
                     MessageBox.Show("Sorry, you must enter a number!", strCaption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
                 }
 
-                iPositions = Convert.ToInt32(strPostions);
+                iPositions = Convert.ToInt32(strPositions);
                 // The end row itself moves the step counter by one, so the input is pushed one
                 // further from zero: 3 becomes 4 and -2 becomes -3. An input of 0 becomes 1, which
                 // is never matched because the check runs only on free rows, so nothing moves.
                 iPositions = iPositions < 0 ? iPositions - 1 : iPositions + 1;
-                var startCnxn = cCnxns.FirstOrDefault(c => c.isConnected && c.shapeid.Equals(shpItem.ID) && c.P.width > 0);
+                var startCnxn = trackCnxns.FirstOrDefault(c => c.isConnected && c.shapeid.Equals(shpItem.ID) && c.P.width > 0);
                 var isOneD = Convert.ToBoolean(shpChassis.ContainingPage.Shapes.ItemFromID[startCnxn.shapeid].OneD);
 
                 // end is the last track row held by the item, covered rows included, so counting
                 // starts past the whole card.
-                var end = cCnxns.LastOrDefault(c => c.shapeid.Equals(startCnxn.shapeid));
+                var end = trackCnxns.LastOrDefault(c => c.shapeid.Equals(startCnxn.shapeid));
                 if (isOneD)
                 {
-                    var firstCnxn = cCnxns.Where(c => c.shapeid.Equals(startCnxn.shapeid) && c.P.width > 0).OrderBy(g => g.X).FirstOrDefault();
-                    end = cCnxns.LastOrDefault(c => c.shapeid.Equals(startCnxn.shapeid) && c.X.Equals(firstCnxn.X));
+                    var firstCnxn = trackCnxns.Where(c => c.shapeid.Equals(startCnxn.shapeid) && c.P.width > 0).OrderBy(g => g.X).FirstOrDefault();
+                    end = trackCnxns.LastOrDefault(c => c.shapeid.Equals(startCnxn.shapeid) && c.X.Equals(firstCnxn.X));
                 }
                 if (end.X == 0)
                 {
@@ -313,9 +313,9 @@ namespace MellaLor.Model
                 // out first, bFound stays false and nothing is glued.
                 if (iPositions > 0)
                 {
-                    for (int i = 0; i < cCnxns.Count; i++)
+                    for (int i = 0; i < trackCnxns.Count; i++)
                     {
-                        var c = cCnxns[i];
+                        var c = trackCnxns[i];
                         if (c.Equals(end))
                         {
                             nextCnxn = c;
@@ -338,9 +338,9 @@ namespace MellaLor.Model
                 {
                     // Same count going backwards from end; the item's own earlier rows are
                     // connected and so are never counted.
-                    for (int i = cCnxns.Count - 1; i >= 0; i--)
+                    for (int i = trackCnxns.Count - 1; i >= 0; i--)
                     {
-                        var c = cCnxns[i];
+                        var c = trackCnxns[i];
                         if (c.Equals(end))
                         {
                             nextCnxn = c;
@@ -411,14 +411,14 @@ namespace MellaLor.Model
 
                 var thisCnxn = cnxns.FirstOrDefault(c => c.isConnected && c.shapeid.Equals(shpItem.ID) && c.P.width > 0);
                 List<(short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P)> copyCnxns = cnxns.Where(c => c.pointType.Equals(thisCnxn.pointType)).ToList();
-                int thisShapeIndex = copyCnxns.Count(c => c.Y.Equals(thisCnxn.Y));
-                int thatShapeIndex = copyCnxns.Count(c => c.X.Equals(thisCnxn.X));
+                int pointsInRow = copyCnxns.Count(c => c.Y.Equals(thisCnxn.Y));
+                int pointsInColumn = copyCnxns.Count(c => c.X.Equals(thisCnxn.X));
 
-                List<(short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P)> cCnxns;
-                if (thisShapeIndex > thatShapeIndex)
-                    cCnxns = copyCnxns.Where(c => c.Y.Equals(thisCnxn.Y)).ToList();
+                List<(short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P)> trackCnxns;
+                if (pointsInRow > pointsInColumn)
+                    trackCnxns = copyCnxns.Where(c => c.Y.Equals(thisCnxn.Y)).ToList();
                 else
-                    cCnxns = copyCnxns.Where(c => c.X.Equals(thisCnxn.X)).ToList();
+                    trackCnxns = copyCnxns.Where(c => c.X.Equals(thisCnxn.X)).ToList();
 
                 (short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P) nextCnxn = default;
 
@@ -427,9 +427,9 @@ namespace MellaLor.Model
                 // Same counting as in MoveShape; the default offered to the user is the number of
                 // whole card-sized gaps after the item.
                 int thisCnxnSkipped = 0;
-                for (int i = 0; i < cCnxns.Count; i++)
+                for (int i = 0; i < trackCnxns.Count; i++)
                 {
-                    var c = cCnxns[i];
+                    var c = trackCnxns[i];
                     if (c.isConnected && c.shapeid.Equals(shpItem.ID))
                     {
                         if (c.P.width == 0)
@@ -449,7 +449,7 @@ namespace MellaLor.Model
                 string strQty = InputBoxService.Show("How many more " + shpItem.Master.Name + " items \n do you want to add to " + shpChassis.Master.Name + "?", shpItem.Master.Name + " Repeater", currentCnxn.ToString());
                 if (string.IsNullOrEmpty(strQty)) { return; }
 
-                else if (!IsNumeric(strQty.ToString()))
+                else if (!IsNumeric(strQty))
                 {
                     MessageBox.Show("Sorry, you must enter a number!", "Information", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
@@ -504,8 +504,8 @@ namespace MellaLor.Model
             (short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P) nextCnxn = default;
             try
             {
-                Microsoft.Office.Interop.Visio.Master nicMaster = GetMasterFromProduct(shpChassis.Document, product);
-                if (nicMaster == null) return nextCnxn;
+                Microsoft.Office.Interop.Visio.Master master = GetMasterFromProduct(shpChassis.Document, product);
+                if (master == null) return nextCnxn;
 
                 var isOneD = Convert.ToBoolean(shpChassis.ContainingPage.Shapes.ItemFromID[currentCnxn.shapeid].OneD);
 
@@ -544,7 +544,7 @@ namespace MellaLor.Model
                         {
                             // The new shape is dropped at the chassis pin and brought into place
                             // by the glue below.
-                            newSnapin = shpChassis.ContainingPage.Drop(nicMaster, shpChassis.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinX].ResultIU, shpChassis.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinY].ResultIU);
+                            newSnapin = shpChassis.ContainingPage.Drop(master, shpChassis.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinX].ResultIU, shpChassis.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormPinY].ResultIU);
                         }
                         else
                         {
@@ -567,8 +567,8 @@ namespace MellaLor.Model
                             // row, and its end on the first row with the same Y and type but a
                             // different X.
                             newSnapin.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXForm1D, (short)VisCellIndices.vis1DBeginX].GlueTo(shpChassis.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, (short)port, (short)VisCellIndices.visCnnctX]);
-                            var newnextCnxn = cnxns.FirstOrDefault(g => !g.X.Equals(nextCnxn.X) && g.Y.Equals(nextCnxn.Y) && g.pointType.Equals(nextCnxn.pointType));
-                            newSnapin.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXForm1D, (short)VisCellIndices.vis1DEndX].GlueTo(shpChassis.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, newnextCnxn.Row, (short)VisCellIndices.visCnnctX]);
+                            var endCnxn = cnxns.FirstOrDefault(g => !g.X.Equals(nextCnxn.X) && g.Y.Equals(nextCnxn.Y) && g.pointType.Equals(nextCnxn.pointType));
+                            newSnapin.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXForm1D, (short)VisCellIndices.vis1DEndX].GlueTo(shpChassis.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, endCnxn.Row, (short)VisCellIndices.visCnnctX]);
                         }
                         else
                         {
@@ -603,10 +603,10 @@ namespace MellaLor.Model
                         // box ends the call. Before any drop, that box is the start row's, which
                         // is usually zero width, so an occupied row met before a free one ends the
                         // call with nothing dropped.
-                        bool IgnoreStart = c.X < nextCnxn.X - nextCnxn.P.locPinX + nextCnxn.P.width && c.X > nextCnxn.X - nextCnxn.P.locPinX;
-                        bool IgnoreEnd = c.Y < nextCnxn.Y - nextCnxn.P.locPinY + nextCnxn.P.height && c.Y > nextCnxn.Y - nextCnxn.P.locPinY;
+                        bool insideX = c.X < nextCnxn.X - nextCnxn.P.locPinX + nextCnxn.P.width && c.X > nextCnxn.X - nextCnxn.P.locPinX;
+                        bool insideY = c.Y < nextCnxn.Y - nextCnxn.P.locPinY + nextCnxn.P.height && c.Y > nextCnxn.Y - nextCnxn.P.locPinY;
 
-                        if (IgnoreStart && IgnoreEnd)
+                        if (insideX && insideY)
                         {
                             iSkipped++;
                             c.isConnected = true;
@@ -626,7 +626,7 @@ namespace MellaLor.Model
             }
             catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("nicDrawing.DropProductOnFirstPort", ex));
+                Flogger.WriteError(Flogger.GetFlogDetail("nicDrawing.DropProductOnNextAvailablePort", ex));
             }
 
             return nextCnxn;
@@ -857,19 +857,19 @@ namespace MellaLor.Model
                 shpItem.BoundingBox((short)VisBoundingBoxArgs.visBBoxExtents, out dX1, out dY1, out dX2, out dY2);
 
                 // OrderBy is stable, so this sorts by X and then by Y.
-                var o1 = cnxns.OrderBy(c => c.Y).OrderBy(c => c.X);
-                var currentCnxn = o1.LastOrDefault(c => c.shapeid.Equals(shpItem.ID));
+                var orderedCnxns = cnxns.OrderBy(c => c.Y).OrderBy(c => c.X);
+                var currentCnxn = orderedCnxns.LastOrDefault(c => c.shapeid.Equals(shpItem.ID));
 
                 // When a row follows the item's last row in that order, its position becomes the
                 // start point. The counting block below runs only when no start point was found,
                 // so in that case iRemaining stays 0.
                 if (currentCnxn.X != 0)
                 {
-                    var o2 = o1.SkipWhile(c => !c.Equals(currentCnxn)).Skip(1).FirstOrDefault();
-                    if (o2.X != 0)
+                    var followingCnxn = orderedCnxns.SkipWhile(c => !c.Equals(currentCnxn)).Skip(1).FirstOrDefault();
+                    if (followingCnxn.X != 0)
                     {
-                        dStartPointX = o2.X;
-                        dStartPointY = o2.Y;
+                        dStartPointX = followingCnxn.X;
+                        dStartPointY = followingCnxn.Y;
                     }
                 }
 
@@ -1003,46 +1003,46 @@ namespace MellaLor.Model
             try
             {
                 const short section = (short)VisSectionIndices.visSectionConnectionPts;
-                short no_conn_pts = shpChassis.RowCount[section];
+                short pointCount = shpChassis.RowCount[section];
                 //Get all the connection points and record info about them.
                 (short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P) lastCnctedRow = (-1, 0, 0, 0, false, 0, "", (-1, -1, false, 0, 0, 0, 0));
 
 
-                for (short row = 0; row < no_conn_pts; row += 1)
+                for (short row = 0; row < pointCount; row += 1)
                 {
                     // A Connect to connection-point row n has ToPart 100 + n, so row 3 is matched
                     // by ToPart 103.
-                    var cc = shpChassis.FromConnects.Cast<Microsoft.Office.Interop.Visio.Connect>().FirstOrDefault(c => c.ToPart == row + 100);
+                    var connect = shpChassis.FromConnects.Cast<Microsoft.Office.Interop.Visio.Connect>().FirstOrDefault(c => c.ToPart == row + 100);
 
                     //If the row defines a shape then get the shape info.
                     Microsoft.Office.Interop.Visio.Shape shpCnctr = null;
-                    (short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P) Info = (
+                    (short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P) info = (
                         row,
                         shpChassis.CellsSRC[section, row, (short)VisCellIndices.visCnnctX].ResultIU,
                         shpChassis.CellsSRC[section, row, (short)VisCellIndices.visCnnctY].ResultIU,
                         Convert.ToByte(shpChassis.CellsSRC[section, row, (short)VisCellIndices.visCnnctType].ResultIU),
-                        cc != null,
-                        (cc != null) ? cc.FromSheet.ID : 0,
-                        (cc != null) ? cc.FromCell.Name : "",
-                        ((cc != null) ? cc.FromCell.Section : (short)-1,
-                         (cc != null) ? cc.FromCell.Row : (short)-1,
+                        connect != null,
+                        (connect != null) ? connect.FromSheet.ID : 0,
+                        (connect != null) ? connect.FromCell.Name : "",
+                        ((connect != null) ? connect.FromCell.Section : (short)-1,
+                         (connect != null) ? connect.FromCell.Row : (short)-1,
                          false, 0d, 0d, 0d, 0d));
                     // Pin and size are read only here, for directly glued rows; rows inferred as
                     // covered further down keep zeros.
-                    if (Info.shapeid != 0)
+                    if (info.shapeid != 0)
                     {
-                        shpCnctr = shpChassis.ContainingPage.Shapes.ItemFromID[Info.shapeid];
-                        Info.P.locPinX = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinX].ResultIU;
-                        Info.P.locPinY = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinY].ResultIU;
-                        Info.P.width = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth].ResultIU;
-                        Info.P.height = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight].ResultIU;
+                        shpCnctr = shpChassis.ContainingPage.Shapes.ItemFromID[info.shapeid];
+                        info.P.locPinX = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinX].ResultIU;
+                        info.P.locPinY = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormLocPinY].ResultIU;
+                        info.P.width = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormWidth].ResultIU;
+                        info.P.height = shpCnctr.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowXFormOut, (short)VisCellIndices.visXFormHeight].ResultIU;
                         // A glued shape with exactly two connection points at different X is
                         // recorded as one-dimensional; equal X, or any other point count, leaves
                         // isOneD false.
                         if (shpCnctr.RowCount[section] == 2)
                         {
                             double dDiff = shpCnctr.CellsSRC[section, 0, (short)VisCellIndices.visCnnctX].ResultIU - shpCnctr.CellsSRC[section, 1, (short)VisCellIndices.visCnnctX].ResultIU;
-                            Info.P.isOneD = !(dDiff == 0d);
+                            info.P.isOneD = !(dDiff == 0d);
                         }
                     }
 
@@ -1052,20 +1052,20 @@ namespace MellaLor.Model
                     // to 2.75, so a row at X 2.5 counts and one at 2.75 does not.
                     if (lastCnctedRow.X != 0 && lastCnctedRow.isConnected)
                     {
-                        bool IgnoreStart = (Info.X < (lastCnctedRow.X - lastCnctedRow.P.locPinX + lastCnctedRow.P.width)) && (Info.X > (lastCnctedRow.X - lastCnctedRow.P.locPinX));
-                        bool IgnoreEnd = (Info.Y < (lastCnctedRow.Y - lastCnctedRow.P.locPinY + lastCnctedRow.P.height)) && (Info.Y > (lastCnctedRow.Y - lastCnctedRow.P.locPinY));
+                        bool insideX = (info.X < (lastCnctedRow.X - lastCnctedRow.P.locPinX + lastCnctedRow.P.width)) && (info.X > (lastCnctedRow.X - lastCnctedRow.P.locPinX));
+                        bool insideY = (info.Y < (lastCnctedRow.Y - lastCnctedRow.P.locPinY + lastCnctedRow.P.height)) && (info.Y > (lastCnctedRow.Y - lastCnctedRow.P.locPinY));
 
-                        if ((IgnoreStart == true) && (IgnoreEnd == true))
+                        if (insideX && insideY)
                         {
                             var lastCnx = cnxns.FirstOrDefault(c => c.Row == lastCnctedRow.Row && c.X == lastCnctedRow.X && c.Y == lastCnctedRow.Y && c.pointType == lastCnctedRow.pointType);
                             if (lastCnx.Row != -1)
                             {
-                                Info.isConnected = true;
-                                Info.shapeid = lastCnctedRow.shapeid;
-                                Info.formula = lastCnctedRow.formula;
-                                Info.P.iSection = lastCnctedRow.P.iSection;
-                                Info.P.iRow = lastCnctedRow.P.iRow;
-                                Info.P.isOneD = lastCnctedRow.P.isOneD;
+                                info.isConnected = true;
+                                info.shapeid = lastCnctedRow.shapeid;
+                                info.formula = lastCnctedRow.formula;
+                                info.P.iSection = lastCnctedRow.P.iSection;
+                                info.P.iRow = lastCnctedRow.P.iRow;
+                                info.P.isOneD = lastCnctedRow.P.isOneD;
                             }
                         }
                         else
@@ -1075,12 +1075,12 @@ namespace MellaLor.Model
                             lastCnctedRow = (-1, 0, 0, 0, false, 0, "", (-1, -1, false, 0, 0, 0, 0));
                         }
                     }
-                    if (Info.isConnected == true)
+                    if (info.isConnected)
                     {
-                        lastCnctedRow = (Info.Row, Info.X, Info.Y, Info.pointType, Info.isConnected, Info.shapeid, Info.formula,
-                            (Info.P.iSection, Info.P.iRow, Info.P.isOneD, Info.P.locPinX, Info.P.locPinY, Info.P.width, Info.P.height));
+                        lastCnctedRow = (info.Row, info.X, info.Y, info.pointType, info.isConnected, info.shapeid, info.formula,
+                            (info.P.iSection, info.P.iRow, info.P.isOneD, info.P.locPinX, info.P.locPinY, info.P.width, info.P.height));
                     }
-                    cnxns.Add(Info);
+                    cnxns.Add(info);
 
                 }
 
@@ -1153,7 +1153,7 @@ namespace MellaLor.Model
             double yTarget = 0;
             int iTypeSource = 0;
             int iTypeTarget = 0;
-            string dFformat = "0.0";
+            string numberFormat = "0.0";
             iTypeSource = (int)shpTarget.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, (short)iStartPoint, (short)VisCellIndices.visCnnctType].ResultIU;
             iTypeTarget = (int)shpTarget.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, (short)iPoint, (short)VisCellIndices.visCnnctType].ResultIU;
             xSource = shpTarget.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, (short)iStartPoint, (short)VisCellIndices.visCnnctX].ResultIU;
@@ -1162,12 +1162,12 @@ namespace MellaLor.Model
             yTarget = shpTarget.CellsSRC[(short)VisSectionIndices.visSectionConnectionPts, (short)iPoint, (short)VisCellIndices.visCnnctY].ResultIU;
             if (bTargetIsHorizontal)
             {
-                if (double.Parse(xTarget.ToString(dFformat, CultureInfo.CurrentCulture)) < double.Parse((xSource + dWidth).ToString(dFformat, CultureInfo.CurrentCulture)) &&
+                if (double.Parse(xTarget.ToString(numberFormat, CultureInfo.CurrentCulture)) < double.Parse((xSource + dWidth).ToString(numberFormat, CultureInfo.CurrentCulture)) &&
                     ((iPoint > iStartPoint) && (iTypeSource == iTypeTarget)))
                 {
                     return false;
                 }
-                if (double.Parse(xTarget.ToString(dFformat, CultureInfo.CurrentCulture)) > double.Parse((xSource - dWidth).ToString(dFformat, CultureInfo.CurrentCulture)) &&
+                if (double.Parse(xTarget.ToString(numberFormat, CultureInfo.CurrentCulture)) > double.Parse((xSource - dWidth).ToString(numberFormat, CultureInfo.CurrentCulture)) &&
                     ((iPoint < iStartPoint) && (iTypeSource == iTypeTarget)))
                 {
                     return false;
@@ -1176,12 +1176,12 @@ namespace MellaLor.Model
             }
             else
             {
-                if (double.Parse(yTarget.ToString(dFformat, CultureInfo.CurrentCulture)) < double.Parse((ySource + dHeight).ToString(dFformat, CultureInfo.CurrentCulture)) &&
+                if (double.Parse(yTarget.ToString(numberFormat, CultureInfo.CurrentCulture)) < double.Parse((ySource + dHeight).ToString(numberFormat, CultureInfo.CurrentCulture)) &&
                     ((iPoint > iStartPoint) && (iTypeSource == iTypeTarget)))
                 {
                     return false;
                 }
-                if (double.Parse(yTarget.ToString(dFformat, CultureInfo.CurrentCulture)) > double.Parse((ySource - dHeight).ToString(dFformat, CultureInfo.CurrentCulture)) &&
+                if (double.Parse(yTarget.ToString(numberFormat, CultureInfo.CurrentCulture)) > double.Parse((ySource - dHeight).ToString(numberFormat, CultureInfo.CurrentCulture)) &&
                     ((iPoint < iStartPoint) && (iTypeSource == iTypeTarget)))
                 {
                     return false;
@@ -1202,7 +1202,7 @@ namespace MellaLor.Model
             try
             {
                 int i;
-                var dicCnt = new Dictionary<string, int>();
+                var descriptionCounts = new Dictionary<string, int>();
                 i = 0;
                 foreach (Microsoft.Office.Interop.Visio.Shape s in sel)
                 {
@@ -1222,18 +1222,18 @@ namespace MellaLor.Model
                         answer = answer + "\r\n" + i.ToString() + "\t" + shapedesc;
                     else
                         answer = i.ToString() + "\t" + shapedesc;
-                    if (dicCnt.ContainsKey(shapedesc))
-                        dicCnt[shapedesc] = dicCnt[shapedesc] + 1;
+                    if (descriptionCounts.ContainsKey(shapedesc))
+                        descriptionCounts[shapedesc] = descriptionCounts[shapedesc] + 1;
                     else
-                        dicCnt.Add(shapedesc, 1);
+                        descriptionCounts.Add(shapedesc, 1);
                 }
                 answer = "";
-                foreach (string strKey in dicCnt.Keys)
+                foreach (string strKey in descriptionCounts.Keys)
                 {
                     if (answer.Length > 0)
-                        answer = answer + "\r\n" + dicCnt[strKey] + " * " + strKey;
+                        answer = answer + "\r\n" + descriptionCounts[strKey] + " * " + strKey;
                     else
-                        answer = dicCnt[strKey] + " * " + strKey;
+                        answer = descriptionCounts[strKey] + " * " + strKey;
                 }
             }
             catch (Exception ex)
@@ -1257,7 +1257,6 @@ namespace MellaLor.Model
             {
                 iStart = 0;
                 iPointType = 0;
-                Microsoft.Office.Interop.Visio.Shape sconnection;
                 // A shape with no outgoing glue is taken as the target itself, and the first shape
                 // glued to it becomes the item; the point type then comes from row 0.
                 if (shpItem.Connects.Count == 0)
@@ -1299,26 +1298,25 @@ namespace MellaLor.Model
                     }
                 }
 
-                var f1 = shpTarget.Application.ActiveWindow;
+                var window = shpTarget.Application.ActiveWindow;
                 // When several shapes are selected, or there is no item, selected shapes not glued
                 // to the target are deselected (judged by their first Connect), so later steps
                 // work only on shapes on this chassis.
-                if (((shpItem != null) && (f1.Selection.Count > 1)) || shpItem == null)
+                if (((shpItem != null) && (window.Selection.Count > 1)) || shpItem == null)
                 {
-                    foreach (Microsoft.Office.Interop.Visio.Shape shapes in f1.Selection)
+                    foreach (Microsoft.Office.Interop.Visio.Shape selectedShape in window.Selection)
                     {
-                        if (shapes != shpTarget)
+                        if (selectedShape != shpTarget)
                         {
-                            sconnection = shapes;
-                            if (shpItem == null || (sconnection != shpItem))
+                            if (shpItem == null || (selectedShape != shpItem))
                             {
-                                if (sconnection.Connects.Count == 0)
+                                if (selectedShape.Connects.Count == 0)
                                 {
-                                    f1.Select(sconnection, (short)VisSelectArgs.visDeselect);
+                                    window.Select(selectedShape, (short)VisSelectArgs.visDeselect);
                                 }
-                                else if (sconnection.Connects[1].ToSheet != shpTarget)
+                                else if (selectedShape.Connects[1].ToSheet != shpTarget)
                                 {
-                                    f1.Select(sconnection, (short)VisSelectArgs.visDeselect);
+                                    window.Select(selectedShape, (short)VisSelectArgs.visDeselect);
                                 }
                             }
                         }
@@ -1349,7 +1347,7 @@ namespace MellaLor.Model
                 double dSourceY = 0;
                 int iStep;
                 int iMax;
-                short row = (short)VisSectionIndices.visSectionConnectionPts;
+                short section = (short)VisSectionIndices.visSectionConnectionPts;
                 if (bDownwards)
                 {
                     iFrom = iStart - 1;
@@ -1359,26 +1357,26 @@ namespace MellaLor.Model
                 else
                 {
                     iFrom = iStart + 1;
-                    iMax = shpTarget.RowCount[row] - 1;
+                    iMax = shpTarget.RowCount[section] - 1;
                     iStep = 1;
                 }
                 if (!bSourceIsHorizontal)
                 {
-                    dSourceY = shpTarget.CellsSRC[row, (short)iStart, (short)VisCellIndices.visCnnctY].ResultIU;
+                    dSourceY = shpTarget.CellsSRC[section, (short)iStart, (short)VisCellIndices.visCnnctY].ResultIU;
                     for (iEnd = iFrom; (iStep > 0) ? (iEnd <= iMax) : (iEnd >= iMax); iEnd += iStep)
                     {
-                        celSource = shpTarget.CellsSRC[row, (short)iEnd, (short)VisCellIndices.visCnnctX];
-                        if ((shpTarget.CellsSRC[row, (short)iEnd, (short)VisCellIndices.visCnnctY].ResultIU == dSourceY) && (shpTarget.CellsSRC[row, (short)iEnd, (short)VisCellIndices.visCnnctType].ResultIU == shpTarget.CellsSRC[row, (short)iStart, (short)VisCellIndices.visCnnctType].ResultIU))
+                        celSource = shpTarget.CellsSRC[section, (short)iEnd, (short)VisCellIndices.visCnnctX];
+                        if ((shpTarget.CellsSRC[section, (short)iEnd, (short)VisCellIndices.visCnnctY].ResultIU == dSourceY) && (shpTarget.CellsSRC[section, (short)iEnd, (short)VisCellIndices.visCnnctType].ResultIU == shpTarget.CellsSRC[section, (short)iStart, (short)VisCellIndices.visCnnctType].ResultIU))
                             break;
                     }
                 }
                 else
                 {
-                    dSourceX = shpTarget.CellsSRC[row, (short)iStart, (short)VisCellIndices.visCnnctX].ResultIU;
+                    dSourceX = shpTarget.CellsSRC[section, (short)iStart, (short)VisCellIndices.visCnnctX].ResultIU;
                     for (iEnd = iFrom; (iStep > 0) ? iEnd <= iMax : iEnd >= iMax; iEnd += iStep)
                     {
-                        celSource = shpTarget.CellsSRC[row, (short)iEnd, (short)VisCellIndices.visCnnctY];
-                        if ((shpTarget.CellsSRC[row, (short)iEnd, (short)VisCellIndices.visCnnctX].ResultIU == dSourceX) && (shpTarget.CellsSRC[row, (short)iEnd, (short)VisCellIndices.visCnnctType].ResultIU == shpTarget.CellsSRC[row, (short)iStart, (short)VisCellIndices.visCnnctType].ResultIU))
+                        celSource = shpTarget.CellsSRC[section, (short)iEnd, (short)VisCellIndices.visCnnctY];
+                        if ((shpTarget.CellsSRC[section, (short)iEnd, (short)VisCellIndices.visCnnctX].ResultIU == dSourceX) && (shpTarget.CellsSRC[section, (short)iEnd, (short)VisCellIndices.visCnnctType].ResultIU == shpTarget.CellsSRC[section, (short)iStart, (short)VisCellIndices.visCnnctType].ResultIU))
                             break;
                     }
                 }
@@ -1430,20 +1428,20 @@ namespace MellaLor.Model
                         return;
                     if (!ignorePoint(shpItem, shpTarget, iStart, iPort, bDownwards, bSourceIsHorizontal, bTargetIsHorizontal))
                     {
-                        Microsoft.Office.Interop.Visio.Shape graphics;
+                        Microsoft.Office.Interop.Visio.Shape duplicate;
                         var dicShapes = new Dictionary<string, Microsoft.Office.Interop.Visio.Shape>();
                         _ = SelectConnected(shpItem, true, true, false, dicShapes);
                         shpItem.Application.ActiveWindow.Selection.Duplicate();
-                        graphics = shpItem.Application.ActiveWindow.Selection.PrimaryItem;
+                        duplicate = shpItem.Application.ActiveWindow.Selection.PrimaryItem;
 
-                        if (graphics.OneD == 0)
+                        if (duplicate.OneD == 0)
                         {
-                            graphics.Cells["Connections.X1"].GlueTo(shpTarget.Cells["Connections.X" + (iPort + 1)]);
+                            duplicate.Cells["Connections.X1"].GlueTo(shpTarget.Cells["Connections.X" + (iPort + 1)]);
                         }
                         else
                         {
-                            graphics.Cells["BeginX"].GlueTo(shpTarget.Cells["Connections.X" + (iPort + 1)]);
-                            graphics.Cells["EndX"].GlueTo(getEndPoint(shpTarget.Cells["Connections.X" + (iPort + 1)]));
+                            duplicate.Cells["BeginX"].GlueTo(shpTarget.Cells["Connections.X" + (iPort + 1)]);
+                            duplicate.Cells["EndX"].GlueTo(getEndPoint(shpTarget.Cells["Connections.X" + (iPort + 1)]));
                         }
 
                         iLastGoodPort = iPort;
@@ -1520,13 +1518,13 @@ namespace MellaLor.Model
             int iPoint1 = 0;
             int iTo;
             Microsoft.Office.Interop.Visio.Cell celOut = null;
-            short row = (short)VisSectionIndices.visSectionConnectionPts;
+            short section = (short)VisSectionIndices.visSectionConnectionPts;
             iPoint1 = celIn.Row;
-            double dY = celIn.Shape.CellsSRC[row, (short)iPoint1, (short)VisCellIndices.visCnnctY].ResultIU;
-            for (iTo = iPoint1 + 1; iTo <= celIn.Shape.RowCount[row] - 1; iTo++)
+            double dY = celIn.Shape.CellsSRC[section, (short)iPoint1, (short)VisCellIndices.visCnnctY].ResultIU;
+            for (iTo = iPoint1 + 1; iTo <= celIn.Shape.RowCount[section] - 1; iTo++)
             {
-                celOut = celIn.Shape.CellsSRC[row, (short)iTo, (short)VisCellIndices.visCnnctX];
-                if (celOut.Shape.CellsSRC[row, (short)iTo, (short)VisCellIndices.visCnnctY].ResultIU == dY)
+                celOut = celIn.Shape.CellsSRC[section, (short)iTo, (short)VisCellIndices.visCnnctX];
+                if (celOut.Shape.CellsSRC[section, (short)iTo, (short)VisCellIndices.visCnnctY].ResultIU == dY)
                     break;
             }
             return celOut;
@@ -1566,7 +1564,7 @@ namespace MellaLor.Model
         private static bool isPointCovered(Microsoft.Office.Interop.Visio.Shape shpSource, Microsoft.Office.Interop.Visio.Shape shpTarget, int iOrigPoint, int iLastPoint, int iTargetPoint, bool bDownwards, bool bSourceIsHorizontal, bool bTargetIsHorizontal, double dLeft, double dRight, double dBottom, double dTop)
         {
             bool bTestPoint = false;
-            double dyLast, dxLeft;
+            double dyLast, dxLast;
             bool bCovered = false;
             double dX = 0;
             double dY = 0;
@@ -1578,32 +1576,32 @@ namespace MellaLor.Model
             Microsoft.Office.Interop.Visio.Shape shpRectangle = null;
             Microsoft.Office.Interop.Visio.Shape line = null;
             double dHeight;
-            short row = (short)VisSectionIndices.visSectionConnectionPts;
+            short section = (short)VisSectionIndices.visSectionConnectionPts;
             // dHeight is the extent of the selection box across the track.
             dHeight = getHeight(shpSource, dLeft, dRight, dBottom, dTop);
             if (bTestPoint)
                 shpRectangle = shpSource.ContainingPage.DrawRectangle(dLeft, dBottom, dRight, dTop);
-            dxSource = shpTarget.CellsSRC[row, (short)iOrigPoint, (short)VisCellIndices.visCnnctX].ResultIU;
-            dySource = shpTarget.CellsSRC[row, (short)iOrigPoint, (short)VisCellIndices.visCnnctY].ResultIU;
-            dxLeft = shpTarget.CellsSRC[row, (short)iLastPoint, (short)VisCellIndices.visCnnctX].ResultIU;
-            dyLast = shpTarget.CellsSRC[row, (short)iLastPoint, (short)VisCellIndices.visCnnctY].ResultIU;
-            dxTarget = shpTarget.CellsSRC[row, (short)iTargetPoint, (short)VisCellIndices.visCnnctX].ResultIU;
-            dyTarget = shpTarget.CellsSRC[row, (short)iTargetPoint, (short)VisCellIndices.visCnnctY].ResultIU;
+            dxSource = shpTarget.CellsSRC[section, (short)iOrigPoint, (short)VisCellIndices.visCnnctX].ResultIU;
+            dySource = shpTarget.CellsSRC[section, (short)iOrigPoint, (short)VisCellIndices.visCnnctY].ResultIU;
+            dxLast = shpTarget.CellsSRC[section, (short)iLastPoint, (short)VisCellIndices.visCnnctX].ResultIU;
+            dyLast = shpTarget.CellsSRC[section, (short)iLastPoint, (short)VisCellIndices.visCnnctY].ResultIU;
+            dxTarget = shpTarget.CellsSRC[section, (short)iTargetPoint, (short)VisCellIndices.visCnnctX].ResultIU;
+            dyTarget = shpTarget.CellsSRC[section, (short)iTargetPoint, (short)VisCellIndices.visCnnctY].ResultIU;
             if (!bDownwards)
             {
                 if (bTargetIsHorizontal)
                 {
                     if (shpSource.OneD == 0) // rotated shape
-                        shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource) + dHeight - shpSource.Cells["LocPinX"].ResultIU, out dX, out dY);
+                        shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource) + dHeight - shpSource.Cells["LocPinX"].ResultIU, out dX, out dY);
                     else
-                        shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource), out dX, out dY);
+                        shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource), out dX, out dY);
                 }
                 else
                 {
                     if (shpSource.OneD == 0) // rotated shape
-                        shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource), out dX, out dY);
+                        shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource), out dX, out dY);
                     else
-                        shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource), out dX, out dY);
+                        shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource), out dX, out dY);
                 }
             }
             else
@@ -1611,12 +1609,12 @@ namespace MellaLor.Model
                 if (bTargetIsHorizontal)
                 {
                     if (shpSource.OneD == 0) // rotated shape
-                        shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource) + dHeight - shpSource.Cells["LocPinX"].ResultIU, out dX, out dY);
+                        shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource) + dHeight - shpSource.Cells["LocPinX"].ResultIU, out dX, out dY);
                     else
-                        shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource) + dHeight, out dX, out dY);
+                        shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource) + dHeight, out dX, out dY);
                 }
                 else
-                    shpTarget.XYToPage(dxTarget - (dxLeft - dxSource), dyTarget - (dyLast - dySource) + dHeight - shpSource.Cells["LocPinY"].ResultIU, out dX, out dY);
+                    shpTarget.XYToPage(dxTarget - (dxLast - dxSource), dyTarget - (dyLast - dySource) + dHeight - shpSource.Cells["LocPinY"].ResultIU, out dX, out dY);
             }
             if (!bTargetIsHorizontal)
             {
@@ -1766,12 +1764,12 @@ namespace MellaLor.Model
                     Marshal.ReleaseComObject(this.pageChangedEvent);
                     this.pageChangedEvent = null;
                 }
-                if (this.BeforeShapeTextEditEvent != null)
+                if (this.beforeShapeTextEditEvent != null)
                 {
-                    this.BeforeShapeTextEditEvent.Enabled = 0;
-                    this.BeforeShapeTextEditEvent.Delete();
-                    Marshal.ReleaseComObject(this.BeforeShapeTextEditEvent);
-                    this.BeforeShapeTextEditEvent = null;
+                    this.beforeShapeTextEditEvent.Enabled = 0;
+                    this.beforeShapeTextEditEvent.Delete();
+                    Marshal.ReleaseComObject(this.beforeShapeTextEditEvent);
+                    this.beforeShapeTextEditEvent = null;
                 }
                 if (this.textChangedEvent != null)
                 {
@@ -1990,14 +1988,15 @@ namespace MellaLor.Model
         }
 
         /// <summary>
-        /// Gives the one-based row for cells in sections 7 and 1, and 0 for any other section.
+        /// Gives the one-based row for cells in the connection-point and object sections, and 0
+        /// for any other section.
         /// </summary>
         public static int GetPosition(Microsoft.Office.Interop.Visio.Cell cnxn)
         {
             int answer = 0;
-            if (cnxn.Section == 7)
+            if (cnxn.Section == (short)VisSectionIndices.visSectionConnectionPts)
                 answer = cnxn.Row + 1;
-            else if (cnxn.Section == 1)
+            else if (cnxn.Section == (short)VisSectionIndices.visSectionObject)
                 answer = cnxn.Row + 1;
             return answer;
         }

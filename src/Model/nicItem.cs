@@ -199,7 +199,6 @@ namespace MellaLor.Model
                     if (nicDrawing.IsNicShape(_shape))
                     {
                         _isNicShape = true;
-                        var m = _shape.Master;
                         _nicProduct.Description = _shape.CellsU["Prop.ProductDescription"]
                             .get_ResultStr("");
                         _nicProduct.PartNumber = _shape.CellsU["Prop.PartNumber"]
@@ -281,7 +280,7 @@ namespace MellaLor.Model
             }
             // A non-zero Stat means the shape is deleted or otherwise invalid, so the COM calls
             // below would fail.
-            if (_shape.Stat != 0)
+            if (_shape.Stat != (short)VisShapeStatuses.visStatNormal)
             {
                 return false;
             }
@@ -290,8 +289,7 @@ namespace MellaLor.Model
                 // Membership of a group wins over any glue connections.
                 if (_shape.Parent is Shape)
                 {
-                    var p = _shape.Parent as Shape;
-                    ParentShape = p;
+                    ParentShape = _shape.Parent as Shape;
                     return true;
                 }
                 if (_shape.Connects.Count > 0)
@@ -303,9 +301,9 @@ namespace MellaLor.Model
                         ParentShape = _shape.Connects[1].ToSheet;
                     }
                     _parentCell = _shape.Connects[1].ToCell;
-                    // When the first connect's cell is not in section 7 and a second connect
+                    // When the first connect's cell is not a connection point and a second connect
                     // exists, the second connect's cell is used for the position.
-                    if (_parentCell.Section != 7 && _shape.Connects.Count > 1)
+                    if (_parentCell.Section != (short)VisSectionIndices.visSectionConnectionPts && _shape.Connects.Count > 1)
                     {
                         _parentCell = _shape.Connects[2].ToCell; // get the correct cell connection
                     }
