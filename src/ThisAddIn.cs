@@ -95,19 +95,19 @@ namespace MellaLor
         public string VisioVersion { get; private set; }
         public string VisioFullVersion { get; private set; }
         public string VisioKeyName { get; private set; }
-        public bool OfficeIs2Cr { get; private set; }
+        public bool OfficeIsC2R { get; private set; }
         public string VisioLicenseCache { get; private set; }
         public string VisioStencilPath { get; private set; }
         public string VisioStencilDisplayMode { get; private set; }
         public string VisioTemplatePath { get; private set; }
         public string VisioPersonalTemplates { get; private set; }
         public string VisioMyShapesPath { get; private set; }
-        public string OfficeCrCulture { get; private set; }
+        public string OfficeC2RCulture { get; private set; }
 
         /// <summary>
         /// The panel's text box that has the focus, kept on the application view model.
         /// </summary>
-        internal System.Windows.Controls.TextBox CurrrentTextBox => AppVm?.CurrrentTextBox;
+        internal System.Windows.Controls.TextBox CurrentTextBox => AppVm?.CurrentTextBox;
 
         internal Dictionary<int, DocumentVm> Documents { get { return documents; } }
         public ApplicationVm AppVm { get; set; }
@@ -268,16 +268,16 @@ namespace MellaLor
 
             // Every editing shortcut below needs an active text box. Without one, the message goes
             // back to the host unhandled.
-            if (CurrrentTextBox == null) return false;
+            if (CurrentTextBox == null) return false;
             // Delete key pressed.
             if (msg.wParam == ((int)System.Windows.Forms.Keys.Delete))
             {
-                if (CurrrentTextBox.SelectionLength > 0)
+                if (CurrentTextBox.SelectionLength > 0)
                 {
                     // String.Remove returns a new string, so this line leaves the text unchanged.
                     // The deletion itself is done by the SelectedText assignment on the next line.
-                    CurrrentTextBox.Text.Remove(CurrrentTextBox.SelectionStart, CurrrentTextBox.SelectionLength);
-                    CurrrentTextBox.SelectedText = "";
+                    CurrentTextBox.Text.Remove(CurrentTextBox.SelectionStart, CurrentTextBox.SelectionLength);
+                    CurrentTextBox.SelectedText = "";
                 }
                 return true;
             }
@@ -289,15 +289,15 @@ namespace MellaLor
                     // This puts the caret at 0 and sets the length to the full text. For text
                     // "abc" that gives start 0 and length 3, and the selection is then replaced
                     // with the same text.
-                    CurrrentTextBox.SelectionStart = 0;
-                    CurrrentTextBox.SelectionLength = CurrrentTextBox.Text.Length;
-                    CurrrentTextBox.SelectedText = CurrrentTextBox.Text;
+                    CurrentTextBox.SelectionStart = 0;
+                    CurrentTextBox.SelectionLength = CurrentTextBox.Text.Length;
+                    CurrentTextBox.SelectedText = CurrentTextBox.Text;
                     return true;
                 }                
                 // Copy
                 else if (msg.wParam == ((int)System.Windows.Forms.Keys.C))
                 {
-                    Clipboard.SetText(CurrrentTextBox.SelectedText);
+                    Clipboard.SetText(CurrentTextBox.SelectedText);
                     return true;
                 }
                 // Cut
@@ -305,11 +305,11 @@ namespace MellaLor
                 {
                     // The selection is put on the clipboard before it is removed from the box. The
                     // text is changed only when the selection is not empty.
-                    Clipboard.SetText(CurrrentTextBox.SelectedText);
-                    if (CurrrentTextBox.SelectionLength > 0)
+                    Clipboard.SetText(CurrentTextBox.SelectedText);
+                    if (CurrentTextBox.SelectionLength > 0)
                     {
-                        CurrrentTextBox.Text = CurrrentTextBox.Text.Remove(CurrrentTextBox.SelectionStart, CurrrentTextBox.SelectionLength);
-                        CurrrentTextBox.SelectedText = "";
+                        CurrentTextBox.Text = CurrentTextBox.Text.Remove(CurrentTextBox.SelectionStart, CurrentTextBox.SelectionLength);
+                        CurrentTextBox.SelectedText = "";
                     }
                     return true;
                 }
@@ -319,20 +319,20 @@ namespace MellaLor
                     // A return of false when the clipboard holds no text lets the host handle the
                     // paste itself.
                     if (!Clipboard.ContainsText()) return false;
-                    CurrrentTextBox.SelectedText = Clipboard.GetText();
+                    CurrentTextBox.SelectedText = Clipboard.GetText();
                     return true;
                 }
 
                 // undo
                 else if (msg.wParam == ((int)System.Windows.Forms.Keys.Z))
                 {
-                    CurrrentTextBox.Undo();
+                    CurrentTextBox.Undo();
                     return true;
                 }
                 // redo
                 else if (msg.wParam == ((int)System.Windows.Forms.Keys.Y))
                 {
-                    CurrrentTextBox.Redo();
+                    CurrentTextBox.Redo();
                     return true;
                 }
                 else
@@ -524,14 +524,14 @@ namespace MellaLor
                 VisioVersion = RegistryHelpers.GetVisioVersion(VisioExePath);
                 VisioFullVersion = RegistryHelpers.GetVisioFullVersion(VisioExePath);
                 VisioKeyName = RegistryHelpers.GetVisioKeyName(VisioPlatform, VisioVersion);
-                OfficeIs2Cr = RegistryHelpers.GetOfficeIsC2R();
+                OfficeIsC2R = RegistryHelpers.GetOfficeIsC2R();
                 VisioLicenseCache = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "LicenseCache");
                 VisioStencilPath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "StencilPath");
                 VisioStencilDisplayMode = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "StencilDisplayMode");
                 VisioTemplatePath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "TemplatePath");
                 VisioPersonalTemplates = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "PersonalTemplates");
                 VisioMyShapesPath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "MyShapesPath");
-                OfficeCrCulture = RegistryHelpers.GetOfficeC2RSetting("ClientCulture");
+                OfficeC2RCulture = RegistryHelpers.GetOfficeC2RSetting("ClientCulture");
             }
             catch (Exception svx)
             {

@@ -90,7 +90,7 @@ namespace MellaLor.UI
             PageVm pageVm = this.DataContext as PageVm;
             if (pageVm != null)
             {
-                pageVm.DocumentVm.ApplicationVm.CurrrentTextBox = textBlockMatch;
+                pageVm.DocumentVm.ApplicationVm.CurrentTextBox = textBlockMatch;
             }
         }
 
@@ -99,7 +99,7 @@ namespace MellaLor.UI
             PageVm pageVm = this.DataContext as PageVm;
             if (pageVm != null)
             {
-                pageVm.DocumentVm.ApplicationVm.CurrrentTextBox = null;
+                pageVm.DocumentVm.ApplicationVm.CurrentTextBox = null;
             }
         }
 

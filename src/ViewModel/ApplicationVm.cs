@@ -24,7 +24,7 @@ namespace MellaLor.ViewModel
         private Dictionary<string, nicProduct> _productPartNumberCache;
         private Dictionary<string, nicProduct> _productProductNumberCache;
 
-        public TextBox CurrrentTextBox;
+        public TextBox CurrentTextBox;
 
         public ApplicationVm()
         {
@@ -73,22 +73,21 @@ namespace MellaLor.ViewModel
                 // first startup is fully logged. It is restored once Initialize completes. If an
                 // exception is thrown, the restore is skipped and the forced value stays.
                 bool logDiag = _LogDiagnostic;
-                _LogDiagnostic = (!Settings.Default.HasRunOnce) ? true : false;
+                _LogDiagnostic = !Settings.Default.HasRunOnce;
                 Flogger.WriteDiagnostic(Flogger.GetFlogDetail("ApplicationVm.Initialize started"));
                 // Get user settings
                 Username = Environment.UserName;
                 // Gather information about the application and the environment
-                Assembly assem = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // Each attribute lookup takes element [0]. It throws if the assembly lacks that
                 // attribute, and the outer catch then logs the failure.
-                Title = ((AssemblyTitleAttribute)assem.GetCustomAttributes(typeof(AssemblyTitleAttribute), false)[0]).Title.ToString();
-                Product = ((AssemblyProductAttribute)assem.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0]).Product.ToString();
-                Copyright = ((AssemblyCopyrightAttribute)assem.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0]).Copyright.ToString();
-                Company = ((AssemblyCompanyAttribute)assem.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0]).Company.ToString();
-                Description = ((AssemblyDescriptionAttribute)assem.GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)[0]).Description.ToString();
-                string[] v = assem.GetName().Version.ToString().Split('.');
-                Version = string.Format("{0}.{1}.{2}", v[0], Convert.ToInt32(v[1]).ToString("00"), Convert.ToInt32(v[2]).ToString("00"));
-                string myFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                Title = ((AssemblyTitleAttribute)assembly.GetCustomAttributes(typeof(AssemblyTitleAttribute), false)[0]).Title;
+                Product = ((AssemblyProductAttribute)assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0]).Product;
+                Copyright = ((AssemblyCopyrightAttribute)assembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0]).Copyright;
+                Company = ((AssemblyCompanyAttribute)assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0]).Company;
+                Description = ((AssemblyDescriptionAttribute)assembly.GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)[0]).Description;
+                string[] versionParts = assembly.GetName().Version.ToString().Split('.');
+                Version = string.Format("{0}.{1}.{2}", versionParts[0], Convert.ToInt32(versionParts[1]).ToString("00"), Convert.ToInt32(versionParts[2]).ToString("00"));
                 ProductTreeItems = new ObservableCollection<TreeViewItemVm>();
                 InitializeContent();
                 Flogger.WriteDiagnostic(Flogger.GetFlogDetail("ApplicationVm.Initialize completed"));
@@ -398,8 +397,8 @@ namespace MellaLor.ViewModel
         public string VisioTemplatePath { get; private set; }
         public string VisioPersonalTemplates { get; private set; }
         public string VisioMyShapesPath { get; private set; }
-        public bool OfficeIs2Cr { get; private set; }
-        public string OfficeCrCulture { get; private set; }
+        public bool OfficeIsC2R { get; private set; }
+        public string OfficeC2RCulture { get; private set; }
 
         public string Title { get; private set; }
         public string Product { get; private set; }
@@ -430,12 +429,11 @@ namespace MellaLor.ViewModel
         {
             if (document == null) return;
             if (!DocumentVms.Any(d => d.ID.Equals(document.ID))) return;
-            var x = DocumentVms.First(d => d.ID.Equals(document.ID));
-            DocumentVms.Remove(x);
+            var documentVm = DocumentVms.First(d => d.ID.Equals(document.ID));
+            DocumentVms.Remove(documentVm);
             // Dispose can run twice here: once through the IDisposable cast and again directly.
-            if (x is IDisposable) ((IDisposable)x).Dispose();
-            x.Dispose();
-            x = null;
+            if (documentVm is IDisposable) ((IDisposable)documentVm).Dispose();
+            documentVm.Dispose();
         }
 
         public bool TryCreate(Document document, out DocumentVm documentVm)
@@ -458,16 +456,14 @@ namespace MellaLor.ViewModel
 
         internal Document GetDocument(int ID)
         {
-            var documentVM = DocumentVms.FirstOrDefault(x => x.ID == ID);
-            if (documentVM is null) return null;
-            return documentVM.Document;
+            var documentVm = DocumentVms.FirstOrDefault(x => x.ID == ID);
+            if (documentVm is null) return null;
+            return documentVm.Document;
         }
 
         internal DocumentVm GetDocumentVm(int ID)
         {
-            var documentVM = DocumentVms.FirstOrDefault(x => x.ID == ID);
-            if (documentVM is null) return null;
-            return documentVM;
+            return DocumentVms.FirstOrDefault(x => x.ID == ID);
         }
 
         internal void SetVisioInfo()
@@ -485,18 +481,18 @@ namespace MellaLor.ViewModel
                 VisioVersion = RegistryHelpers.GetVisioVersion(VisioExePath);
                 VisioFullVersion = RegistryHelpers.GetVisioFullVersion(VisioExePath);
                 VisioKeyName = RegistryHelpers.GetVisioKeyName(VisioPlatform, VisioVersion);
-                OfficeIs2Cr = RegistryHelpers.GetOfficeIsC2R();
+                OfficeIsC2R = RegistryHelpers.GetOfficeIsC2R();
                 VisioLicenseCache = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "LicenseCache");
                 VisioStencilPath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "StencilPath");
                 VisioStencilDisplayMode = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "StencilDisplayMode");
                 VisioTemplatePath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "TemplatePath");
                 VisioPersonalTemplates = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "PersonalTemplates");
                 VisioMyShapesPath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "MyShapesPath");
-                OfficeCrCulture = RegistryHelpers.GetOfficeC2RSetting("ClientCulture");
+                OfficeC2RCulture = RegistryHelpers.GetOfficeC2RSetting("ClientCulture");
             }
             catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.SetVisioInfo", ex));
+                Flogger.WriteError(Flogger.GetFlogDetail("ApplicationVm.SetVisioInfo", ex));
             }
         }
 
@@ -672,45 +668,45 @@ namespace MellaLor.ViewModel
         {
             var tree = new List<TreeViewItemVm>();
 
-            // GROUP 0 - FIRST TWO CHARACTERS
-            var group0 = products.Where(p => !string.IsNullOrEmpty(p.PartNumber))
+            // Level 0: the first two characters
+            var rootGroups = products.Where(p => !string.IsNullOrEmpty(p.PartNumber))
                 .GroupBy(p => GetRootPartPrefix(p.PartNumber, level: 0))
                 .OrderBy(g => g.Key);
 
-            foreach (var g0 in group0)
+            foreach (var rootGroup in rootGroups)
             {
-                var rootNode = new TreeViewItemVm(g0.Key, null);
+                var rootNode = new TreeViewItemVm(rootGroup.Key, null);
                 
-                // GROUP 1 - ALWAYS SUBSET OF GROUP 0
-                var group1 = g0.GroupBy(p => GetRootPartPrefix(p.PartNumber, level: 1))
+                // Level 1: grouped within each level-0 group
+                var subGroups = rootGroup.GroupBy(p => GetRootPartPrefix(p.PartNumber, level: 1))
                     .OrderBy(g => g.Key);
 
-                foreach (var g1 in group1)
+                foreach (var subGroup in subGroups)
                 {
-                    var g1Node = new TreeViewItemVm(g1.Key, null);
+                    var subNode = new TreeViewItemVm(subGroup.Key, null);
                     
-                    // BINARY GROUPING - NO 3RD GROUP REQUIRED
-                    var g1Products = g1.OrderBy(p => p.PartNumber);
+                    // Two levels only: the products sit directly under level 1
+                    var subGroupProducts = subGroup.OrderBy(p => p.PartNumber);
                     
-                    foreach(var p in g1Products)
+                    foreach(var p in subGroupProducts)
                     {
                         var productNode = new TreeViewItemVm($"{p.PartNumber} [{p.ProductNumber}] {p.Description}", p);
-                        if (!g1Node.Children.Any(c => c.Header == productNode.Header))
+                        if (!subNode.Children.Any(c => c.Header == productNode.Header))
                         {
-                            g1Node.Children.Add(productNode);
+                            subNode.Children.Add(productNode);
                         }
                     }
                     
-                    if (!rootNode.Children.Any(c => c.Header == g1Node.Header))
+                    if (!rootNode.Children.Any(c => c.Header == subNode.Header))
                     {
-                        rootNode.Children.Add(g1Node);
+                        rootNode.Children.Add(subNode);
                     }
                 }
                 
-                // ADD PARENT ONLY ONCE
+                // Each root is added only once
                 if (!tree.Any(c => c.Header == rootNode.Header))
                 {
-                    if (!tree.Any(c => c.Header == rootNode.Header)) tree.Add(rootNode);
+                    tree.Add(rootNode);
                 }
             }
             return tree;
@@ -722,47 +718,47 @@ namespace MellaLor.ViewModel
         {
             var tree = new List<TreeViewItemVm>();
 
-            // GROUP 0 - SPLIT ON '-'
-            var group0 = products.Where(p => !string.IsNullOrEmpty(p.ProductNumber))
+            // Level 0: the text before the first '-'
+            var rootGroups = products.Where(p => !string.IsNullOrEmpty(p.ProductNumber))
                 .GroupBy(p => GetRootProductPrefix(p.ProductNumber, level: 0))
                 .OrderBy(g => g.Key);
 
-            foreach (var g0 in group0)
+            foreach (var rootGroup in rootGroups)
             {
-                var rootNode = new TreeViewItemVm(g0.Key, null);
+                var rootNode = new TreeViewItemVm(rootGroup.Key, null);
                 
-                // GROUP 1 - ALWAYS SUBSET OF GROUP 0
-                var group1 = g0.GroupBy(p => GetRootProductPrefix(p.ProductNumber, level: 1))
+                // Level 1: grouped within each level-0 group
+                var subGroups = rootGroup.GroupBy(p => GetRootProductPrefix(p.ProductNumber, level: 1))
                     .OrderBy(g => g.Key);
 
-                foreach (var g1 in group1)
+                foreach (var subGroup in subGroups)
                 {
-                    var g1Node = new TreeViewItemVm(g1.Key, null);
+                    var subNode = new TreeViewItemVm(subGroup.Key, null);
                     
-                    // BINARY GROUPING - NO 3RD GROUP REQUIRED
-                    var g1Products = g1.OrderBy(p => p.ProductNumber);
+                    // Two levels only: the products sit directly under level 1
+                    var subGroupProducts = subGroup.OrderBy(p => p.ProductNumber);
                     
-                    foreach(var p in g1Products)
+                    foreach(var p in subGroupProducts)
                     {
                         // The product number comes first here so the visible text sorts and reads
                         // by the number this view is grouped on.
                         var productNode = new TreeViewItemVm($"{p.ProductNumber} [{p.PartNumber}] {p.Description}", p);
-                        if (!g1Node.Children.Any(c => c.Header == productNode.Header))
+                        if (!subNode.Children.Any(c => c.Header == productNode.Header))
                         {
-                            g1Node.Children.Add(productNode);
+                            subNode.Children.Add(productNode);
                         }
                     }
                     
-                    if (!rootNode.Children.Any(c => c.Header == g1Node.Header))
+                    if (!rootNode.Children.Any(c => c.Header == subNode.Header))
                     {
-                        rootNode.Children.Add(g1Node);
+                        rootNode.Children.Add(subNode);
                     }
                 }
                 
-                // ADD PARENT ONLY ONCE
+                // Each root is added only once
                 if (!tree.Any(c => c.Header == rootNode.Header))
                 {
-                    if (!tree.Any(c => c.Header == rootNode.Header)) tree.Add(rootNode);
+                    tree.Add(rootNode);
                 }
             }
             return tree;
@@ -774,11 +770,11 @@ namespace MellaLor.ViewModel
             // empty part numbers before calling.
             if (string.IsNullOrEmpty(value)) return "Unknown";
 
-            string[] parts1 = value.Split(new[] { '.', '-', '_', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] tokens = value.Split(new[] { '.', '-', '_', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // This holds for almost any value of two or more characters, dash or not, so level 1
             // usually takes the first token. For "ABCD-12" that is "ABCD"; for "ABCDEFG" it is the
             // whole string, because no separator splits it.
-            bool parts1Found = parts1.Length < value.Length;
+            bool tokensFound = tokens.Length < value.Length;
 
             string prefix = "";
             if (level == 0)
@@ -787,9 +783,9 @@ namespace MellaLor.ViewModel
                 // "AB-12" this gives "AB" and for "A" it gives "A".
                 prefix = value.Substring(0, Math.Min(value.Length, 2));
             }
-            else if (parts1Found)
+            else if (tokensFound)
             {
-                prefix = parts1.GetValue(0).ToString();
+                prefix = tokens.GetValue(0).ToString();
             }
             else
             {
@@ -804,24 +800,24 @@ namespace MellaLor.ViewModel
         {
             if (string.IsNullOrEmpty(value)) return "Unknown";
 
-            string[] parts0 = value.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] dashParts = value.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
             // Splitting on '-' yields at most as many parts as there are characters, so this test
             // is true for any string longer than one character, even with no '-' in it. For
-            // "AB-12.3" it gives parts0[0] = "AB"; for "XYZ" it gives the whole string "XYZ" as
+            // "AB-12.3" it gives dashParts[0] = "AB"; for "XYZ" it gives the whole string "XYZ" as
             // the prefix.
-            bool parts0Found = parts0.Length < value.Length;
+            bool dashPartsFound = dashParts.Length < value.Length;
             
-            string[] parts1 = value.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-            bool parts1Found = parts1.Length < value.Length;
+            string[] dotParts = value.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            bool dotPartsFound = dotParts.Length < value.Length;
 
             string prefix = "";
-            if (level == 0 && parts0Found)
+            if (level == 0 && dashPartsFound)
             {
-                prefix = parts0.GetValue(0).ToString();
+                prefix = dashParts.GetValue(0).ToString();
             }
-            else if (level == 1 && parts1Found)
+            else if (level == 1 && dotPartsFound)
             {
-                prefix = parts1.GetValue(0).ToString();
+                prefix = dotParts.GetValue(0).ToString();
             }
             else
             {
@@ -838,33 +834,32 @@ namespace MellaLor.ViewModel
             // A wParam of 86 is the 'V' key code. While no text box is current and the clipboard
             // holds a metafile together with text, the message is reported as handled. Without
             // text, it passes through.
-            if (CurrrentTextBox is null && System.Windows.Clipboard.ContainsData(System.Windows.DataFormats.EnhancedMetafile) && msg.wParam == 86)
+            if (CurrentTextBox is null && System.Windows.Clipboard.ContainsData(System.Windows.DataFormats.EnhancedMetafile) && msg.wParam == 86)
             {
 
                 // Don't allow paste to canvas if text contained in clipboard
 
                 if (!System.Windows.Clipboard.ContainsText()) return false;
 
-                IDataObject clipboard = System.Windows.Clipboard.GetDataObject();
                 return true;
             }
 
             // The keys below are handled only while a text box is current.
-            if (CurrrentTextBox is null) return false;  // Not hovering over textbox
+            if (CurrentTextBox is null) return false;  // Not hovering over textbox
 
             // A wParam of 46 is the Delete key code. Message 258 is WM_CHAR, so only the key-down
             // message is consumed, and the character message passes through.
             if (msg.wParam == 46)        // Delete
             {
                 if (msg.message == 258) return false;
-                if (CurrrentTextBox.SelectionLength > 0)
+                if (CurrentTextBox.SelectionLength > 0)
                 {
 
                     // Delete
-                    CurrrentTextBox.Text.Remove(CurrrentTextBox.SelectionStart, CurrrentTextBox.SelectionLength);
+                    CurrentTextBox.Text.Remove(CurrentTextBox.SelectionStart, CurrentTextBox.SelectionLength);
 
                     //Clear
-                    CurrrentTextBox.SelectedText = "";
+                    CurrentTextBox.SelectedText = "";
 
                 }
 
@@ -889,28 +884,28 @@ namespace MellaLor.ViewModel
 
                 if (msg.wParam == 65)        // Select All
                 {
-                    CurrrentTextBox.SelectionStart = 0;
-                    CurrrentTextBox.SelectionLength = CurrrentTextBox.Text.Length;
-                    CurrrentTextBox.SelectedText = CurrrentTextBox.Text;
+                    CurrentTextBox.SelectionStart = 0;
+                    CurrentTextBox.SelectionLength = CurrentTextBox.Text.Length;
+                    CurrentTextBox.SelectedText = CurrentTextBox.Text;
                     return true;
 
                 }
 
                 if (msg.wParam == 67)        // Copy
                 {
-                    System.Windows.Clipboard.SetText(CurrrentTextBox.SelectedText);
+                    System.Windows.Clipboard.SetText(CurrentTextBox.SelectedText);
                     return true;
 
                 }
 
                 if (msg.wParam == 88)        // Cut
                 {
-                    System.Windows.Clipboard.SetText(CurrrentTextBox.SelectedText);
+                    System.Windows.Clipboard.SetText(CurrentTextBox.SelectedText);
 
-                    if (CurrrentTextBox.SelectionLength > 0)
+                    if (CurrentTextBox.SelectionLength > 0)
                     {
-                        CurrrentTextBox.Text = CurrrentTextBox.Text.Remove(CurrrentTextBox.SelectionStart, CurrrentTextBox.SelectionLength);
-                        CurrrentTextBox.SelectedText = "";
+                        CurrentTextBox.Text = CurrentTextBox.Text.Remove(CurrentTextBox.SelectionStart, CurrentTextBox.SelectionLength);
+                        CurrentTextBox.SelectedText = "";
                     }
 
                     return true;
@@ -921,21 +916,21 @@ namespace MellaLor.ViewModel
                 {
                     // Without text on the clipboard, Visio handles the paste itself.
                     if (!System.Windows.Clipboard.ContainsText()) return false;  // No text for the textbox to handle so we'll send it on to Visio
-                    CurrrentTextBox.SelectedText = System.Windows.Clipboard.GetText();   
+                    CurrentTextBox.SelectedText = System.Windows.Clipboard.GetText();   
                     
                     return true;
                 }
 
                 if (msg.wParam == 90)        // Undo
                 {
-                    CurrrentTextBox.Undo();
+                    CurrentTextBox.Undo();
 
                     return true;
                 }
 
                 if (msg.wParam == 89)        // Redo
                 {
-                    CurrrentTextBox.Redo();
+                    CurrentTextBox.Redo();
                     return true;
 
                 }

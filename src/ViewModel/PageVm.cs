@@ -82,7 +82,6 @@ namespace MellaLor.ViewModel
         {
             try
             {
-                var page = Page;
                 InitializeNicProductsView();
                 RefreshShapes();
             }
@@ -98,13 +97,7 @@ namespace MellaLor.ViewModel
         public Page Page
         {
             get => _page;
-            set
-            {
-                if (SetProperty(ref _page, value))
-                {
-                    _ = _page;
-                }
-            }
+            set => SetProperty(ref _page, value);
         }
 
         /// <summary>
@@ -274,7 +267,7 @@ namespace MellaLor.ViewModel
         /// connection points. Returns null if no master exists or the drop fails, and returns the
         /// dropped shape even if a later step throws.
         /// </summary>
-        public Shape DropProductOnFirstAvailablePort(Shape shape, nicProduct product, List<(short from, double fromX, double fromY, byte beginArrow, bool towardsGlue, int toSheet, string toName, (short toCell, short toPoint, bool targetGlue, double targetX, double targetY, double beginX, double beginY) targetGeo)> cnxns)
+        public Shape DropProductOnFirstAvailablePort(Shape shape, nicProduct product, List<(short Row, double X, double Y, byte pointType, bool isConnected, int shapeid, string formula, (short iSection, short iRow, bool isOneD, double locPinX, double locPinY, double width, double height) P)> cnxns)
         {
             Shape dropShape = null;
             try
@@ -284,13 +277,13 @@ namespace MellaLor.ViewModel
                 dropShape = Page.Drop(master, shape.CellsU["PinX"].ResultIU, shape.CellsU["PinY"].ResultIU);
                 if (dropShape == null) return null;
 
-                // When nothing matches, FirstOrDefault returns the default tuple, whose fromX is
+                // When nothing matches, FirstOrDefault returns the default tuple, whose X is
                 // 0. That leaves port at 0.
-                var portCnxn = cnxns.FirstOrDefault(c => c.beginArrow != 1 && !c.towardsGlue);
+                var portCnxn = cnxns.FirstOrDefault(c => c.pointType != 1 && !c.isConnected);
                 var port = 0;
-                if (portCnxn.fromX != 0)
+                if (portCnxn.X != 0)
                 {
-                    port = portCnxn.from;
+                    port = portCnxn.Row;
                 }
                 // Glues row 0 of the dropped shape's connection points to the chosen
                 // connection-point row on the target.
@@ -302,7 +295,7 @@ namespace MellaLor.ViewModel
             }
             catch (Exception e)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("PageVm.DropProductOnFirstPort", e));
+                Flogger.WriteError(Flogger.GetFlogDetail("PageVm.DropProductOnFirstAvailablePort", e));
             }
             return dropShape;
         }        
@@ -389,11 +382,11 @@ namespace MellaLor.ViewModel
                 }
                 // Otherwise the value is a semicolon-separated list of master product numbers,
                 // matched exactly and case-sensitively.
-                var pns = prodsToAdd.Split(';');
+                var productNumbers = prodsToAdd.Split(';');
                 SnapIns = DocumentVm.ApplicationVm.Stencils
                     .Where(s => s?.Masters != null)
                     .SelectMany(s => s.Masters)
-                    .Where(m => m?.Products != null && pns.Contains(m.MasterProductNumber))
+                    .Where(m => m?.Products != null && productNumbers.Contains(m.MasterProductNumber))
                     .SelectMany(m => m.Products)
                     .Where(p => p != null)
                     .ToList();

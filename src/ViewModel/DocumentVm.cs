@@ -64,14 +64,7 @@ namespace MellaLor.ViewModel
                     {
                         if (page.Type == (short)VisPageTypes.visTypeForeground)
                         {
-                            if (page != ApplicationVm.Application.ActivePage)
-                            {
-                                PageVms.Add(new PageVm(this, page));
-                            }
-                            else
-                            {
-                                PageVms.Add(new PageVm(this, page));
-                            }
+                            PageVms.Add(new PageVm(this, page));
                         }
                     }
 
@@ -84,8 +77,6 @@ namespace MellaLor.ViewModel
                     }
                 });
             }
-
-            var x = ActivePageVm;
         }
 
         ~DocumentVm()
@@ -198,24 +189,12 @@ namespace MellaLor.ViewModel
         public PageVm ActivePageVm
         {
             get => _activePageVm;
-            set
-            {
-                if (SetProperty(ref _activePageVm, value))
-                {
-                    var activePage = _activePageVm;
-                }
-            }
+            set => SetProperty(ref _activePageVm, value);
         }
         public PageVm SelectedPageVm
         {
             get => _selectedPageVm;
-            set
-            {
-                if (SetProperty(ref _selectedPageVm, value))
-                {
-                    var selectedPage = _selectedPageVm;
-                }
-            }
+            set => SetProperty(ref _selectedPageVm, value);
         }
         public ApplicationVm? ApplicationVm
         {
@@ -333,7 +312,7 @@ namespace MellaLor.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    Flogger.WriteError(Flogger.GetFlogDetail("AddonWindowHandler.IsAnchorWindowOpen", ex));
+                    Flogger.WriteError(Flogger.GetFlogDetail("DocumentVm.IsAnchorWindowOpen", ex));
                 }
             });
             return isOpen;
@@ -349,7 +328,6 @@ namespace MellaLor.ViewModel
             AddonWindowWrapper addonWindowWrapper;
             try
             {
-                bool isOpen = IsAnchorWindowOpen(windowType);
                 addonWindowWrapper = GetAddonWindowWrapper(windowType);
 
                 VisioThreadInvoker.Invoke(() =>
@@ -386,7 +364,7 @@ namespace MellaLor.ViewModel
                     }
                     catch (Exception ex)
                     {
-                        Flogger.WriteError(Flogger.GetFlogDetail("DocumentVm.ExplorerWindow", ex));
+                        Flogger.WriteError(Flogger.GetFlogDetail("DocumentVm.ToggleAnchorWindow", ex));
                     }
                 });
             }
@@ -414,13 +392,13 @@ namespace MellaLor.ViewModel
                 anchorWindow = SetAddonWindowWrapper(windowType);
                 anchorWindow.FormToShow = new FormAnchor();
                 ((FormAnchor)anchorWindow.FormToShow).SetDocument(this, windowType);
-                var WindowState = GetDesiredWindowPosition(windowType);
+                var windowState = GetDesiredWindowPosition(windowType);
                 foreach (Microsoft.Office.Interop.Visio.Window window in ApplicationVm.Application.Windows)
                 {
                     if (window.Type == (short)Microsoft.Office.Interop.Visio.VisWinTypes.visDrawing && window.Document.ID == ID)
                     {
                         var sWindowTitle = ViewHelpers.GetAppTitle(windowType);
-                        anchorWindow.ShowWindow(window, sWindowTitle, ViewHelpers.GetAppMergeTitle(windowType), ViewHelpers.GetCustomMergeId(windowType), (int)WindowState, iLeft, iTop, iWidth, iHeight);
+                        anchorWindow.ShowWindow(window, sWindowTitle, ViewHelpers.GetAppMergeTitle(windowType), ViewHelpers.GetCustomMergeId(windowType), (int)windowState, iLeft, iTop, iWidth, iHeight);
                         // AnchorWindowClosed clears _AnchorWindowApp when the panel ends, so the
                         // next toggle builds a fresh one.
                         anchorWindow.Terminate += AnchorWindowClosed;
@@ -447,7 +425,6 @@ namespace MellaLor.ViewModel
         {
             try
             {
-                bool isOpen = IsAnchorWindowOpen(windowType);
                 AddonWindowWrapper addonWindowWrapper = GetAddonWindowWrapper(windowType);
                 try
                 {
@@ -488,12 +465,12 @@ namespace MellaLor.ViewModel
         /// </summary>
         private VisWindowStates GetDesiredWindowPosition(ViewHelpers.eAnchorWindowType windowType)
         {
-            VisWindowStates WindowState = VisWindowStates.visWSMaximized | VisWindowStates.visWSDockedTop | (VisWindowStates)0x08000000;
+            VisWindowStates windowState = VisWindowStates.visWSMaximized | VisWindowStates.visWSDockedTop | (VisWindowStates)0x08000000;
             if (windowType.Equals(ViewHelpers.eAnchorWindowType.Application))
             {
-                WindowState = VisWindowStates.visWSMaximized | VisWindowStates.visWSDockedTop | (VisWindowStates)0x08000000;
+                windowState = VisWindowStates.visWSMaximized | VisWindowStates.visWSDockedTop | (VisWindowStates)0x08000000;
             }
-            return WindowState;
+            return windowState;
         }
         [XmlIgnore]
         public AddonWindowWrapper? AnchorWindowApp { get => _AnchorWindowApp; }
@@ -525,7 +502,7 @@ namespace MellaLor.ViewModel
                     case ViewHelpers.eAnchorWindowType.Application:
                         CleanupAnchorWindow(ref _AnchorWindowApp);
                         _AnchorWindowApp = new AddonWindowWrapper();
-                        addonWindowWrapper = (_AnchorWindowApp);
+                        addonWindowWrapper = _AnchorWindowApp;
                         break;
                 }
             });
@@ -609,9 +586,9 @@ namespace MellaLor.ViewModel
         /// searched. Returns null for a null product or master, when no stencil or master matches,
         /// or on error.
         /// </summary>
-        internal Master SelectMasterByProduct(nicProduct selectednicProduct)
+        internal Master SelectMasterByProduct(nicProduct selectedProduct)
         {
-            if (selectednicProduct == null || selectednicProduct.Master == null) return null;
+            if (selectedProduct == null || selectedProduct.Master == null) return null;
 
             Master foundMaster = null;
 
@@ -619,20 +596,20 @@ namespace MellaLor.ViewModel
             {
                 VisioThreadInvoker.Invoke(() =>
                 {
-                    foreach (Microsoft.Office.Interop.Visio.Document masterdoc in VisioHelpers.GetDockedStencils(this.Document))
+                    foreach (Microsoft.Office.Interop.Visio.Document stencil in VisioHelpers.GetDockedStencils(this.Document))
                     {
-                        if (masterdoc.Name.Equals(selectednicProduct.Master.Stencil.StencilName))
+                        if (stencil.Name.Equals(selectedProduct.Master.Stencil.StencilName))
                         {
                             try
                             {
-                                if (VisioHelpers.MasterExists(masterdoc, selectednicProduct.Master.Name))
+                                if (VisioHelpers.MasterExists(stencil, selectedProduct.Master.Name))
                                 {
-                                    foreach (Master m in masterdoc.Masters)
+                                    foreach (Master m in stencil.Masters)
                                     {
                                         // NameU is the universal name, which stays the same across
                                         // interface languages, so either form of the name matches,
                                         // ignoring case.
-                                        if (m.Name.Equals(selectednicProduct.Master.Name, StringComparison.OrdinalIgnoreCase) || m.NameU.Equals(selectednicProduct.Master.Name, StringComparison.OrdinalIgnoreCase))
+                                        if (m.Name.Equals(selectedProduct.Master.Name, StringComparison.OrdinalIgnoreCase) || m.NameU.Equals(selectedProduct.Master.Name, StringComparison.OrdinalIgnoreCase))
                                         {
                                             foundMaster = m;
                                             break;
@@ -641,12 +618,12 @@ namespace MellaLor.ViewModel
                                 }
                                 else
                                 {
-                                    Flogger.WriteDiagnostic(Flogger.GetFlogDetail($"DocumentVm.SelectMasterByProduct - Master {selectednicProduct.Master.Name} not found in stencil {masterdoc.Name}"));
+                                    Flogger.WriteDiagnostic(Flogger.GetFlogDetail($"DocumentVm.SelectMasterByProduct - Master {selectedProduct.Master.Name} not found in stencil {stencil.Name}"));
                                 }
                             }
-                            catch (Exception m)
+                            catch (Exception ex)
                             {
-                                Flogger.WriteError(Flogger.GetFlogDetail("DocumentVm.SelectMasterByProduct - Select Master", m));
+                                Flogger.WriteError(Flogger.GetFlogDetail("DocumentVm.SelectMasterByProduct - Select Master", ex));
                             }
                             break;
                         }
