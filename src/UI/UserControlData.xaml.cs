@@ -15,17 +15,8 @@ namespace MellaLor.UI
             InitializeComponent();
         }
 
-        /// <summary>
-        /// Only checks the new DataContext as a DocumentVm; nothing else is done here.
-        /// </summary>
         private void UserControl_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            if (this.DataContext != null)
-            {
-                DocumentVm docVm = this.DataContext as DocumentVm;
-
-
-            }
         }
     }
 }

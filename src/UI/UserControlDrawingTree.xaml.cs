@@ -18,8 +18,8 @@ namespace MellaLor.UI
     /// </summary>
     public partial class UserControlDrawingTree : UserControl
     {
-        private PageVm selectPageVm;
-        private ShapeVm selectShapeVm;
+        private PageVm selectedPageVm;
+        private ShapeVm selectedShapeVm;
 
         public UserControlDrawingTree()
         {
@@ -53,8 +53,8 @@ namespace MellaLor.UI
             if (treeViewItem.DataContext is DocumentVm)
             {
                 documentVm.UpdateProductSummaryForDocument();
-                selectPageVm = null;
-                selectShapeVm = null;
+                selectedPageVm = null;
+                selectedShapeVm = null;
                 e.Handled = true;
                 return;
             }
@@ -62,8 +62,8 @@ namespace MellaLor.UI
             var pageVm = treeViewItem.DataContext as PageVm;
             if (pageVm != null)
             {
-                selectPageVm = pageVm;
-                selectShapeVm = null;
+                selectedPageVm = pageVm;
+                selectedShapeVm = null;
                 documentVm.UpdateProductSummary(pageVm.ShapeVms);
                 e.Handled = true;
                 return;
@@ -73,14 +73,14 @@ namespace MellaLor.UI
             if (shapeVm != null)
             {
                 // A shape always sets both fields, so SelectItem and ZoomItem can rely on
-                // selectPageVm being non-null whenever selectShapeVm is set.
-                selectPageVm = shapeVm.PageVm;
-                selectShapeVm = shapeVm;
+                // selectedPageVm being non-null whenever selectedShapeVm is set.
+                selectedPageVm = shapeVm.PageVm;
+                selectedShapeVm = shapeVm;
                 var shapes = GetShapeWithChildren(shapeVm);
                 documentVm.UpdateProductSummary(shapes);
                 if (shapeVm.Product != null)
                 {
-                    selectPageVm.SelectednicProduct = shapeVm.Product;
+                    selectedPageVm.SelectednicProduct = shapeVm.Product;
                 }
 
                 e.Handled = true;
@@ -222,7 +222,7 @@ namespace MellaLor.UI
             }
             catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ButtonExportToExcel_Click", ex));
+                Flogger.WriteError(Flogger.GetFlogDetail("UserControlDrawingTree.ExportToExcel", ex));
                 System.Windows.MessageBox.Show($"Error exporting to Excel: {ex.Message}", "Export Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 
                 // On failure the half-built workbook is closed without saving and Excel is quit.
@@ -296,7 +296,7 @@ namespace MellaLor.UI
             }
             catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ButtonExportToClipboard_Click", ex));
+                Flogger.WriteError(Flogger.GetFlogDetail("UserControlDrawingTree.CopyToClipboard", ex));
                 System.Windows.MessageBox.Show($"Error copying to clipboard: {ex.Message}", "Export Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
         }
@@ -307,13 +307,13 @@ namespace MellaLor.UI
         /// </summary>
         private void SelectItem()
         {
-            if (selectPageVm == null) { return; }
-            if (selectShapeVm == null)
+            if (selectedPageVm == null) { return; }
+            if (selectedShapeVm == null)
             {
-                Globals.ThisAddIn.Application.ActiveWindow.Page = selectPageVm.Page;
+                Globals.ThisAddIn.Application.ActiveWindow.Page = selectedPageVm.Page;
                 return;
             }
-            VisioHelpers.SelectShapeById(selectShapeVm.PageVm.Page, selectShapeVm.Shape.ID);
+            VisioHelpers.SelectShapeById(selectedShapeVm.PageVm.Page, selectedShapeVm.Shape.ID);
         }
 
         /// <summary>
@@ -322,13 +322,13 @@ namespace MellaLor.UI
         /// </summary>
         private void ZoomItem()
         {
-            if (selectPageVm == null) { return; }
-            if (selectShapeVm == null)
+            if (selectedPageVm == null) { return; }
+            if (selectedShapeVm == null)
             {
-                Globals.ThisAddIn.Application.ActiveWindow.Page = selectPageVm.Page;
+                Globals.ThisAddIn.Application.ActiveWindow.Page = selectedPageVm.Page;
                 return;
             }
-            VisioHelpers.ZoomToShapeByID(selectShapeVm.PageVm.Page, selectShapeVm.Shape.ID);
+            VisioHelpers.ZoomToShapeByID(selectedShapeVm.PageVm.Page, selectedShapeVm.Shape.ID);
         }
 
         private void MenuItem_ExpandAll_Click(object sender, RoutedEventArgs e)
@@ -448,147 +448,147 @@ namespace MellaLor.UI
         /// </summary>
         private void MenuItem_AddSnapIns_Click(object sender, RoutedEventArgs e)
         {
-            if (selectShapeVm == null || selectShapeVm.ParentShape == null) { return; }
-            var pageVm = selectShapeVm.PageVm;
-            var chassis = selectShapeVm.ParentShape;
+            if (selectedShapeVm == null || selectedShapeVm.ParentShape == null) { return; }
+            var pageVm = selectedShapeVm.PageVm;
+            var chassis = selectedShapeVm.ParentShape;
             var chassisProduct = pageVm.DocumentVm.ApplicationVm.GetProductFromPartNumber(nicDrawing.GetPartNumber(chassis));
             if (!pageVm.TrySetSnapIns(chassisProduct, pageVm.GetProductsThatAdd(chassis))) { return; }
             if (new WindowSnapIns(pageVm).ShowDialog() != true) { return; }
-            nicDrawing.AddSnapIns(chassisProduct, chassis, selectShapeVm.Shape, pageVm.SelectedSnapIn, nicDrawing.GetConnections(chassis, selectShapeVm.Shape), pageVm.SelectedQuantity);
+            nicDrawing.AddSnapIns(chassisProduct, chassis, selectedShapeVm.Shape, pageVm.SelectedSnapIn, nicDrawing.GetConnections(chassis, selectedShapeVm.Shape), pageVm.SelectedQuantity);
         }
 
         private void MenuItem_MoveSnapIn_Click(object sender, RoutedEventArgs e)
         {
-            if (selectShapeVm == null || selectShapeVm.ParentShape == null) { return; }
-            nicDrawing.MoveShape(selectShapeVm.ParentShape, selectShapeVm.Shape, nicDrawing.GetConnections(selectShapeVm.ParentShape, selectShapeVm.Shape));
+            if (selectedShapeVm == null || selectedShapeVm.ParentShape == null) { return; }
+            nicDrawing.MoveShape(selectedShapeVm.ParentShape, selectedShapeVm.Shape, nicDrawing.GetConnections(selectedShapeVm.ParentShape, selectedShapeVm.Shape));
         }
 
         private void MenuItem_RepeatItem_Click(object sender, RoutedEventArgs e)
         {
-            if (selectShapeVm == null || selectShapeVm.ParentShape == null) { return; }
-            nicDrawing.AddMore(selectShapeVm.ParentShape, selectShapeVm.Shape, selectShapeVm.Product, 1, nicDrawing.GetConnections(selectShapeVm.ParentShape, selectShapeVm.Shape));
+            if (selectedShapeVm == null || selectedShapeVm.ParentShape == null) { return; }
+            nicDrawing.AddMore(selectedShapeVm.ParentShape, selectedShapeVm.Shape, selectedShapeVm.Product, 1, nicDrawing.GetConnections(selectedShapeVm.ParentShape, selectedShapeVm.Shape));
         }
 
         private void MenuItem_ShowThisAndWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
+                if (selectedShapeVm == null) { return; }
                 // The Tag on the menu item chooses the setting group: Label, Product, Summary or
                 // Report. The first argument carries the show, hide, include or exclude choice as
                 // a flag, and the last argument gives the scope.
-                selectShapeVm.ChangeSettings(false, mi.Tag.ToString(), "ThisAndWithin");
+                selectedShapeVm.ChangeSettings(false, menuItem.Tag.ToString(), "ThisAndWithin");
             }
         }
 
         private void MenuItem_ShowThis_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(false, mi.Tag.ToString(), "This");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(false, menuItem.Tag.ToString(), "This");
             }
         }
 
         private void MenuItem_ShowWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(false, mi.Tag.ToString(), "Within");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(false, menuItem.Tag.ToString(), "Within");
             }
         }
 
         private void MenuItem_HideThisAndWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(true, mi.Tag.ToString(), "ThisAndWithin");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(true, menuItem.Tag.ToString(), "ThisAndWithin");
             }
         }
 
         private void MenuItem_HideThis_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(true, mi.Tag.ToString(), "This");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(true, menuItem.Tag.ToString(), "This");
             }
         }
 
         private void MenuItem_HideWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(true, mi.Tag.ToString(), "Within");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(true, menuItem.Tag.ToString(), "Within");
             }
         }
 
         private void MenuItem_IncludeThisAndWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(true, mi.Tag.ToString(), "ThisAndWithin");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(true, menuItem.Tag.ToString(), "ThisAndWithin");
             }
         }
 
         private void MenuItem_IncludeThis_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(true, mi.Tag.ToString(), "This");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(true, menuItem.Tag.ToString(), "This");
             }
         }
 
         private void MenuItem_IncludeWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(true, mi.Tag.ToString(), "Within");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(true, menuItem.Tag.ToString(), "Within");
             }
         }
 
         private void MenuItem_ExcludeThisAndWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(false, mi.Tag.ToString(), "ThisAndWithin");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(false, menuItem.Tag.ToString(), "ThisAndWithin");
             }
         }
 
         private void MenuItem_ExcludeThis_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(false, mi.Tag.ToString(), "This");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(false, menuItem.Tag.ToString(), "This");
             }
         }
 
         private void MenuItem_ExcludeWithin_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
-            if (mi != null)
+            var menuItem = sender as MenuItem;
+            if (menuItem != null)
             {
-                if (selectShapeVm == null) { return; }
-                selectShapeVm.ChangeSettings(false, mi.Tag.ToString(), "Within");
+                if (selectedShapeVm == null) { return; }
+                selectedShapeVm.ChangeSettings(false, menuItem.Tag.ToString(), "Within");
             }
         }
 
@@ -601,30 +601,27 @@ namespace MellaLor.UI
         /// </summary>
         private void treeViewDrawing_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            if (e.NewValue is ShapeVm)
+            if (e.NewValue is ShapeVm shapeVm)
             {
-                var shapeVm = (ShapeVm)e.NewValue;
                 if (shapeVm.Product != null)
                 {
                     shapeVm.PageVm.SelectednicProduct = shapeVm.Product;
-                    selectShapeVm = shapeVm;
-                    selectPageVm = shapeVm.PageVm;
+                    selectedShapeVm = shapeVm;
+                    selectedPageVm = shapeVm.PageVm;
                 }
             }
-            else if (e.NewValue is PageVm)
+            else if (e.NewValue is PageVm pageVm)
             {
-                var pageVm = (PageVm)e.NewValue;
                 pageVm.SelectednicProduct = null;
-                selectShapeVm = null;
-                selectPageVm = pageVm;
+                selectedShapeVm = null;
+                selectedPageVm = pageVm;
             }
-            else if (e.NewValue is DocumentVm)
+            else if (e.NewValue is DocumentVm documentVm)
             {
-                var documentVm = (DocumentVm)e.NewValue;
                 // This assumes ActivePageVm is set whenever a document node is picked.
                 documentVm.ActivePageVm.SelectednicProduct = null;
-                selectShapeVm = null;
-                selectPageVm = null;
+                selectedShapeVm = null;
+                selectedPageVm = null;
             }
         }
 

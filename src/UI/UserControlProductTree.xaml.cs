@@ -12,7 +12,7 @@ using System.Windows.Input;
 namespace MellaLor.UI
 {
     /// <summary>
-    /// UserControlProductTree.xaml 的交互逻辑
+    /// Interaction logic for UserControlProductTree.xaml
     /// </summary>
     public partial class UserControlProductTree : UserControl
     {
@@ -22,10 +22,10 @@ namespace MellaLor.UI
         /// </summary>
         public event EventHandler<nicProduct> ProductSelected;
         
-        // 拖拽相关字段
+        // Drag state
         private Point? _dragStartPoint;
         private bool _isDragging = false;
-        private Master _pendingDragMaster; // 待拖拽的主模具
+        private Master _pendingDragMaster; // the master a drag hands to the drawing
 
 
         public UserControlProductTree()
@@ -34,42 +34,43 @@ namespace MellaLor.UI
             comboBoxViewMode.SelectedIndex = 1;
         }
 
-        #region 树形视图相关事件和方法
+        #region Tree view events
         /// <summary>
-        /// 在我调用productTreeVM.SelectTreeItem(productTreeVM.ActiveDocumentVm.ActivePageVm.SelectednicProduct)，来加载树状结构视图的时候加载不同的datacontext对象，数据的选择依据是节点是否有子节点
+        /// Makes the selected node's product (or a master's first product) the page's selected
+        /// product and the master a drag will carry.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void TreeViewItem_Selected(object sender, RoutedEventArgs e)
         {
-            // 记录主视图选中的信息，后不同的datacontext对象，是产品类型，还是master，visio生成时直接获取部件树对象里面选中的内容
-            if (e.OriginalSource is TreeViewItem tvi)
+            // The node's Tag is a product or a master; either gives the master to drag.
+            if (e.OriginalSource is TreeViewItem treeViewItem)
             {
-                if (tvi.DataContext is TreeViewItemVm tiVm)
+                if (treeViewItem.DataContext is TreeViewItemVm itemVm)
                 {
-                    if (tiVm.Tag != null)
+                    if (itemVm.Tag != null)
                     {
-                        ApplicationVm appVM = this.DataContext as ApplicationVm;
-                        if (appVM != null && appVM.ActiveDocumentVm != null && appVM.ActiveDocumentVm.ActivePageVm != null)
+                        ApplicationVm appVm = this.DataContext as ApplicationVm;
+                        if (appVm != null && appVm.ActiveDocumentVm != null && appVm.ActiveDocumentVm.ActivePageVm != null)
                         {
-                            // 首先检查 tiVm.Tag 是否为 nicProduct 类型  
-                            if (tiVm.Tag is nicProduct product)
+                            // A product node
+                            if (itemVm.Tag is nicProduct product)
                             {
-                                appVM.ActiveDocumentVm.ActivePageVm.SelectednicProduct = product;
-                                // nicProduct 分支模具选择，暂存待拖拽的模具信息
-                                _pendingDragMaster = appVM.ActiveDocumentVm.SelectMasterByProduct(appVM.ActiveDocumentVm.ActivePageVm.SelectednicProduct);
-                                // 通知外部控件
+                                appVm.ActiveDocumentVm.ActivePageVm.SelectednicProduct = product;
+                                // Keep its master for a drag
+                                _pendingDragMaster = appVm.ActiveDocumentVm.SelectMasterByProduct(appVm.ActiveDocumentVm.ActivePageVm.SelectednicProduct);
+                                // Tell the other views
                                 this.ProductSelected?.Invoke(this, product);
                             }
-                            // 否则，检查 tiVm.Tag 是否为 nicMaster 类型  
-                            else if (tiVm.Tag is nicMaster master)
+                            // A master node
+                            else if (itemVm.Tag is nicMaster master)
                             {
                                 // Selecting a master stands for its first product; First throws if
                                 // the master has no products.
-                                appVM.ActiveDocumentVm.ActivePageVm.SelectednicProduct = master.Products.First();
-                                // nicMaster 分支模具选择（使用第一个产品），暂存待拖拽的模具信息
-                                _pendingDragMaster = appVM.ActiveDocumentVm.SelectMasterByProduct(appVM.ActiveDocumentVm.ActivePageVm.SelectednicProduct);
-                                // 发送第一个产品的通知
+                                appVm.ActiveDocumentVm.ActivePageVm.SelectednicProduct = master.Products.First();
+                                // Keep the master of its first product for a drag
+                                _pendingDragMaster = appVm.ActiveDocumentVm.SelectMasterByProduct(appVm.ActiveDocumentVm.ActivePageVm.SelectednicProduct);
+                                // Tell the other views about the first product
                                 this.ProductSelected?.Invoke(this, master.Products.First());
                             }
                             else
@@ -103,7 +104,7 @@ namespace MellaLor.UI
         }
 
         /// <summary>
-        /// 树视图双击事件
+        /// Double-click on the tree
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -111,10 +112,10 @@ namespace MellaLor.UI
         {
         }
         #endregion
-        #region 拖拽相关事件和方法
+        #region Drag events
 
         /// <summary>
-        /// 处理treeViewProducts的左键移动事件，来使得可以将treeview中的元素拖拽至主视图窗口
+        /// Drags the pending master from the tree onto the drawing window.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
@@ -124,7 +125,7 @@ namespace MellaLor.UI
                 _dragStartPoint.HasValue &&
                 _pendingDragMaster != null)
             {
-                // 计算拖拽起始位置与当前位置的偏移量
+                // Distance moved since the button went down
                 Point currentPoint = e.GetPosition(this.treeViewProducts);
                 Vector diff = _dragStartPoint.Value - currentPoint;
 
@@ -140,17 +141,17 @@ namespace MellaLor.UI
 
                     try
                     {
-                        // 启动拖拽操作，将待拖拽的模具信息传递给处理方法  
+                        // Start the drag with the pending master
                         DragDrop.DoDragDrop(this, _pendingDragMaster, DragDropEffects.Copy);
                     }
                     catch (Exception err)
                     {
-                        // 捕获并记录拖拽过程中的异常，防止因异常导致不必要的进程退出  
+                        // A failed drag is logged, so it cannot end the host process
                         Flogger.WriteError(Flogger.GetFlogDetail("treeViewProducts", err));
                     }
                     finally
                     {
-                        // 无论拖拽成功还是失败，都需要重置拖拽状态
+                        // Reset the drag state whether or not the drop worked
                         _isDragging = false;
                         // Clearing the start point means another drag needs a fresh button press,
                         // even if the button is still held.
@@ -161,41 +162,42 @@ namespace MellaLor.UI
         }
 
         /// <summary>
-        /// 处理treeViewProducts的预览左键按下事件。方法的主要目的是通过获取当前选择产品的主模具信息，为后续的拖拽操作做准备，使得可以将listbox中的产品拖拽至主视图窗口
+        /// Records where the button went down and prepares the master of the current product, so a
+        /// following move can drag it onto the drawing window.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
         private void TreeViewProducts_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            // 记录鼠标按下时的位置，以便在后续的 MouseMove 事件中判断是否达到拖拽起始条件
+            // The start point that MouseMove measures the drag threshold from
             _dragStartPoint = e.GetPosition(this.treeViewProducts);
-            // 重置拖拽状态标志变量
+            // No drag is running yet
             _isDragging = false;
-            // 根据数据绑定的数据进行分析，提前预备拖判断需要的数据，以便判断是否可以从数据树拖拽到视图窗口
+            // Prepare the master a drag would carry
             _pendingDragMaster = null;
             if (this.DataContext != null)
             {
-                ApplicationVm appVM = this.DataContext as ApplicationVm;
-                if (appVM != null && appVM.ActiveDocumentVm != null && appVM.ActiveDocumentVm.ActivePageVm != null)
+                ApplicationVm appVm = this.DataContext as ApplicationVm;
+                if (appVm != null && appVm.ActiveDocumentVm != null && appVm.ActiveDocumentVm.ActivePageVm != null)
                 {
                     // Preview down fires before the clicked item is selected, so this takes the
                     // master from the page's current product; the Selected handler then replaces
                     // it with the clicked node's master.
-                    _pendingDragMaster = appVM.ActiveDocumentVm.SelectMasterByProduct(appVM.ActiveDocumentVm.ActivePageVm.SelectednicProduct);
+                    _pendingDragMaster = appVm.ActiveDocumentVm.SelectMasterByProduct(appVm.ActiveDocumentVm.ActivePageVm.SelectednicProduct);
                 }
             }
         }
         #endregion
 
 
-        #region 右键菜单打开网站
+        #region Context menu: open the web page
         private void MenuItemUrl_Click(object sender, RoutedEventArgs e)
         {
             var selectedItem = treeViewProducts.SelectedItem;
             if (selectedItem == null)
                 return;
 
-            // 打开产品页面
+            // Open the product's page
             var tag = ((TreeViewItemVm)selectedItem).Tag;
 
             if(tag is nicProduct product)

@@ -59,10 +59,6 @@ namespace MellaLor.UI
 
         private void UserControl_DataContextChanged(object sender, System.Windows.DependencyPropertyChangedEventArgs e)
         {
-            if (this.DataContext != null)
-            {
-                PageVm pageVm = this.DataContext as PageVm;
-            }
         }
 
         /// <summary>
@@ -85,16 +81,16 @@ namespace MellaLor.UI
         /// While the match box has the focus, the host's key messages edit its text instead of the
         /// drawing (ApplicationVm.MessageForAddon).
         /// </summary>
-        private void textBlockMatch_GotFocus(object sender, RoutedEventArgs e)
+        private void textBoxMatch_GotFocus(object sender, RoutedEventArgs e)
         {
             PageVm pageVm = this.DataContext as PageVm;
             if (pageVm != null)
             {
-                pageVm.DocumentVm.ApplicationVm.CurrentTextBox = textBlockMatch;
+                pageVm.DocumentVm.ApplicationVm.CurrentTextBox = textBoxMatch;
             }
         }
 
-        private void textBlockMatch_LostFocus(object sender, RoutedEventArgs e)
+        private void textBoxMatch_LostFocus(object sender, RoutedEventArgs e)
         {
             PageVm pageVm = this.DataContext as PageVm;
             if (pageVm != null)
@@ -105,10 +101,6 @@ namespace MellaLor.UI
 
         private void dataGridResults_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (this.DataContext != null)
-            {
-                PageVm pageVm = this.DataContext as PageVm;
-            }
         }
 
         /// <summary>

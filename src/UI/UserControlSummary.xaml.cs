@@ -26,10 +26,10 @@ namespace MellaLor.UI
         /// </summary>
         private void buttonWeb_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            nicProduct nicProduct = this.DataContext as nicProduct;
-            if (nicProduct != null)
+            nicProduct product = this.DataContext as nicProduct;
+            if (product != null)
             {
-                Process.Start(new ProcessStartInfo() { FileName = nicProduct?.Master.Url, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo() { FileName = product.Master.Url, UseShellExecute = true });
             }
 
         }

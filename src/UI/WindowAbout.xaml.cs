@@ -1,11 +1,10 @@
 using System.Deployment.Application;
 using System.Reflection;
 using System.Windows;
-using System.Windows.Markup;
 
 namespace MellaLor.UI;
 
-public partial class WindowAbout : Window, IComponentConnector
+public partial class WindowAbout : Window
 {
     /// <summary>
     /// Labels are filled from assembly attributes of this add-in's assembly, so the dialog needs no
@@ -17,12 +16,12 @@ public partial class WindowAbout : Window, IComponentConnector
         // come after it.
         InitializeComponent();
 
-        Title = string.Format("About {0}", (object)AssemblyTitle);
-        labelProductName.Content = (object)AssemblyProduct;
-        labelVersion.Content = (object)string.Format("Version {0}", (object)AssemblyVersion);
-        labelCopyright.Content = (object)AssemblyCopyright;
-        labelCompanyName.Content = (object)AssemblyCompany;
-        textBoxDescription.Content = (object)AssemblyDescription;
+        Title = string.Format("About {0}", AssemblyTitle);
+        labelProductName.Content = AssemblyProduct;
+        labelVersion.Content = string.Format("Version {0}", AssemblyVersion);
+        labelCopyright.Content = AssemblyCopyright;
+        labelCompanyName.Content = AssemblyCompany;
+        labelDescription.Content = AssemblyDescription;
     }
 
     private void ButtonClose_Click(object sender, RoutedEventArgs e)

@@ -3,7 +3,7 @@ using System.Windows;
 namespace MellaLor.UI
 {
     /// <summary>
-    /// WindowInputBox.xaml 的交互逻辑
+    /// Interaction logic for WindowInputBox.xaml
     /// </summary>
     public partial class WindowInputBox : Window
     {

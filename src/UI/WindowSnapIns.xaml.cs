@@ -20,14 +20,14 @@ namespace MellaLor.UI
         /// Binds the dialog to the page view model and preselects the first snap-in so the grid
         /// starts with a selection.
         /// </summary>
-        public WindowSnapIns(PageVm pagVm)
+        public WindowSnapIns(PageVm pageVm)
         {
             InitializeComponent();
 
-            this.DataContext = pagVm;
-            if (pagVm.SnapIns.Count > 0)
+            this.DataContext = pageVm;
+            if (pageVm.SnapIns.Count > 0)
             {
-                pagVm.SelectedSnapIn = pagVm.SnapIns.FirstOrDefault();
+                pageVm.SelectedSnapIn = pageVm.SnapIns.FirstOrDefault();
             }
         }
         /// <summary>
