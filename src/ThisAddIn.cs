@@ -341,14 +341,14 @@ namespace MellaLor
             return false;
         }
 
-        private void VisioApplication_DocumentCreated(Microsoft.Office.Interop.Visio.Document Doc)
+        private void VisioApplication_DocumentCreated(Microsoft.Office.Interop.Visio.Document document)
         {
-            OnDocumentOpenedOrCreated(Doc);
+            OnDocumentOpenedOrCreated(document);
         }
 
-        private void VisioApplication_DocumentOpened(Microsoft.Office.Interop.Visio.Document Doc)
+        private void VisioApplication_DocumentOpened(Microsoft.Office.Interop.Visio.Document document)
         {
-            OnDocumentOpenedOrCreated(Doc);
+            OnDocumentOpenedOrCreated(document);
         }
         private void Window_SelectionChanged(Microsoft.Office.Interop.Visio.Window visioWindow)
         {
@@ -378,20 +378,20 @@ namespace MellaLor
             }
         }
 
-        private void VisioApplication_BeforeDocumentClose(Microsoft.Office.Interop.Visio.Document Doc)
+        private void VisioApplication_BeforeDocumentClose(Microsoft.Office.Interop.Visio.Document document)
         {
             try
             {
-                int subjectDocumentID = Doc.ID;
+                int subjectDocumentID = document.ID;
 
                 if (documents != null && documents.ContainsKey(subjectDocumentID))
                 {
                     //  Remove from VM
-                    DocumentVm AvtDocument = AppVm.DocumentVms.Single(dc => dc.ID == Doc.ID);
+                    DocumentVm documentVm = AppVm.DocumentVms.Single(dc => dc.ID == document.ID);
 
-                    if (AvtDocument != null)
+                    if (documentVm != null)
                     {
-                        AppVm.DocumentVms.Remove(AvtDocument);
+                        AppVm.DocumentVms.Remove(documentVm);
                     }
                     //  Close anchored views for this document, if any
                     documents[subjectDocumentID].Close();
@@ -416,11 +416,11 @@ namespace MellaLor
         public void OnActionToggleAppWindow() 
         {
             //  Retrieve VM for the current document
-            DocumentVm AvtDocument = AppVm.DocumentVms.FirstOrDefault(d => d.ID.Equals(Globals.ThisAddIn.Application.ActiveDocument.ID));
+            DocumentVm documentVm = AppVm.DocumentVms.FirstOrDefault(d => d.ID.Equals(Globals.ThisAddIn.Application.ActiveDocument.ID));
 
-            if (AvtDocument != null)
+            if (documentVm != null)
             {
-                AvtDocument.ToggleAnchorWindow(ViewHelpers.eAnchorWindowType.Application, null);
+                documentVm.ToggleAnchorWindow(ViewHelpers.eAnchorWindowType.Application, null);
             }
         }
         //---------------------------------------------------------------------------------------
@@ -459,9 +459,8 @@ namespace MellaLor
         protected override IRibbonExtensibility CreateRibbonExtensibilityObject()
         {
             // The ribbon is kept in _AddInRibbon so other code can reach it through AddInRibbon.
-            Ribbon r = new Ribbon(this);
-            _AddInRibbon = r;
-            return (r);
+            _AddInRibbon = new Ribbon(this);
+            return _AddInRibbon;
         }
 
         /// <summary>
@@ -471,41 +470,40 @@ namespace MellaLor
         {
             try
             {
-                Assembly a = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
 
                 //  Get (Namespace) and assembly attributes from AssemblyInfo
-                string _namespace = GetType().Namespace;
                 // Indexing [0] throws if an attribute is missing. The catch then only logs, and
                 // the properties assigned after the failing line keep their earlier values.
-                AssemblyTitleAttribute titleAttribute = (AssemblyTitleAttribute)a.GetCustomAttributes(typeof(AssemblyTitleAttribute), false)[0];
-                AssemblyProductAttribute productAttribute = ((AssemblyProductAttribute)a.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0]);
-                AssemblyCopyrightAttribute copyrightAttribute = (AssemblyCopyrightAttribute)a.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0];
-                AssemblyCompanyAttribute companyAttribute = (AssemblyCompanyAttribute)a.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0];
-                AssemblyDescriptionAttribute descriptionAttribute = (AssemblyDescriptionAttribute)a.GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)[0];
-                AssemblyFileVersionAttribute fileVersionAttribute = (AssemblyFileVersionAttribute)a.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false)[0];
-                AssemblyTrademarkAttribute trademarkAttribute = (AssemblyTrademarkAttribute)a.GetCustomAttributes(typeof(AssemblyTrademarkAttribute), false)[0];
+                AssemblyTitleAttribute titleAttribute = (AssemblyTitleAttribute)assembly.GetCustomAttributes(typeof(AssemblyTitleAttribute), false)[0];
+                AssemblyProductAttribute productAttribute = ((AssemblyProductAttribute)assembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false)[0]);
+                AssemblyCopyrightAttribute copyrightAttribute = (AssemblyCopyrightAttribute)assembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false)[0];
+                AssemblyCompanyAttribute companyAttribute = (AssemblyCompanyAttribute)assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute), false)[0];
+                AssemblyDescriptionAttribute descriptionAttribute = (AssemblyDescriptionAttribute)assembly.GetCustomAttributes(typeof(AssemblyDescriptionAttribute), false)[0];
+                AssemblyFileVersionAttribute fileVersionAttribute = (AssemblyFileVersionAttribute)assembly.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false)[0];
+                AssemblyTrademarkAttribute trademarkAttribute = (AssemblyTrademarkAttribute)assembly.GetCustomAttributes(typeof(AssemblyTrademarkAttribute), false)[0];
 
-                Namespace = _namespace;
+                Namespace = GetType().Namespace;
                 Title = titleAttribute.Title;
                 Product = productAttribute.Product;
-                Copyright = copyrightAttribute.Copyright.ToString();
-                Company = companyAttribute.Company.ToString();
+                Copyright = copyrightAttribute.Copyright;
+                Company = companyAttribute.Company;
                 Description = descriptionAttribute.Description;
                 Trademark = trademarkAttribute.Trademark;
                 FileVersion = fileVersionAttribute.Version;
 
                 //  Format the version as 2 places    
-                string[] verArr = FileVersion.Split('.');
-                Version = $"{verArr[0]}.{Convert.ToInt32(verArr[1]).ToString("00")}.{Convert.ToInt32(verArr[2]).ToString("00")}";
+                string[] versionParts = FileVersion.Split('.');
+                Version = $"{versionParts[0]}.{Convert.ToInt32(versionParts[1]).ToString("00")}.{Convert.ToInt32(versionParts[2]).ToString("00")}";
 
                 //  Release Update to match codebase timestamp
-                Uri uriPath = new Uri(a.CodeBase);
-                FileInfo fi = new FileInfo(uriPath.LocalPath);
+                Uri codeBaseUri = new Uri(assembly.CodeBase);
+                FileInfo fi = new FileInfo(codeBaseUri.LocalPath);
                 ReleaseDate = fi.LastWriteTime;
             }
-            catch (Exception sdx)
+            catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.SetAppInfo", sdx));
+                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.SetAppInfo", ex));
             }
         }
 
@@ -533,9 +531,9 @@ namespace MellaLor
                 VisioMyShapesPath = RegistryHelpers.GetVisioAppSetting(VisioPlatform, VisioKeyName, "MyShapesPath");
                 OfficeC2RCulture = RegistryHelpers.GetOfficeC2RSetting("ClientCulture");
             }
-            catch (Exception svx)
+            catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.SetVisioInfo", svx));
+                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.SetVisioInfo", ex));
 
             }
         }
@@ -559,22 +557,22 @@ namespace MellaLor
                 return;
             }
 
-            foreach (VisioEvent Event in eventsApplication)
+            foreach (VisioEvent visioEvent in eventsApplication)
             {
                 // Ignore problematic events
-                if (Event.Event.Equals((short)4352) ||
-                   Event.Event.Equals((short)2) ||
-                   Event.Event.Equals((short)1) ||
-                   Event.Event.Equals((short)7) ||
-                   Event.Event.Equals((short)8) ||
-                   Event.Event.Equals((short)(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc)))
+                if (visioEvent.Event.Equals((short)4352) ||
+                   visioEvent.Event.Equals((short)2) ||
+                   visioEvent.Event.Equals((short)1) ||
+                   visioEvent.Event.Equals((short)7) ||
+                   visioEvent.Event.Equals((short)8) ||
+                   visioEvent.Event.Equals((short)(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc)))
                 {
                     continue;
                 }
 
-                if (Event.Enabled == 0)
+                if (visioEvent.Enabled == 0)
                 {
-                    Event.Enabled = -1;
+                    visioEvent.Enabled = -1;
                 }
             }
         }
@@ -610,9 +608,9 @@ namespace MellaLor
                     Globals.ThisAddIn.Application.EventList.ItemFromID[id].Delete();
                 }
             }
-            catch (Exception dcx)
+            catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.DisconnectEvents", dcx));
+                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.DisconnectEvents", ex));
             }
         }
         public void DisableEvents()
@@ -622,25 +620,25 @@ namespace MellaLor
                 return;
             }
 
-            foreach (VisioEvent Event in eventsApplication)
+            foreach (VisioEvent visioEvent in eventsApplication)
             {
                 
                 try
                 {
                     // Ignore problematic events
-                    if (Event.Event.Equals((short)4352) ||
-                                       Event.Event.Equals((short)2) ||
-                                       Event.Event.Equals((short)1) ||
-                                       Event.Event.Equals((short)7) ||
-                                       Event.Event.Equals((short)8) ||
-                                       Event.Event.Equals((short)(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc)))
+                    if (visioEvent.Event.Equals((short)4352) ||
+                                       visioEvent.Event.Equals((short)2) ||
+                                       visioEvent.Event.Equals((short)1) ||
+                                       visioEvent.Event.Equals((short)7) ||
+                                       visioEvent.Event.Equals((short)8) ||
+                                       visioEvent.Event.Equals((short)(VisEventCodes.visEvtDel + (int)VisEventCodes.visEvtDoc)))
                     {
                         continue;
                     }
 
-                    if (Event.Enabled == -1)
+                    if (visioEvent.Enabled == -1)
                     {
-                        Event.Enabled = 0;
+                        visioEvent.Enabled = 0;
                     }
                 }
                 catch (Exception)
@@ -658,8 +656,6 @@ namespace MellaLor
                 if (subjectDocument == null) return false;
                 if (!VisioHelpers.IsValidDoc(subjectDocument)) return false;
 
-                Microsoft.Office.Interop.Visio.Application app = subjectDocument.Application;
-                string docName = subjectDocument.Name;
 
                 //  ConnectEvents if they aren't already
 
@@ -677,9 +673,9 @@ namespace MellaLor
                     drawings[subjectDocument.ID] = new nicDrawing(subjectDocument);
                 }
             }
-            catch (Exception rex)
+            catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.RegisterVisioDocument", rex));
+                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.RegisterVisioDocument", ex));
                 return false;
             }
             return true;
@@ -691,14 +687,11 @@ namespace MellaLor
                 if (subjectDocument == null) return false;
                 if (!VisioHelpers.IsValidDoc(subjectDocument)) return false;
 
-                Microsoft.Office.Interop.Visio.Application app = subjectDocument.Application;
-                string docName = subjectDocument.Name;
                 //  Remove the document
 
                 if (subjectDocument != null && VisioHelpers.IsValidDoc(subjectDocument))
                     if (AppVm.DocumentVms.Any(d => d.ID.Equals(subjectDocument.ID)))
                     {
-                        DocumentVm documentVm = AppVm.DocumentVms.FirstOrDefault(d => d.ID.Equals(subjectDocument.ID));
                         AppVm.RemoveDocument(subjectDocument);
                     }
 
@@ -715,9 +708,9 @@ namespace MellaLor
                     DisableEvents();
                 }
             }
-            catch (Exception drx)
+            catch (Exception ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.UnRegisterVisioDocument", drx));
+                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.UnRegisterVisioDocument", ex));
                 return false;
             }
             return true;
@@ -731,10 +724,10 @@ namespace MellaLor
         public void OnActionToggleAVTWindow()
         {
             //  Retrieve VM for the current document
-            DocumentVm AvtDocument = AppVm.GetDocumentVm(this.Application.ActiveDocument.ID);
-            if (AvtDocument != null)
+            DocumentVm documentVm = AppVm.GetDocumentVm(this.Application.ActiveDocument.ID);
+            if (documentVm != null)
             {
-                AvtDocument.ToggleAnchorWindow(ViewHelpers.eAnchorWindowType.Application, null);
+                documentVm.ToggleAnchorWindow(ViewHelpers.eAnchorWindowType.Application, null);
             }
         }
 
@@ -761,12 +754,11 @@ namespace MellaLor
         /// <returns></returns>
         public bool IsAVTDrawingActive()
         {
-            // TryGetValue returns true when the document is tracked. So this flag is true for a
-            // tracked document, despite its name.
-            bool docNotFound = Documents.TryGetValue(Globals.ThisAddIn.Application.ActiveDocument.ID, out DocumentVm dvm);
+            // TryGetValue returns true when the document is tracked.
+            bool isTracked = Documents.TryGetValue(Globals.ThisAddIn.Application.ActiveDocument.ID, out DocumentVm dvm);
             bool isValidVisioDoc = VisioHelpers.IsValidDoc(Globals.ThisAddIn.Application.ActiveDocument);
 
-            return docNotFound && isValidVisioDoc;
+            return isTracked && isValidVisioDoc;
         }
 
         /// <summary>
@@ -812,10 +804,10 @@ namespace MellaLor
         {
             //  Find the Visio reporting add-on.
 
-            foreach (Microsoft.Office.Interop.Visio.Addon a in Application.Addons)
+            foreach (Microsoft.Office.Interop.Visio.Addon addon in Application.Addons)
             {
-                if (a.NameU == "VisRpt")
-                    return a;
+                if (addon.NameU == "VisRpt")
+                    return addon;
             }
             //  Couldn't find it.
 
@@ -834,8 +826,8 @@ namespace MellaLor
             {
                 // Reports run only for documents the view model knows about. Any other drawing
                 // gets the template-only message instead.
-                var dvm = AppVm.GetDocument(Application.ActiveDocument.ID);
-                if (dvm != null)
+                var document = AppVm.GetDocument(Application.ActiveDocument.ID);
+                if (document != null)
                 {
                     Addon reportAddon = GetReportAddon();
                     if (reportAddon == null)
@@ -856,9 +848,9 @@ namespace MellaLor
                         System.Windows.Forms.MessageBoxButtons.OK);
                 }
             }
-            catch (COMException cx)
+            catch (COMException ex)
             {
-                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.RunReport", cx));
+                Flogger.WriteError(Flogger.GetFlogDetail("ThisAddin.RunReport", ex));
                 return;
             }
         }

@@ -145,15 +145,15 @@ namespace MellaLor.Logging
                     return _applicationDataFolder;
                 }
 
-                Assembly theAssembly = Assembly.GetExecutingAssembly();
-                string locationOfLibrary = theAssembly.GetModules()[0].FullyQualifiedName;
+                Assembly assembly = Assembly.GetExecutingAssembly();
+                string locationOfLibrary = assembly.GetModules()[0].FullyQualifiedName;
                 // Throws if the assembly lacks a Product or Company attribute. The outer catch
                 // then returns "".
-                AssemblyProductAttribute appNameAttribute =
-                        (AssemblyProductAttribute)theAssembly.GetCustomAttributes(
+                AssemblyProductAttribute productAttribute =
+                        (AssemblyProductAttribute)assembly.GetCustomAttributes(
                                typeof(AssemblyProductAttribute), false)[0];
-                AssemblyCompanyAttribute appAuthorAttribute =
-                        (AssemblyCompanyAttribute)theAssembly.GetCustomAttributes(
+                AssemblyCompanyAttribute companyAttribute =
+                        (AssemblyCompanyAttribute)assembly.GetCustomAttributes(
                                typeof(AssemblyCompanyAttribute), false)[0];
                 if (!File.Exists(locationOfLibrary))
                 {
@@ -181,8 +181,8 @@ namespace MellaLor.Logging
                         {
                             try
                             {
-                                var companyPath = Path.Combine(folder, appAuthorAttribute.Company);
-                                var applicationDataFolder = Path.Combine(companyPath, appNameAttribute.Product);
+                                var companyPath = Path.Combine(folder, companyAttribute.Company);
+                                var applicationDataFolder = Path.Combine(companyPath, productAttribute.Product);
                                 if (Directory.Exists(folder))
                                 {
                                     if (createSubDirs)
@@ -233,20 +233,20 @@ namespace MellaLor.Logging
         /// </summary>
         internal static FlogDetail GetFlogDetail(string message, Exception ex = null)
         {
-            Assembly theAssembly = Assembly.GetExecutingAssembly();
-            string locationOfLibrary = theAssembly.GetModules()[0].FullyQualifiedName;
-            AssemblyProductAttribute appNameAttribute =
-                    (AssemblyProductAttribute)theAssembly.GetCustomAttributes(
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            string locationOfLibrary = assembly.GetModules()[0].FullyQualifiedName;
+            AssemblyProductAttribute productAttribute =
+                    (AssemblyProductAttribute)assembly.GetCustomAttributes(
                            typeof(AssemblyProductAttribute), false)[0];
-            AssemblyCompanyAttribute appAuthorAttribute =
-                    (AssemblyCompanyAttribute)theAssembly.GetCustomAttributes(
+            AssemblyCompanyAttribute companyAttribute =
+                    (AssemblyCompanyAttribute)assembly.GetCustomAttributes(
                            typeof(AssemblyCompanyAttribute), false)[0];
 
 
             return new FlogDetail()
             {
-                Product = appNameAttribute.Product,
-                Location = theAssembly.Location,
+                Product = productAttribute.Product,
+                Location = assembly.Location,
                 Layer = "ThisAddin",
                 Username = System.Environment.UserName,
                 Hostname = System.Environment.MachineName,
